@@ -65,7 +65,7 @@ namespace GaldaTro.Settings
             uint option = UInt32.Parse(targetConfig.Attribute("OPTION").Value);
             LinNotSupported = ((option & 0x02) == 0x02);
             FixBaud115200 = ((option & 0x04) == 0x04);
-            _crcType = (option & 0x10) == 0x00 ? NvmContent.CrcType.CRC16 : NvmContent.CrcType.CRC32;
+            _crcType = (option & 0x10) == 0x00 ? NvmContent.CrcType.Xor16 : NvmContent.CrcType.InvertedXor16;
             Is985xType = ((option & 0x20)!=0);
             
             // Bit 3 wins over bit 0, so 0x08 and 0x09 both give DeviceCrc. Example: OPTION 0x11
