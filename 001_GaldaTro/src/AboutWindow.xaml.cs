@@ -6,7 +6,6 @@ using System.Windows.Navigation;
 using System.Windows.Documents;
 using System.IO;
 using System.Diagnostics;
-using GaldaTro.Resources;
 using GaldaTro.Settings;
 
 namespace GaldaTro {

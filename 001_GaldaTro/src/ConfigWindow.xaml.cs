@@ -2,7 +2,6 @@ using System;
 using System.Windows;
 using System.Windows.Media.Imaging;
 using GaldaTro.Settings;
-using GaldaTro.Resources;
 
 namespace GaldaTro {
     /// <summary>
@@ -34,10 +33,12 @@ namespace GaldaTro {
             bitMapReset.BeginInit();
             bitMapReset.UriSource = new Uri(@"Windows/ResetOffTime.png", UriKind.Relative);
             bitMapReset.EndInit();
+            ResetTimePicture.Source = bitMapReset;
 
             bitMapVs.BeginInit();
             bitMapVs.UriSource = new Uri(@"Windows/VsOffTime.png", UriKind.Relative);
             bitMapVs.EndInit();
+            VsTimePicture.Source = bitMapVs;
 
             comboBaudrate.Text = AppComponents.RenrizaConfiguration.Baudrate.ToString();
             ConnectionMode     = AppComponents.RenrizaConfiguration.ConnectionMode;
@@ -316,8 +317,8 @@ namespace GaldaTro {
                 }
             }
 
-            // Index 0 means 4.0 V; any other index means 5.0 V.
-            AppComponents.CommonDataViewModel.VoltageType = (comboVoltage.SelectedIndex == 0) ? RenrizaConfiguration.OutputVoltageType.V40 : RenrizaConfiguration.OutputVoltageType.V50;
+            // Index 0 means V33; any other index means V50.
+            AppComponents.CommonDataViewModel.VoltageType = (comboVoltage.SelectedIndex == 0) ? RenrizaConfiguration.OutputVoltageType.V33 : RenrizaConfiguration.OutputVoltageType.V50;
 
             UInt32 val;
             val = 0;
@@ -369,7 +370,9 @@ namespace GaldaTro {
             if (comboProtocol.SelectedIndex == -1) { 
                 return; 
             }
-            String Typ = AppComponents.XmlSettings.Protocols[comboProtocol.SelectedIndex].Typ;
+            // The combo leaves some protocols out, so the entry is found by its name. Text still
+            // holds the old name during SelectionChanged, so SelectedItem is used.
+            String Typ = AppComponents.XmlSettings.Protocols.Find(p => p.Name == (String)comboProtocol.SelectedItem).Typ;
             // Without LIN support, every protocol other than UART is treated as fast-LIN-only.
             if (LinNotSupported && Typ!=ModeUart) {
                 Typ = ModeFlinOnly;
@@ -455,6 +458,21 @@ namespace GaldaTro {
                 if (ConnectionMode == ConnectionMode.NormalLIN && baud > 19200) {
                     SelectBaud(19200);
                 }
+            }
+        }
+
+        /// <summary>
+        /// Shows the dialog; on OK the connection settings go into the configuration, a loaded hex
+        /// file is read again (its image depends on the target) and the change is announced.
+        /// </summary>
+        public static void ShowAndApply(Window owner) {
+            ConfigWindow dlg = new ConfigWindow { Owner = owner };
+            if (dlg.ShowDialog() == true) {
+                AppComponents.RenrizaConfiguration.ConnectionMode = dlg.ConnectionMode;
+                AppComponents.RenrizaConfiguration.Baudrate = dlg.Baudrate;
+                if (AppComponents.CommonDataViewModel.HexFile.Name != null)
+                    AppComponents.CommonDataViewModel.LoadHexFile(AppComponents.CommonDataViewModel.HexFile.Name);
+                AppComponents.ConfigurationChanged();
             }
         }
 

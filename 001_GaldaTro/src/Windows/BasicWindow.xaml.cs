@@ -7,12 +7,10 @@ using System.Windows.Media;
 using System.Windows.Controls;
 
 using GaldaTro.FrameGenerator;
-using GaldaTro.Interfaces;
 using GaldaTro.Windows;
-using GaldaTro.ViewModel;
 using GaldaTro.Settings;
-using GaldaTro.Utility;
 using System.Diagnostics;
+using Microsoft.Win32;
 
 namespace GaldaTro
 {
@@ -70,6 +68,7 @@ namespace GaldaTro
             AppComponents.ConnectionStateChanged += ConnectionStateChangedHandler;
             AppComponents.HexFileLoaded += HexFileLoadedCallback;
             AppComponents.ConfigurationChanged += ConfigurationChangedCallback;
+            AppComponents.SetProgressValue += SetProgress;
 
             SetConnectionStatus();
 
@@ -338,7 +337,7 @@ namespace GaldaTro
             {
                 // At this point ProgressText still holds the name of the step that just failed,
                 // and it is used as the message source.
-                AppComponents.CommonDataViewModel.AddApplicationMessage(ProgressText.Content.ToString(), "- fail, " + BasicFrame.GetAnswer(AppComponents.RenrizaInterface.LastErrorCode), AppComponents.MessageColorText);
+                AppComponents.CommonDataViewModel.AddApplicationMessage(ProgressText.Content.ToString(), "- fail, " + (AppComponents.RenrizaConfiguration.Protocol == RenrizaProtocol.V1 ? BasicFrame.GetAnswer(AppComponents.RenrizaInterface.LastErrorCode) : BasicFrame.GetAnswer(AppComponents.RenrizaInterface.LastErrorCode2)), AppComponents.MessageColorText);
                 AppComponents.CommonDataViewModel.IsExecuting = false;
                 return;
             }
@@ -463,7 +462,30 @@ namespace GaldaTro
 
         private void ExitApp(object sender, RoutedEventArgs e)
         {
+            Close();
+        }
 
+        private void OpenHexFile(object sender, RoutedEventArgs e)
+        {
+            OpenFileDialog dlg = new OpenFileDialog
+            {
+                InitialDirectory = AppComponents.CommonDataViewModel.WorkingDirectory,
+                DefaultExt = ".hex",
+                Filter = "Hex file (.hex)|*.hex"
+            };
+            if (dlg.ShowDialog() == true)
+                AppComponents.CommonDataViewModel.LoadHexFile(dlg.FileName);
+        }
+
+        private void SwitchExpertMode(object sender, RoutedEventArgs e)
+        {
+            // Click comes only from the user, so VisibilityChanged setting IsChecked does not switch back.
+            AppComponents.CommonDataViewModel.ExpertMode = menuExpert.IsChecked;
+        }
+
+        private void ShowConfiguration(object sender, RoutedEventArgs e)
+        {
+            ConfigWindow.ShowAndApply(this);
         }
 
         private void CheckForUpdate(object sender, RoutedEventArgs e)

@@ -537,6 +537,67 @@ namespace GaldaTro.Windows
             Close();
         }
 
+        private void OpenHexFile(object sender, RoutedEventArgs e)
+        {
+            var dlg = new OpenFileDialog
+            {
+                InitialDirectory = AppComponents.CommonDataViewModel.WorkingDirectory,
+                DefaultExt = ".hex",
+                Filter = "Hex file (.hex)|*.hex"
+            };
+            if (dlg.ShowDialog() == true)
+            {
+                AppComponents.CommonDataViewModel.LoadHexFile(dlg.FileName);
+            }
+        }
+
+        /// <summary>
+        /// Click comes only from the user, so VisibilityChanged setting IsChecked does not switch back.
+        /// </summary>
+        private void SwitchExpertMode(object sender, RoutedEventArgs e)
+        {
+            AppComponents.CommonDataViewModel.ExpertMode = menuExpert.IsChecked;
+        }
+
+        /// <summary>
+        /// On OK the new NAC/NAD go into the configuration and the loaded hex file, and are written
+        /// to the target when "Write" is ticked.
+        /// </summary>
+        private void ChangeNacNad(object sender, RoutedEventArgs e)
+        {
+            NacNadWindow dlg = new NacNadWindow
+            {
+                Owner = this,
+                Nac = AppComponents.RenrizaConfiguration.Nac,
+                Nad = AppComponents.RenrizaConfiguration.Nad
+            };
+            dlg.RenrizaFastLin.IsChecked = AppComponents.RenrizaConfiguration.RenrizaInterfaceFast;
+            if (dlg.ShowDialog() == true)
+            {
+                AppComponents.RenrizaConfiguration.Nac = dlg.Nac;
+                AppComponents.RenrizaConfiguration.Nad = dlg.Nad;
+                AppComponents.CommonDataViewModel.HexFile.Nac = dlg.Nac;
+                AppComponents.CommonDataViewModel.HexFile.Nad = dlg.Nad;
+                AppComponents.RenrizaConfiguration.RenrizaInterfaceFast = dlg.RenrizaFastLin.IsChecked == true;
+                AppComponents.ExecExpertAction(dlg.cbWrite.IsChecked == true ? AppComponents.ExpertAction.WriteNacNad : AppComponents.ExpertAction.RefreshNacNad);
+            }
+        }
+
+        private void ShowConfiguration(object sender, RoutedEventArgs e)
+        {
+            ConfigWindow.ShowAndApply(this);
+        }
+
+        private void ReadTp100Page(object sender, RoutedEventArgs e)
+        {
+            new Tp100Window(Tp100Window.Tp100Mode.Read).ShowDialog();
+        }
+
+        private void ProgramTp100Page(object sender, RoutedEventArgs e)
+        {
+            new Tp100Window(Tp100Window.Tp100Mode.Write).ShowDialog();
+        }
+
         /// <summary>
         /// Completion handler for manual commands. It runs on the UI thread because
         /// RunWorkerCompleted returns to the thread that started the worker. It logs under
@@ -1351,17 +1412,15 @@ namespace GaldaTro.Windows
                         {
                             level = 3;
                             password = ConvertPassword(TextDataPasswordL.Text);
-                            switch (ProtActionDataL.Text)
+                            if (ProtActionDataL.SelectedIndex == 0)
+                            {   // set
+                                set = false;
+                                remove = 1;
+                            }
+                            else
                             {
-                                case "R":
-                                    password = password | 0x80000000;
-                                    break;
-                                case "W":
-                                    password = password | 0x40000000;
-                                    break;
-                                case "R/W":
-                                    password = password | 0xC0000000;
-                                    break;
+                                set = true;
+                                remove = 0;
                             }
                             password = password | ((UInt64)remove << 38);
                             password = password | ((UInt64)level << 33);
@@ -1531,7 +1590,8 @@ namespace GaldaTro.Windows
                 }
                 else
                 {
-                    AppComponents.CommonDataViewModel.AddApplicationMessage(_lastActionString, "- fail, " + BasicFrame.GetAnswer(AppComponents.RenrizaInterface.LastErrorCode),
+                    AppComponents.CommonDataViewModel.AddApplicationMessage(_lastActionString, "- fail, " + (AppComponents.RenrizaConfiguration.Protocol == RenrizaProtocol.V1 ?
+                            BasicFrame.GetAnswer(AppComponents.RenrizaInterface.LastErrorCode) : BasicFrame.GetAnswer(AppComponents.RenrizaInterface.LastErrorCode2)),
                             AppComponents.MessageColorText);
                 }
             }
@@ -1858,13 +1918,15 @@ namespace GaldaTro.Windows
             if (check)
             {
                 cfProtection.Flag = CommandField.Status.enabled;
+                // As in CheckErase: a cancelled dialog unticks the box, and the Unchecked handler
+                // balances this increment.
+                IncAutoExec();
                 if (!AskPassword())
                 {
                     checkBoxProtection.IsChecked = false;
                     return;
                 }
                 AppComponents.CommonDataViewModel.AddApplicationMessage("user PROTECTION", "- auto execution enabled 0x" + _password.ToString("X2"), Colors.ForestGreen);
-                IncAutoExec();
             }
             else
             {

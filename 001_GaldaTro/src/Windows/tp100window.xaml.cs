@@ -114,9 +114,9 @@ public partial class Tp100Window : Window
         }
         else
         {
-            // UART reports its error through LastErrorCode, other protocols through
-            // LastErrorCode2.
-            if (AppComponents.RenrizaConfiguration.Protocol == RENRIZA_Settings.Protocol.UART)
+            // V1 runs 100TP through RenrizaUart and reports its error through LastErrorCode, V2
+            // through LastErrorCode2.
+            if (AppComponents.RenrizaConfiguration.Protocol == Settings.RenrizaProtocol.V1)
             {
                 labelError.Content = "ERROR: " + BasicFrame.GetAnswer(AppComponents.RenrizaInterface.LastErrorCode);
             }
@@ -203,7 +203,7 @@ public partial class Tp100Window : Window
             {
                 // Runs on a worker thread and stores the result in _readData, which ActionFinished
                 // reads on the UI thread once the worker completes.
-                _ = AppComponents.RenrizaInterface.ReadTp100Page(page, out _readData);
+                AppComponents.RenrizaInterface.ReadTp100Page(page, out _readData);
             };
         worker.RunWorkerCompleted += (s, _) =>
             {
@@ -262,7 +262,7 @@ public partial class Tp100Window : Window
         BackgroundWorker worker = new();
         worker.DoWork += (s, _) =>
         {
-            _ = AppComponents.RenrizaInterface.WriteTp100Page(page, data!);
+            AppComponents.RenrizaInterface.WriteTp100Page(page, data!);
         };
         worker.RunWorkerCompleted += (s, _) =>
         {
