@@ -36,7 +36,7 @@ namespace GaldaTro.BootstrapLoader
             FGen.Reset();
             FGen.AddFrame(BasicFrame.FrameType.Reset,
                 new byte[] { (byte)(resetDuration1), (byte)(resetDuration1 >> 0x08), (byte)(resetDuration1 >> 0x10), (byte)(resetDuration1 >> 0x18), 0x00, 0x00, 0x00 },
-                reserDuration2 == 0 ? BasicFrame.DelayTime.Min1Ms : BasicFrame.DelayTime.Max10Ms, false);
+                reserDuration2 == 0 ? BasicFrame.DelayTime.Max1Ms : BasicFrame.DelayTime.Max10Ms, false);
             // The second reset frame is sent only for a nonzero second duration. When it is
             // absent, the first frame gets the short delay.
             if (reserDuration2 != 0)

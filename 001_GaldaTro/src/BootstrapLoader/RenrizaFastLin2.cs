@@ -125,7 +125,7 @@ namespace GaldaTro.BootstrapLoader
 
         /// <summary>
         /// In LIN mode this polls every 10 ms until the state leaves executing or the timeout
-        /// expires. A success still fails unless the subscriber answer is FunctionCall.
+        /// expires. A success still fails unless the subscriber answer is LinAck.
         /// </summary>
         public override bool WaitForSchedule(uint timeout)
         {
@@ -156,7 +156,7 @@ namespace GaldaTro.BootstrapLoader
                 if (state == XmcCommander.ScheduleState.successful)
                 {
                     LinAnswer = FGen.CheckSubscribers();
-                    if (LinAnswer != (byte)TopUti.Answer.FunctionCall)
+                    if (LinAnswer != BasicFrame.LinAck)
                     {
                         state = XmcCommander.ScheduleState.erroneus;
                     }
