@@ -904,7 +904,7 @@ namespace GaldaTro
                     }
                     // The first failing step ends the loop, and pages after it are not sent. The
                     // error that step left in _lastError becomes the result.
-                    if (!ProgramBlock1(start))
+                    if (!ProgramBlock1(start + (uint)pageIndex))
                     {
                         break;
                     }
@@ -1038,9 +1038,9 @@ namespace GaldaTro
                     break;
                 case ConnectionMode.FastLIN:
                     data[3] = 0x01;
-                    // For FastLIN with LIN 2.0, the configured baud rate is replaced by 9600 when
+                    // For FastLIN with protocol V1, the configured baud rate is replaced by 9600 when
                     // Is8Bit is set, and by 19200 otherwise.
-                    if (RenrizaConfiguration.Protocol == LinProtocol.Lin20)
+                    if (RenrizaConfiguration.Protocol == RenrizaProtocol.V1)
                     {
                         if (RenrizaConfiguration.Is8Bit)
                         {

@@ -11,7 +11,7 @@ namespace XMCLoader
     using System.IO;
 
     using GaldaTro;
-    using GaldaTro.AppComponents;
+    using static GaldaTro.AppComponents;
 
     /// <summary>
     /// Drives the update sequence: switch the device into its bootloader, connect, check the image,
@@ -55,9 +55,9 @@ namespace XMCLoader
             VID = 0x0640;
 
             _hexFile = new HexFile();
-            // Binary content with PlaceHolder 0xFF (set in Load) fills gaps between hex records
+            // XMC content with PlaceHolder 0xFF (set in Load) fills gaps between hex records
             // with the erased-flash value.
-            _hexFile.Type = HexFile.ContentType.Binary;
+            _hexFile.Type = HexFile.ContentType.XmcContent;
 
             _xc = new XmcCommander();
             // Timeout of 200, in whatever unit XmcCommander uses. Load and LoadZip set it again
@@ -267,7 +267,7 @@ namespace XMCLoader
                 uint pcrc = 0;
                 // The device computes the CRC over the programmed range. A result that does not
                 // match crcFile counts as a failure, even though the flash was written.
-                if (_xc.ProgramCrc(appStartAddress, _hexFile.HighestAddress, ref pcrc) == false)
+                if (_xc.ProgramCrc(appStartAddress, _hexFile.HighestAddress, out pcrc) == false)
                 {
                     Console.WriteLine("\nERROR: CRC32 programming error");
                     result = false;                 
@@ -385,8 +385,7 @@ namespace XMCLoader
                         Trace.WriteLine("erasing flash area...");
                         if (EnableLog)
                             Console.Write("Erasing .");
-                        // This path steps in 16384-byte blocks, while Erase always passes 4096 to
-                        // the device.
+                        // This path erases in 16384-byte blocks.
                         for (uint i = firmwareStart; i < lastaddress; i += 16384)
                         {
                             if (!Erase(i, 16384))
@@ -434,7 +433,7 @@ namespace XMCLoader
                                 Console.Write("\nProgram CRC32");
                             // Verifies up to lastaddress, which is the last byte of the image and
                             // excludes the zero padding.
-                            if (_xc.ProgramCrc(firmwareStart, lastaddress, ref pcrc) == false)
+                            if (_xc.ProgramCrc(firmwareStart, lastaddress, out pcrc) == false)
                             {
                                 Console.WriteLine("\nERROR: CRC32 programming error");
                                 result = false;
@@ -644,12 +643,11 @@ namespace XMCLoader
         }
 
         /// <summary>
-        /// Returns false after printing the address if the device reports an erase failure. The
-        /// device always receives 4096 as the length.
+        /// Returns false after printing the address if the device reports an erase failure.
         /// </summary>
         private bool Erase(uint start, uint length)
         {
-            if (_xc.Erase(start, 4096) == false)
+            if (_xc.Erase(start, length) == false)
             {
                 Console.WriteLine("\nERROR: erasing error at 0x" + start.ToString("X8"));
                 return false;
@@ -799,7 +797,7 @@ namespace XMCLoader
             Console.WriteLine("Bootloader is not running!");
             if (_xc.Open(1))
             {
-                GaldaTro.UsbComm.LogMode = UsbComm.CommandoLogMode.TextLow;
+                GaldaTro.UsbComm.LogMode = UsbComm.CommandoLogMode.TleFirmware;
 
                 Console.WriteLine("Connect to stick and start the bootloader...");
 
@@ -837,7 +835,7 @@ namespace XMCLoader
             if (result)
             {
                 // Turns off USB command logging once the bootloader connection is up.
-                GaldaTro.UsbComm.LogMode = UsbComm.CommandoLogMode.None;
+                GaldaTro.UsbComm.LogMode = UsbComm.CommandoLogMode.Disabled;
                 return true;
             }
             return false;

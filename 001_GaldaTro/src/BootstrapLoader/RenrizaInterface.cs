@@ -627,11 +627,12 @@ namespace GaldaTro.BootstrapLoader
                 }
                 else
                 {
-                    if (renriza.WriteRam(start, data, !writeFirst))
-                        break;
-                    LogMessage("Download", "RAM write error at 0x" + start.ToString("X"), AppComponents.MessageColorError);
-                    Release();
-                    return;
+                    if (!renriza.WriteRam(start, data, !writeFirst))
+                    {
+                        LogMessage("Download", "RAM write error at 0x" + start.ToString("X"), AppComponents.MessageColorError);
+                        Release();
+                        return;
+                    }
                 }
                 _lastCommandSuccess = renriza.WaitForSchedule(timeout);
                 if (!_lastCommandSuccess) 
@@ -841,7 +842,7 @@ namespace GaldaTro.BootstrapLoader
                     case ConnectionMode.NormalLIN:
                         // V1 normal LIN supports only the CRC verify modes. The byte-by-byte mode
                         // returns here and releases the lock it already took.
-                        if (AppComponents.RenrizaConfiguration.VerifyMode != Settings.TargetConfig.VerifyMode.ByteAfterByte)
+                        if (AppComponents.RenrizaConfiguration.VerifyMode != Settings.TargetConfig.VerifyMode.Readback)
                             renriza = new RenrizaNormalLin(_xc);
                         else
                         {
@@ -1793,9 +1794,9 @@ namespace GaldaTro.BootstrapLoader
             LogMessage("    erase", string.Format("range 0x{0:X8}-0x{1:X8}", start, end), AppComponents.MessageColorInfo);
             bool lastResult = false;
             // Only the two UART branches copy ErrorCode into LastErrorCode2. A handler whose Type
-            // is not Lin and that is neither RenrizaUart nor RenrizaUart2 gets no command, and the method
+            // is not Normal and that is neither RenrizaUart nor RenrizaUart2 gets no command, and the method
             // returns false.
-            if (renriza.Type == RenrizaMessage.RENRIZAType.Lin)
+            if (renriza.Type == RenrizaNormalLin.FrameType.Normal)
             {
                 lastResult = renriza.EraseRange(start, end);
                 if (lastResult)

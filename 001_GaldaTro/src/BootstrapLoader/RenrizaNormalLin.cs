@@ -95,7 +95,7 @@ namespace GaldaTro.BootstrapLoader
 				if (!Xc.SendLinFrames(i, FGen.GetFrameData(i, n))) return false;
 			}
 			AppComponents.CommonDataViewModel.WaitForNextCommand();
-			if (!Xc.StartUartSchedule(1)) return false;
+			if (!Xc.StartLinSchedule(1)) return false;
 			CurrentState = XmcCommander.ScheduleState.executing;
 			if (!WaitForSchedule(1000))
 				return false;
@@ -130,7 +130,7 @@ namespace GaldaTro.BootstrapLoader
 				if (!Xc.SendLinFrames(i, FGen.GetFrameData(i, n))) return false;
 			}
 			AppComponents.CommonDataViewModel.WaitForNextCommand();
-			if (!Xc.StartUartSchedule(1)) return false;
+			if (!Xc.StartLinSchedule(1)) return false;
 			CurrentState = XmcCommander.ScheduleState.executing;
 			if (!WaitForSchedule(1000))
 				return false;
@@ -156,7 +156,7 @@ namespace GaldaTro.BootstrapLoader
 				if (!Xc.SendLinFrames(i, FGen.GetFrameData(i, n))) return false;
 			}
 			AppComponents.CommonDataViewModel.WaitForNextCommand();
-			if (!Xc.StartUartSchedule(1)) return false;
+			if (!Xc.StartLinSchedule(1)) return false;
 			CurrentState = XmcCommander.ScheduleState.executing;
 			if (!WaitForSchedule(1000))
 				return false;
@@ -597,7 +597,7 @@ namespace GaldaTro.BootstrapLoader
 				LinAnswer = ans[0];
 				if (85 == LinAnswer)
 				{
-					LinAnswer = ans[1];
+					LinAnswer = ans[7];
 					if (85 == LinAnswer)
 						res = true;
 				}

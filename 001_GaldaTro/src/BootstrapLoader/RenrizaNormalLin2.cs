@@ -44,7 +44,7 @@ namespace GaldaTro.BootstrapLoader
             // Mode byte 2 with offset 0 requests a full erase, whereas EraseRange uses 0 for pages
             // and 1 for sectors. Memories larger than 4096 bytes get the longer 10 ms slot.
             FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, CmdNvmErase, 0, 0, 0, 2, 0 },
-                AppComponents.RenrizaConfiguration.NvmSize > 4096 ? BasicFrame.DelayTime.Max10Ms : BasicFrame.DelayTime.Max5Ms, false);
+                AppComponents.RenrizaConfiguration.NvmSize > 4096 ? BasicFrame.DelayTime.Max10Ms : BasicFrame.DelayTime.Max1Ms, false);
             FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max10Ms, true);
             AppComponents.CommonDataViewModel.WaitForNextCommand();
             if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors()))
@@ -127,7 +127,6 @@ namespace GaldaTro.BootstrapLoader
         public override bool Verify(uint addr, uint[] crcs, out uint[] nvmCrcs)
         {
             byte[] NvmRequest = new byte[7] { 0x05, 0x8A, 0x00, 0x00, 0x00, 0x00, 0x00 };
-            int framesCount;
 
             nvmCrcs = null;
             FGen.Reset();
@@ -139,12 +138,12 @@ namespace GaldaTro.BootstrapLoader
                 NvmRequest[3] = (byte)((addr >> 7) & 0xff);
                 NvmRequest[4] = (byte)(crc >> 8);
                 NvmRequest[5] = (byte)crc;
-                FGen.AddFrame(BasicFrame.FrameType.Publisher, NvmRequest, BasicFrame.DelayTime.Max10Ms, false);
+                FGen.AddFrame(BasicFrame.FrameType.Publisher, (byte[])NvmRequest.Clone(), BasicFrame.DelayTime.Max10Ms, false);
                 FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max10Ms, true);
+                addr += 128;
             }
-            framesCount = FGen.FrameCount;
             AppComponents.CommonDataViewModel.WaitForNextCommand();
-            if (!Xc.InitUartSchedule(framesCount))
+            if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors()))
                 return false;
 
             AppComponents.CommonDataViewModel.WaitForNextCommand();
@@ -174,7 +173,7 @@ namespace GaldaTro.BootstrapLoader
             for (int n = 0; n < crcs.Length; n++)
             {
                 var data = FGen.GetFrameData(2 * n + 1, 1);
-                if ((data[0] == 4) && (data[1] == AckResponse) && (data[2] == 0) && (data[3] == 00))
+                if ((data[0] == 3) && (data[1] == AckResponse) && (data[2] == 0) && (data[3] == 00))
                     nvmCrcs[n] = crcs[n];
                 else
                     nvmCrcs[n] = (uint)0xffffffff;
@@ -195,10 +194,9 @@ namespace GaldaTro.BootstrapLoader
             FGen.Reset();
             FGen.AddFrame(BasicFrame.FrameType.Publisher, NvmRequest, BasicFrame.DelayTime.Max30Ms, false);
             FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.NoDelay, true);
-            int framesCount = FGen.FrameCount;
 
             AppComponents.CommonDataViewModel.WaitForNextCommand();
-            if (!Xc.InitUartSchedule(framesCount))
+            if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors()))
                 return false;
             
             AppComponents.CommonDataViewModel.WaitForNextCommand();
@@ -221,7 +219,7 @@ namespace GaldaTro.BootstrapLoader
             if (!WaitForSchedule(1000))
                 return false;
             var data = FGen.GetFrameData(1, 1);
-            if ((data[0] == 4) && (data[1] == AckResponse) && (data[2] == 0) && (data[3] == 00))
+            if ((data[0] == 3) && (data[1] == AckResponse) && (data[2] == 0) && (data[3] == 00))
                 nvmCrc = expectedCrc;
             return nvmCrc == expectedCrc;
         }
@@ -235,7 +233,7 @@ namespace GaldaTro.BootstrapLoader
             dlen = 0;
             // Reading starts at the 128-byte page that holds start. For example, start
             // NvmStart+0x1A5 reads from offset 0x180.
-            offset = ((start - AppComponents.RenrizaConfiguration.NvmStart) & ~127);
+            offset = ((start - AppComponents.RenrizaConfiguration.NvmStart) & ~127u);
             while (dlen < length)
             {
                 uint expected, pageEnd;
@@ -401,6 +399,29 @@ namespace GaldaTro.BootstrapLoader
         public override bool WriteRam(uint start, byte[] data, bool eot)
         {
             return Download(start, data, 0x02, false);
+        }
+
+        public override bool Run(bool inNvm)
+        {
+            FGen.Reset();
+            LinAnswer = 0;
+            // CmdNvmExec starts at NvmOffset and CmdRamExec at RamOffset, as 24 bits, high byte
+            // first, as in RenrizaUart2.Run. No subscriber follows, so nothing is checked afterwards.
+            uint offset = inNvm ? NvmOffset : RamOffset;
+            FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 4, inNvm ? CmdNvmExec : CmdRamExec, (byte)(offset >> 16), (byte)(offset >> 8),
+                (byte)offset, 0, 0 }, BasicFrame.DelayTime.Max10Ms, false);
+
+            if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors()))
+                return false;
+
+            if (!Xc.SendLinFrames(0, FGen.GetFrameData(0, 1)))
+                return false;
+
+            if (!Xc.StartLinSchedule(1))
+                return false;
+
+            CurrentState = XmcCommander.ScheduleState.executing;
+            return true;
         }
         
         public override bool ProtectionSet(byte pw)
@@ -589,7 +610,7 @@ namespace GaldaTro.BootstrapLoader
             // A schedule still running at the deadline is stopped and counted as failed.
             if (CurrentState == XmcCommander.ScheduleState.executing)
             {
-                Xc.StopUartSchedule();
+                Xc.StopLinSchedule();
                 CurrentState = XmcCommander.ScheduleState.erroneus;
             }
             else if (CurrentState == XmcCommander.ScheduleState.successful)
@@ -614,7 +635,7 @@ namespace GaldaTro.BootstrapLoader
         {
             Nad = 0;
             // Over UART this fails before any bus traffic.
-            if (AppComponents.RenrizaConfiguration.Protocol == AppComponents.NetworkProtocol.UART)
+            if (AppComponents.RenrizaConfiguration.ConnectionMode == Settings.ConnectionMode.UART)
                 return false;
             FGen.Reset();
             LinAnswer = 0;
@@ -775,7 +796,7 @@ namespace GaldaTro.BootstrapLoader
                     }
                     else    // RENRIZA NAD != expected NAD
                     {
-                        AppComponents.RenrizaConfiguration.Nad = nac;
+                        AppComponents.RenrizaConfiguration.Nac = nac;
                         AppComponents.RenrizaConfiguration.RenrizaInterfaceFast = fast;
                         ErrorCode = -1;
                     }
@@ -987,10 +1008,10 @@ namespace GaldaTro.BootstrapLoader
                     AppComponents.RenrizaConfiguration.Passphrase.Length); n++)
                 passPhrase[n] = (byte)AppComponents.RenrizaConfiguration.Passphrase[n];
 
-            // The first reset frame waits 5 ms only when a second reset follows. Otherwise the
+            // The first reset frame waits Max1Ms only when a second reset follows. Otherwise the
             // pass phrase follows it without delay.
             FGen.AddFrame(BasicFrame.FrameType.Reset, new byte[] { (byte)reset1, (byte)(reset1 >> 8), (byte)(reset1 >> 16),
-                    (byte)(reset1 >> 24), 0, 0, 0 }, reset2 == 0 ? BasicFrame.DelayTime.NoDelay : BasicFrame.DelayTime.Max5Ms, false);
+                    (byte)(reset1 >> 24), 0, 0, 0 }, reset2 == 0 ? BasicFrame.DelayTime.NoDelay : BasicFrame.DelayTime.Max1Ms, false);
             if (reset2 != 0)
                 FGen.AddFrame(BasicFrame.FrameType.Reset, new byte[] { (byte)reset2, (byte)(reset2 >> 8), (byte)(reset2 >> 16),
                     (byte)(reset2 >> 24), 0, 0, 0 }, GetLinDelay(), false);

@@ -1,5 +1,4 @@
 using GaldaTro.FrameGenerator;
-using GaldaTro.XuartAdapter;
 using System;
 using System.Linq;
 using System.Threading;
@@ -19,7 +18,7 @@ namespace GaldaTro.BootstrapLoader
         /// </summary>
         protected byte[] OutData;
         protected UartFrameGenerator UartFGen = new UartFrameGenerator();
-        protected XmcCommander.ScheduleType ActiveSchedule = XmcCommander.ScheduleType.None;
+        protected XmcCommander.ScheduleType ActiveSchedule = XmcCommander.ScheduleType.UART;
 
         public RenrizaUart(XmcCommander xc)
             : base(xc)
@@ -28,7 +27,7 @@ namespace GaldaTro.BootstrapLoader
         }
 
         /// <summary>
-        /// A single erase command with its response; the 500 ms delay applies when NvmSize is above
+        /// A single erase command with its response; the Max300Ms delay applies when NvmSize is above
         /// 2048. Returns once the schedule is started, and completion is checked through
         /// WaitForSchedule or GetScheduleState.
         /// </summary>
@@ -38,7 +37,7 @@ namespace GaldaTro.BootstrapLoader
             UartFGen.AddFrame(
                  BasicFrame.FrameType.Publisher,
                  new byte[] { 0, 4, 0, 0, 0, 0, 0xc0 },
-                 AppComponents.RenrizaConfiguration.NvmSize > 2048 ? BasicFrame.DelayTime.Max500Ms : BasicFrame.DelayTime.Max200Ms,
+                 AppComponents.RenrizaConfiguration.NvmSize > 2048 ? BasicFrame.DelayTime.Max300Ms : BasicFrame.DelayTime.Max200Ms,
                  1,
                  false);
             UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max200Ms, 1);
@@ -280,7 +279,7 @@ namespace GaldaTro.BootstrapLoader
                     byte[] b = UartFGen.GetFrameData(1 + (2 * i), 1);
                     LinAnswer = b[0];
                     // LinAnswer keeps the first byte of the failing page answer for the caller.
-                    if (ACK != b[0])
+                    if (BasicFrame.LinAck != b[0])
                         return false;
                     for (int j = 0; j < 128; j++)
                         data[idx++] = b[1 + j];
@@ -305,7 +304,7 @@ namespace GaldaTro.BootstrapLoader
                 return false;
             byte[] b = UartFGen.GetFrameData(1, 1);
             LinAnswer = b[0];
-            if (ACK != b[0])
+            if (BasicFrame.LinAck != b[0])
                 return false;
             data = new byte[128];
             for (int i = 0; i < 128; i++)
@@ -370,7 +369,7 @@ namespace GaldaTro.BootstrapLoader
                 OutData[i] = 0xcc;
             if (!Upload100Tp(page))
                 return false;
-            if (ACK != (LinAnswer = OutData[0]))
+            if (BasicFrame.LinAck != (LinAnswer = OutData[0]))
                 return false;
             data = new byte[OutData.Length - 1];
             for (int i = 1; i < OutData.Length; i++)
@@ -580,7 +579,7 @@ namespace GaldaTro.BootstrapLoader
             if (CurrentState == XmcCommander.ScheduleState.executing)
             {
                 AppComponents.CommonDataViewModel.WaitForNextCommand();
-                if (XmcCommander.ScheduleType.None == ActiveSchedule)
+                if (XmcCommander.ScheduleType.LIN == ActiveSchedule)
                     CurrentState = base.GetScheduleState();
                 else
                 {
@@ -695,7 +694,7 @@ namespace GaldaTro.BootstrapLoader
                 else if (CurrentState == XmcCommander.ScheduleState.successful)
                 {
                     LinAnswer = UartFGen.CheckSubscribers();
-                    if (ACK != LinAnswer)
+                    if (BasicFrame.LinAck != LinAnswer)
                     {
                         CurrentState = XmcCommander.ScheduleState.erroneus;
                     }
@@ -944,7 +943,7 @@ namespace GaldaTro.BootstrapLoader
 
         private bool IsAck(byte b)
         {
-            return (b == ACK);
+            return (b == BasicFrame.LinAck);
         }
 
         protected bool Upload100Tp(byte page)

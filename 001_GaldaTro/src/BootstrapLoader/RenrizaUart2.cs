@@ -4,7 +4,7 @@ namespace GaldaTro.BootstrapLoader
     using System.Diagnostics;
     using System.Linq;
     using System.Threading;
-    using AppComponents;
+    using static AppComponents;
     using GaldaTro.FrameGenerator;
 
     /// <summary>
@@ -20,12 +20,14 @@ namespace GaldaTro.BootstrapLoader
         /// </summary>
         protected byte[] OutData;
         protected UartFrameGenerator UartFGen = new UartFrameGenerator();
+        protected const short ErrorSucceed = 0;
+        protected const short ErrorDefault = -1;
 
         /// <summary>
-        /// While this is None, GetScheduleState defers to the base class and LoadUartAnswers is not
+        /// While this is LIN, GetScheduleState defers to the base class and LoadUartAnswers is not
         /// called.
         /// </summary>
-        protected XmcCommander.ScheduleType ActiveSchedule = XmcCommander.ScheduleType.None;
+        protected XmcCommander.ScheduleType ActiveSchedule = XmcCommander.ScheduleType.UART;
 
         #region Constructor
         public RenrizaUart2(XmcCommander xc)
@@ -172,16 +174,17 @@ namespace GaldaTro.BootstrapLoader
             nvmCrcs = null;
             this.UartFGen.Reset();
 
-            byte[] data = new byte[] { 5, 0x8A, 0x00, 0x00, 0x00 };
+            byte[] data = new byte[] { 5, 0x8A, 0x00, 0x00, 0x00, 0x00 };
             foreach (var crc in crcs) {
                 // The address goes out as a 128-byte page index, high byte first. For addr 0x12380
                 // the page is 0x247, giving data[2] = 0x02 and data[3] = 0x47.
                 data[2] = (byte)((addr >> 15) & 0xFF);
                 data[3] = (byte)((addr >> 7) & 0xFF);
                 data[4] = (byte)(crc >> 8);
-                data[4] = (byte)(crc);
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, data, BasicFrame.DelayTime.Max10Ms, 1, false);
+                data[5] = (byte)(crc);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, (byte[])data.Clone(), BasicFrame.DelayTime.Max10Ms, 1, false);
                 this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max10Ms, 4);
+                addr += 128;
             }
             // Two frames per CRC. The reply for entry i is at index 2i+1.
             int frames = this.UartFGen.FrameCount;
@@ -196,9 +199,14 @@ namespace GaldaTro.BootstrapLoader
                 return false;
             }
 
-            CommonDataViewModel.WaitForNextCommand();
-            if (!this.Xc.SendUartFrames(0, frames, this.UartFGen.GetFrameData(0, frames))) {
-                return false;
+            // Frame data goes at most 7 frames per call, as in EraseRange.
+            for (int i = 0; i < frames; i += 7) {
+                int count = Math.Min(frames - i, 7);
+
+                CommonDataViewModel.WaitForNextCommand();
+                if (!this.Xc.SendUartFrames(i, count, this.UartFGen.GetFrameData(i, count))) {
+                    return false;
+                }
             }
 
             CommonDataViewModel.WaitForNextCommand();
@@ -211,13 +219,13 @@ namespace GaldaTro.BootstrapLoader
                 return false;
             }
             
-            // The device returns no CRC value, only an acknowledgement. A reply of 4, 0x81, 0, 0
+            // The device returns no CRC value, only an acknowledgement. A reply of 3, 0x81, 0, 0
             // copies the expected CRC into nvmCrcs[i], and anything else stores uint.MaxValue, so
             // callers detect a mismatch by comparing the two arrays.
             nvmCrcs = new uint[crcs.Length];
             for (int i = 0; i < crcs.Length; i++) {
                 byte[] read = this.UartFGen.GetFrameData(2*i+1, 1);
-                if ((read[0] == 4) && (read[1] == 0x81) && (read[2] == 0x00) && (read[3] == 0x00)) {
+                if ((read[0] == 3) && (read[1] == 0x81) && (read[2] == 0x00) && (read[3] == 0x00)) {
                     nvmCrcs[i] = crcs[i];
                 } else {
                     nvmCrcs[i] = uint.MaxValue;
@@ -240,9 +248,9 @@ namespace GaldaTro.BootstrapLoader
             nvmCrc = uint.MaxValue;
             this.UartFGen.Reset();
 
-            byte[] data = new byte[] { 5, 0x8A, 0x00, 0x00, 0x00 };
+            byte[] data = new byte[] { 5, 0x8C, 0x00, 0x00, 0x00, 0x00 };
             data[4] = (byte)(expectedCrc >> 8);
-            data[4] = (byte)(expectedCrc);
+            data[5] = (byte)(expectedCrc);
             this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, data, BasicFrame.DelayTime.Max10Ms, 1, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max10Ms, 4);
             int frames = this.UartFGen.FrameCount;
@@ -274,7 +282,7 @@ namespace GaldaTro.BootstrapLoader
 
             // The request is at index 0 and its reply at index 1.
             byte[] read = this.UartFGen.GetFrameData(1, 1);
-            if ((read[0] == 4) && (read[1] == 0x81) && (read[2] == 0x00) && (read[3] == 0x00)) {
+            if ((read[0] == 3) && (read[1] == 0x81) && (read[2] == 0x00) && (read[3] == 0x00)) {
                 nvmCrc = expectedCrc;
             }
             return nvmCrc == expectedCrc;
@@ -717,7 +725,7 @@ namespace GaldaTro.BootstrapLoader
             // later calls return it without contacting the device.
             if (CurrentState == XmcCommander.ScheduleState.executing) {
                 CommonDataViewModel.WaitForNextCommand();
-                if (ActiveSchedule == XmcCommander.ScheduleType.None) {
+                if (ActiveSchedule == XmcCommander.ScheduleType.LIN) {
                     CurrentState = base.GetScheduleState();
                 } else {
                     CurrentState = Xc.GetScheduleState(ActiveSchedule);
@@ -1019,9 +1027,9 @@ namespace GaldaTro.BootstrapLoader
                     if ((realNac == Nac) && (realFast == fast)) {
                         ErrorCode = ErrorSucceed;
                     } else {
-                        // On mismatch, the NAC read back is stored in RenrizaConfiguration.Nad and the
+                        // On mismatch, the NAC read back is stored in RenrizaConfiguration.Nac and the
                         // requested fast setting in RenrizaInterfaceFast, and the call fails.
-                        AppComponents.RenrizaConfiguration.Nad = realNac;
+                        AppComponents.RenrizaConfiguration.Nac = realNac;
                         AppComponents.RenrizaConfiguration.RenrizaInterfaceFast = fast;
                         ErrorCode = -1;
                     }
