@@ -8,6 +8,7 @@ using System.Windows.Input;
 using System.Windows.Media;
 using GaldaTro.Settings;
 using GaldaTro.Utilities;
+using Microsoft.Win32;
 
 namespace GaldaTro.ViewModels
 {
@@ -93,16 +94,11 @@ namespace GaldaTro.ViewModels
 
         public void AddApplicationMessage(string header, string text, Color color)
         {
-            Action add = () =>
+            OnUiThread(() =>
             {
                 Messages.Add(new LogMessage(header, text, color));
                 AppComponents.MessageCollectionChanged?.Invoke();
-            };
-            // BeginInvoke, not Invoke: the UI thread may be waiting for the worker that logs.
-            if (Application.Current != null && !Application.Current.Dispatcher.CheckAccess())
-                Application.Current.Dispatcher.BeginInvoke(add);
-            else
-                add();
+            });
         }
 
         /// <summary>
@@ -135,6 +131,21 @@ namespace GaldaTro.ViewModels
         }
 
         /// <summary>
+        /// Asks for a hex file, starting in WorkingDirectory, and loads it.
+        /// </summary>
+        public void OpenHexFile()
+        {
+            OpenFileDialog dlg = new OpenFileDialog
+            {
+                InitialDirectory = WorkingDirectory,
+                DefaultExt = ".hex",
+                Filter = "Hex file (.hex)|*.hex"
+            };
+            if (dlg.ShowDialog() == true)
+                LoadHexFile(dlg.FileName);
+        }
+
+        /// <summary>
         /// Loads a hex file into HexFile, remembers its folder and announces it.
         /// </summary>
         public void LoadHexFile(string fileName)
@@ -152,10 +163,14 @@ namespace GaldaTro.ViewModels
             AppComponents.HexFileLoaded?.Invoke();
         }
 
+        /// <summary>
+        /// Runs the action on the UI thread, if there is one. BeginInvoke, not Invoke: the UI
+        /// thread may be waiting for the worker that calls this.
+        /// </summary>
         private static void OnUiThread(Action action)
         {
             if (Application.Current != null && !Application.Current.Dispatcher.CheckAccess())
-                Application.Current.Dispatcher.Invoke(action);
+                Application.Current.Dispatcher.BeginInvoke(action);
             else
                 action();
         }

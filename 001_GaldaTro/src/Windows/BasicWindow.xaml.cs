@@ -10,7 +10,6 @@ using GaldaTro.FrameGenerator;
 using GaldaTro.Windows;
 using GaldaTro.Settings;
 using System.Diagnostics;
-using Microsoft.Win32;
 
 namespace GaldaTro
 {
@@ -467,14 +466,7 @@ namespace GaldaTro
 
         private void OpenHexFile(object sender, RoutedEventArgs e)
         {
-            OpenFileDialog dlg = new OpenFileDialog
-            {
-                InitialDirectory = AppComponents.CommonDataViewModel.WorkingDirectory,
-                DefaultExt = ".hex",
-                Filter = "Hex file (.hex)|*.hex"
-            };
-            if (dlg.ShowDialog() == true)
-                AppComponents.CommonDataViewModel.LoadHexFile(dlg.FileName);
+            AppComponents.CommonDataViewModel.OpenHexFile();
         }
 
         private void SwitchExpertMode(object sender, RoutedEventArgs e)

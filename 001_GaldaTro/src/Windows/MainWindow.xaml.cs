@@ -539,16 +539,7 @@ namespace GaldaTro.Windows
 
         private void OpenHexFile(object sender, RoutedEventArgs e)
         {
-            var dlg = new OpenFileDialog
-            {
-                InitialDirectory = AppComponents.CommonDataViewModel.WorkingDirectory,
-                DefaultExt = ".hex",
-                Filter = "Hex file (.hex)|*.hex"
-            };
-            if (dlg.ShowDialog() == true)
-            {
-                AppComponents.CommonDataViewModel.LoadHexFile(dlg.FileName);
-            }
+            AppComponents.CommonDataViewModel.OpenHexFile();
         }
 
         /// <summary>
