@@ -305,7 +305,8 @@ namespace GaldaTro
                         {
                             if (first)
                             {
-                                crc32 = crc_values;
+                                // Seeded inverted, as NvmPage.PageCrc seeds a Used first page.
+                                crc32 = crc_values ^ 0xffff;
                                 first = false;
                             }
                             else

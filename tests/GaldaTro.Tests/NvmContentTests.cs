@@ -68,5 +68,20 @@ namespace GaldaTro.Tests
             NvmContent nvm = Image(out byte[] image);
             Assert.Equal(Expected(image, 0, image.Length, crc), nvm.DeviceCrc(crc));
         }
+
+        // The same bytes at a sector's start and one page later give the same device CRC,
+        // whether or not the first page is Used.
+        [Fact]
+        public void DeviceCrcDoesNotDependOnTheFirstPage()
+        {
+            uint[] crcs = new uint[] { 0, PageSize }.Select(offset =>
+            {
+                NvmContent nvm = new NvmContent();
+                nvm.Allocate(Base, 2, 2, PageSize, 0xFF);
+                Assert.True(nvm.Write(Base + offset, new byte[] { 0x34, 0x12, 0x78, 0x56 }));
+                return nvm.DeviceCrc(NvmContent.CrcType.Xor16);
+            }).ToArray();
+            Assert.Equal(crcs[0], crcs[1]);
+        }
     }
 }

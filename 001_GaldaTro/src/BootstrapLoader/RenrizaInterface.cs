@@ -957,6 +957,8 @@ namespace GaldaTro.BootstrapLoader
                                     if (actualCheckSum[pageIndex] != expectedChecksum[pageIndex])
                                     {
                                         crcFail = true;
+                                        _lastCommandSuccess = false;
+                                        LastErrorCode = 0xC0;
                                         // An actual CRC of 0xFFFFFFFF is reported as a CRC the
                                         // chip could not compute, rather than as a mismatch.
                                         if (actualCheckSum[pageIndex] == 0xFFFFFFFF)

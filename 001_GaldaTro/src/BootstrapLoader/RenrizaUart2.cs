@@ -182,7 +182,7 @@ namespace GaldaTro.BootstrapLoader
                 data[3] = (byte)((addr >> 7) & 0xFF);
                 data[4] = (byte)(crc >> 8);
                 data[5] = (byte)(crc);
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, (byte[])data.Clone(), BasicFrame.DelayTime.Max10Ms, 1, false);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, (byte[])data.Clone(), BasicFrame.DelayTime.Max10Ms, 4, false);
                 this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max10Ms, 4);
                 addr += 128;
             }
@@ -251,7 +251,7 @@ namespace GaldaTro.BootstrapLoader
             byte[] data = new byte[] { 5, 0x8C, 0x00, 0x00, 0x00, 0x00 };
             data[4] = (byte)(expectedCrc >> 8);
             data[5] = (byte)(expectedCrc);
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, data, BasicFrame.DelayTime.Max10Ms, 1, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, data, BasicFrame.DelayTime.Max10Ms, 4, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max10Ms, 4);
             int frames = this.UartFGen.FrameCount;
 
@@ -486,8 +486,8 @@ namespace GaldaTro.BootstrapLoader
         public override bool WriteRam(uint start, byte[] data, bool eot)
         {
             OutData = null;
-            // Goes through the same 128-byte chunked download used for flash.
-            return DownloadNvm(start, data, eot, true);
+            // Goes through the same 128-byte chunks as flash, with the RAM write command.
+            return DownloadNvm(start, data, eot, true, CmdRamWrite);
         }
 
         public override bool Run(bool inNvm)
@@ -626,7 +626,7 @@ namespace GaldaTro.BootstrapLoader
                 this.UartFGen.AddFrame(BasicFrame.FrameType.RepeatControl, new byte[] { 0x0A, 0x04, 0x00, 0xFF }, BasicFrame.DelayTime.NoDelay, 0, false);
                 pos = this.UartFGen.FrameCount;
                 this.UartFGen.AddFrame(BasicFrame.FrameType.PublisherOnly, new byte[] { 0x80 }, BasicFrame.DelayTime.Max1Ms, 1, false);
-                this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 1);
+                this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 1, false);
             } else {
                 // The passphrase is sent in 7-byte frames padded with zeros. A '*' at the start of
                 // any chunk is replaced by NadForConnect. A 10-character passphrase gives frames
@@ -1107,8 +1107,9 @@ namespace GaldaTro.BootstrapLoader
         /// <param name="data">data to be downloaded</param>
         /// <param name="eot">generate additional EOT frame to DUT</param>
         /// <param name="setAddress">set the address before programming</param>
+        /// <param name="mode">CmdNvmWrite, or CmdRamWrite for RAM</param>
         /// <returns>success of operation</returns>
-        protected bool DownloadNvm(uint start, byte[] data, bool eot, bool setAddress)
+        protected bool DownloadNvm(uint start, byte[] data, bool eot, bool setAddress, byte mode = CmdNvmWrite)
         {
             const int MaxSingleWriteSize = 128;
 
@@ -1121,11 +1122,11 @@ namespace GaldaTro.BootstrapLoader
                 // chunks are 128, 128 and 44, which is 9 frames. Empty data gives an empty
                 // schedule that is still started.
                 int pageSize = (int)Math.Min(data.Length - writeIndex, MaxSingleWriteSize);
-                // The chunk address goes out relative to NvmStart as 24 bits. The last header byte
-                // is the chunk size.
-                var offset = (uint)(start + writeIndex - AppComponents.RenrizaConfiguration.NvmStart);
+                // The chunk address goes out relative to NvmStart (RamStart for RAM) as 24 bits.
+                // The last header byte is the chunk size.
+                var offset = (uint)(start + writeIndex - (mode == CmdRamWrite ? AppComponents.RenrizaConfiguration.RamStart : AppComponents.RenrizaConfiguration.NvmStart));
                 this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 
-                    0x06, 0x05, (byte)(offset >> 16), (byte)(offset >> 8), (byte)offset, 0x00, (byte)pageSize }, BasicFrame.DelayTime.NoDelay, false);
+                    0x06, mode, (byte)(offset >> 16), (byte)(offset >> 8), (byte)offset, 0x00, (byte)pageSize }, BasicFrame.DelayTime.NoDelay, false);
 
                 var send = new byte[pageSize + 2];
                 // The data frame is the length byte (payload + 1), the 0x80 marker and then the
