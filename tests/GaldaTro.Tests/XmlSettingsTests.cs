@@ -75,9 +75,13 @@ namespace GaldaTro.Tests
             {
                 while (reader.Read()) { }
             }
+            XDocument doc = XDocument.Load(xml);
+            // A file that names its user manual, as the last child, validates too.
+            XDocument named = new XDocument(doc);
+            named.Root.Add(new XElement("UserManual", new XAttribute("ID", "UM"), new XAttribute("Name", "manual.pdf")));
+            named.Validate(settings.Schemas, (s, e) => messages.Add(e.Message));
             Assert.Empty(messages);
 
-            XDocument doc = XDocument.Load(xml);
             Assert.NotEmpty(doc.Descendants("Target").Select(t => new TargetConfig(t)).ToList());
             Assert.NotEmpty(doc.Descendants("Protocol").Select(p => new Protocol(p)).ToList());
         }

@@ -382,9 +382,8 @@ namespace GaldaTro.Windows
             HexFileLoadedHandler();
             ShowProtocol();
             SetConnectionStatus();
-            // Protection 0 shows the single-password row. Otherwise bit 2 shows Bootloader, bit 1
-            // Code and bit 0 Data; for example, 6 shows Bootloader and Code. The Data L row is
-            // always collapsed here.
+            // Protection 0 shows the single-password row. Otherwise bit 3 shows Data L, bit 2
+            // Bootloader, bit 1 Code and bit 0 Data; for example, 6 shows Bootloader and Code.
             if (AppComponents.RenrizaConfiguration.Protection == 0)
             {
                 WrapStandard.Visibility = Visibility.Visible;
@@ -409,7 +408,8 @@ namespace GaldaTro.Windows
                     WrapAppData.Visibility = Visibility.Visible;
                     CheckProtAppData.Content = AppComponents.RenrizaConfiguration.Is985xType ? "Data M" : "Data";
                 }
-                WrapAppDataL.Visibility = Visibility.Collapsed;
+                WrapAppDataL.Visibility = (AppComponents.RenrizaConfiguration.Protection & 8) == 0 ?
+                                          Visibility.Collapsed : Visibility.Visible;
             }
             // A NAD of 0 is replaced by the value in the tool's NAD field.
             if (AppComponents.RenrizaConfiguration.Nad == 0)
