@@ -46,8 +46,8 @@ namespace XMCLoader
         private bool isPekFirmware = false;
 
         /// <summary>
-        /// The defaults match those in Program.Main. The PID and VID set here are copied into _xc
-        /// only at construction; after that, Start and Open copy them in again.
+        /// The defaults match those in Program.Main. Start and Open copy PID and VID into _xc
+        /// again, so values set after construction reach the device.
         /// </summary>
         public Loader()
         {
@@ -78,6 +78,8 @@ namespace XMCLoader
         private bool Start()
         {           
             // If the bootloader is already running, no switch is needed.
+            _xc.PID = PID;
+            _xc.VID = VID;
             if (_xc.IsReady())
                 return true;
 

@@ -67,9 +67,9 @@ namespace XMCLoader
 
                     case "-PID":
                     case "-VID":
-                        // The value is not checked the way -FW and -POS are. Without "=value",
-                        // str[1] throws IndexOutOfRangeException.
-                        val = Utils.ConvertHex(str[1]);
+                        // The value is read as hex, with or without 0x. It is not checked the way
+                        // -FW and -POS are. Without "=value", str[1] throws IndexOutOfRangeException.
+                        val = Utils.ConvertHex(str[1].StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? str[1] : "0x" + str[1]);
                         if (str[0].ToUpper() == "-VID")
                             USB_VID = val;
                         else
@@ -113,6 +113,7 @@ namespace XMCLoader
             // Cast to ushort. Values above 0xFFFF lose their upper bits.
             hexLoader.PID = (ushort)USB_PID;
             hexLoader.VID = (ushort)USB_VID;
+            hexLoader.EnableLog = !quiteMode;
 
             bool result;
             if (isZip)

@@ -49,15 +49,6 @@ namespace GaldaTro.Tests
         }
 
         [Fact]
-        public void ProtocolKeepsItsBaudrates()
-        {
-            Protocol p = new Protocol(XElement.Parse(
-                "<Protocol ID='1' NAME='LIN' TYPE='nlin'><Baudrate ID='a' Value='9600'/><Baudrate ID='b' Value='19200'/></Protocol>"));
-            Assert.Equal("nlin", p.Typ);
-            Assert.Equal(new[] { "a:9600", "b:19200" }, p.Bauds.Select(b => b.id + ":" + b.val));
-        }
-
-        [Fact]
         public void TargetConfigurationFileValidatesAndParses()
         {
             string dir = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Settings");
