@@ -128,11 +128,12 @@ namespace GaldaTro.BootstrapLoader
             if (_linMode)
             {
                 // The timeout is multiplied by a quarter of the frame count, scaled from 115200
-                // baud to the configured rate, and truncated. For example, 4 frames at 19200 baud
-                // give 1 × 6 = 6, so 200 ms becomes 1200 ms.
+                // baud to the configured rate, and the product is truncated. For example, 4 frames
+                // at 19200 baud give 1 × 6 = 6, so 200 ms becomes 1200 ms; at 230400 baud the
+                // factor is 0.5 and 200 ms becomes 100 ms.
                 double framecnt = ((double)FGen.FrameCount / 4.0);
                 framecnt = framecnt * 115200 / AppComponents.RenrizaConfiguration.Baudrate;
-                timeout = timeout * (uint)framecnt;
+                timeout = (uint)(timeout * framecnt);
                 return timeout;
             }
             else

@@ -666,11 +666,11 @@ namespace GaldaTro.BootstrapLoader
 		protected virtual uint RecalcTimeout(uint timeout)
 		{
 			// The timeout scales with schedule length and baud rate. For example, 8 frames at
-			// 115200 give 1000 * 2 = 2000 ms; at 19200 the factor is 12, and the result is capped
-			// at 2000 ms.
+			// 115200 give 1000 * 2 = 2000 ms, and 2 frames give 1000 * 0.5 = 500 ms; at 19200 the
+			// factor is 12, and the result is capped at 2000 ms.
 			double frcount = FGen.FrameCount / 4.0; //measured empirically for baudrate 115200
 			frcount *= 115200d / AppComponents.RenrizaConfiguration.Baudrate;
-			timeout *= (uint)frcount;
+			timeout = (uint)(timeout * frcount);
 			if (timeout > 2000)
 				timeout = 2000;
 			return timeout;

@@ -972,15 +972,15 @@ namespace GaldaTro.BootstrapLoader
 
         /// <summary>
         /// Scales the timeout by the number of frames beyond six and by how much slower than 115200
-        /// baud the link runs. The ratio is truncated to a whole number: 24 frames at 57600 baud
-        /// give 4 × 2 = 8, so 1000 ms becomes 8000 ms, while 9 frames at 115200 give 1.5 and leave
-        /// the timeout unchanged.
+        /// baud the link runs. The scaled timeout is truncated to whole milliseconds: 24 frames at
+        /// 57600 baud give 4 × 2 = 8, so 1000 ms becomes 8000 ms, 9 frames at 115200 give 1.5 and
+        /// 1500 ms, and 2 frames at 230400 give 0.5 and 500 ms.
         /// </summary>
         protected override uint RecalcTimeout(uint timeout)
         {
             double ratio = Math.Max(1, UartFGen.FrameCount / 6.0);
             ratio *= 115200.0 / AppComponents.RenrizaConfiguration.Baudrate;
-            timeout *= (uint)ratio;
+            timeout = (uint)(timeout * ratio);
             return timeout;
         }
 
