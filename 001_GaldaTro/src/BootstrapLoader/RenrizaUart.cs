@@ -272,16 +272,16 @@ namespace GaldaTro.BootstrapLoader
                 Thread.Sleep(100 + ((int)len >> 4));
                 if (!WaitForSchedule(1000))
                     return false;
-                // Only whole pages are copied, len / 128 of them, and their answers sit at the odd
-                // frame indices.
-                for (int i = 0; i < len / 128; i++)
+                // Every page read is copied, len / 128 rounded up, and their answers sit at the odd
+                // frame indices. The last page of a short chunk is copied only up to length.
+                for (int i = 0; i < (len + 127) / 128; i++)
                 {
                     byte[] b = UartFGen.GetFrameData(1 + (2 * i), 1);
                     LinAnswer = b[0];
                     // LinAnswer keeps the first byte of the failing page answer for the caller.
                     if (BasicFrame.LinAck != b[0])
                         return false;
-                    for (int j = 0; j < 128; j++)
+                    for (int j = 0; (j < 128) && (idx < length); j++)
                         data[idx++] = b[1 + j];
                 }
                 addr += len;
@@ -342,6 +342,8 @@ namespace GaldaTro.BootstrapLoader
             if (!EraseRange(AppComponents.RenrizaConfiguration.NvmStart + AppComponents.RenrizaConfiguration.NvmSize - 128,
                 AppComponents.RenrizaConfiguration.NvmStart + AppComponents.RenrizaConfiguration.NvmSize - 1))
                 return false;
+            if (!WaitForSchedule(500))
+                return false;
             sector[124] = nac;
             sector[125] = (byte)~nac;
             sector[126] = nad;
@@ -351,7 +353,7 @@ namespace GaldaTro.BootstrapLoader
             if (!ProgramNvm(AppComponents.RenrizaConfiguration.NvmStart + AppComponents.RenrizaConfiguration.NvmSize - 128,
                 sector, false, true))
                 return false;
-            return true;
+            return WaitForSchedule(500);
         }
 
         /// <summary>
