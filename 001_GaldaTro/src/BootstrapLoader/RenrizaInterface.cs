@@ -1272,7 +1272,10 @@ namespace GaldaTro.BootstrapLoader
                 LogMessage("RENRIZA read out", "file " + fileName + " written.", AppComponents.MessageColorInfo);
             }
             else
+            {
+                _lastCommandSuccess = false;
                 LogMessage("RENRIZA read out", "ERROR: " + newHexFile.LastErrorText, AppComponents.MessageColorError);
+            }
             TimeSpan diff = DateTime.Now - t0;
             Trace.WriteLine("Read out duration: " + diff.TotalSeconds.ToString("N3") + "s");
         }
