@@ -367,7 +367,7 @@ namespace GaldaTro.Settings
             XmlReaderSettings settings = new XmlReaderSettings();
             settings.IgnoreWhitespace = true;
             settings.IgnoreComments = true;
-            XmlReader reader = XmlReader.Create(fileName, settings);
+            using XmlReader reader = XmlReader.Create(fileName, settings);
             
             // Defaults are restored first, so attributes missing from the file fall back to them
             // instead of to earlier values.

@@ -150,8 +150,8 @@ namespace GaldaTro.Settings
         }
 
         /// <summary>
-        /// Validation must run before loading. An invalid file shows its messages and returns
-        /// without loading, so WebLinks, Targets and Protocols stay null.
+        /// Validation must run before loading. An invalid file shows its messages, shuts the
+        /// application down with exit code 112 and returns without loading.
         /// </summary>
         private void LoadXmlSettings(string xmlPath)
         {
@@ -159,6 +159,7 @@ namespace GaldaTro.Settings
             if (!IsXmlValid())
             {
                 DisplayValidationErrors(xmlPath);
+                Application.Current.Shutdown(112);
                 return;
             }
 
@@ -274,9 +275,10 @@ namespace GaldaTro.Settings
             settings.ValidationEventHandler += new System.Xml.Schema.ValidationEventHandler(XmlValidationCallBack);
             // The schema is loaded from a relative path with an empty target namespace.
             settings.Schemas.Add("", @"Settings\TargetConfiguration.xsd");
-            var validatingReader = XmlReader.Create(path, settings);
+            using var validatingReader = XmlReader.Create(path, settings);
             // Reading to the end drives the validation. Schema problems go to the callback, but
-            // malformed XML throws and is caught in the constructor.
+            // malformed XML throws and is caught in the constructor. The reader is closed either
+            // way.
             while (validatingReader.Read()) { }
         }
 
