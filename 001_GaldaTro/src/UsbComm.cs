@@ -256,11 +256,11 @@ namespace GaldaTro
                                 case UpdaterCommConst.UPD_SM_ERASE_SECTOR: ret = "Erase sector"; break;
                                 case UpdaterCommConst.UPD_PRG_DATA_1: ret = "Program data 1"; break;
                                 case UpdaterCommConst.UPD_PRG_CRC: ret = "Program CRC"; break;
-                                case UpdaterCommConst.UPD_GET_VERSION: ret += "Get Version"; break;
-                                case UpdaterCommConst.UPD_EXEC_FLASH: ret += "Exec flash"; break;
-                                case UpdaterCommConst.UPD_EXEC_ICACHE: ret += "Exec iCache"; break;
-                                case UpdaterCommConst.UPD_CLEAR_UPDATE: ret += "Clear update"; break;
-                                case UpdaterCommConst.UPD_RESET: ret += "Reset"; break;
+                                case UpdaterCommConst.UPD_GET_VERSION: ret = "Get Version"; break;
+                                case UpdaterCommConst.UPD_EXEC_FLASH: ret = "Exec flash"; break;
+                                case UpdaterCommConst.UPD_EXEC_ICACHE: ret = "Exec iCache"; break;
+                                case UpdaterCommConst.UPD_CLEAR_UPDATE: ret = "Clear update"; break;
+                                case UpdaterCommConst.UPD_RESET: ret = "Reset"; break;
                                 case UpdaterCommConst.UPD_ERASE_ENTIRE: ret = "Erase entire"; break;
                             }
                             break;

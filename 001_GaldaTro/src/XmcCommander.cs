@@ -281,7 +281,9 @@ namespace GaldaTro
             }
             // Every process that opens a mutex named "XmcCommander" shares this one, so commands
             // from different instances are serialized while one of them holds it. It replaces the
-            // unnamed mutex created in the constructor.
+            // unnamed mutex created in the constructor, or the one of an earlier Open, whose handle
+            // is disposed first.
+            _mtx.Dispose();
             _mtx = new Mutex(false, "XmcCommander");
 
             // The wait is at most 100 ms. A busy mutex is reported as 0x40, the value LastError
@@ -1771,7 +1773,7 @@ namespace GaldaTro
         public bool SendUartFrames(int start, int count, byte[] frames)
         {
             // start + count must stay within the table set by InitUartSchedule.
-            if (start >= _uartFrameCount || count > MaxFrameDataCount || start + count > _uartFrameCount)
+            if (start >= _uartFrameCount || count > MaxUartFrameCount || start + count > _uartFrameCount)
             {
                 _lastError = 0x40;
                 return false;
