@@ -137,9 +137,15 @@ namespace GaldaTro
       }
       // Click fires after the toggle, so checked means switching to decimal. Both boxes are
       // rewritten, so hex "a" becomes "0A".
+      // A value that does not parse gets the OK button's message, and the box stays in its mode.
       if (c.IsChecked == true)
       {
-        uint val = uint.Parse(hexBox.Text, System.Globalization.NumberStyles.HexNumber);
+        if (!uint.TryParse(hexBox.Text, System.Globalization.NumberStyles.HexNumber, null, out uint val))
+        {
+          c.IsChecked = false;
+          MessageBox.Show("Invalid NAC/NAD value defined!");
+          return;
+        }
         decBox.Text = val.ToString();
         hexBox.Text = val.ToString("X2");
         // switch to dec
@@ -149,7 +155,12 @@ namespace GaldaTro
       }
       else
       {
-        uint val = uint.Parse(decBox.Text);
+        if (!uint.TryParse(decBox.Text, out uint val))
+        {
+          c.IsChecked = true;
+          MessageBox.Show("Invalid NAC/NAD value defined!");
+          return;
+        }
         decBox.Text = val.ToString();
         hexBox.Text = val.ToString("X2");
         // switch to hex

@@ -26,14 +26,15 @@ namespace GaldaTro
       uint passw = 0;
       if (cbDecimal.IsChecked.Value == true)
       {
-        passw = uint.Parse(tbPasswordDec.Text);
+        uint.TryParse(tbPasswordDec.Text, out passw);
       }
       else
       {
-        passw = uint.Parse(tbPasswordHex.Text, System.Globalization.NumberStyles.HexNumber);
+        uint.TryParse(tbPasswordHex.Text, System.Globalization.NumberStyles.HexNumber, null, out passw);
       }
 
-      // For a uint only 0 fails the lower bound. Out-of-range input keeps the dialog open.
+      // For a uint only 0 fails the lower bound; empty or unreadable text leaves 0 too.
+      // Out-of-range input keeps the dialog open.
       if ((passw < 0x01) || (passw > 0xFE))
       {
         tbPasswordDec.Focus();
@@ -65,13 +66,13 @@ namespace GaldaTro
 
     /// <summary>
     /// Copies the visible box into the other base, clamped to 1..254, so hex "FF" gives 254 and "0"
-    /// gives 1.
+    /// or an empty box gives 1.
     /// </summary>
     private void ChangeNumberBase(object sender, RoutedEventArgs e)
     {
       if (cbDecimal.IsChecked == true)
       {
-        uint passw = uint.Parse(tbPasswordHex.Text, System.Globalization.NumberStyles.HexNumber);
+        uint.TryParse(tbPasswordHex.Text, System.Globalization.NumberStyles.HexNumber, null, out uint passw);
         if (passw > 0xFE)
         {
           passw = 0xFE;
@@ -87,7 +88,7 @@ namespace GaldaTro
       }
       else
       {
-        uint passw = uint.Parse(tbPasswordDec.Text);
+        uint.TryParse(tbPasswordDec.Text, out uint passw);
         if (passw > 0xFE)
         {
           passw = 0xFE;

@@ -446,8 +446,9 @@ namespace GaldaTro
 
         private void Connect(object sender, RoutedEventArgs e)
         {
-            // The text is read as decimal and the cast keeps the low 8 bits, so 300 becomes 44.
-            byte NAD = (byte)int.Parse(tbNAD.Text);
+            // The text is read as decimal and the cast keeps the low 8 bits, so 300 becomes 44;
+            // empty or unreadable text gives 0.
+            byte NAD = (byte)Utils.ConvertDec(tbNAD.Text);
 
             // The same button toggles: connected means disconnect, otherwise connect with the
             // configured Vs function.
