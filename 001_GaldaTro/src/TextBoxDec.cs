@@ -15,6 +15,21 @@ namespace GaldaTro
         { get => _maxAllowedLength;
           set => _maxAllowedLength = value;
         }
+
+        public TextBoxDec()
+        {
+            // Pasted text gets the same check as typed text.
+            DataObject.AddPastingHandler(this, OnPasting);
+        }
+
+        private void OnPasting(object sender, DataObjectPastingEventArgs e)
+        {
+            string text = e.DataObject.GetData(DataFormats.UnicodeText) as string;
+            if (text == null || !IsValidChars(text.ToUpper(), this.Text.Remove(this.SelectionStart, this.SelectionLength)))
+            {
+                e.CancelCommand();
+            }
+        }
         
         protected override void OnPreviewTextInput(TextCompositionEventArgs e)
         {
@@ -33,7 +48,7 @@ namespace GaldaTro
             {
                 return false;
             }
-            return str.All(char.IsNumber);
+            return str.All(t => t >= '0' && t <= '9');
         }
     }
 }

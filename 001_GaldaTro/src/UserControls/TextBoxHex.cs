@@ -21,6 +21,21 @@ namespace GaldaTro.UserControls
 			set { _maxAllowedLength = value; }
 		}
 
+		public TextBoxHex()
+		{
+			// Pasted text gets the same check as typed text.
+			DataObject.AddPastingHandler(this, OnPasting);
+		}
+
+		private void OnPasting(object sender, DataObjectPastingEventArgs e)
+		{
+			string text = e.DataObject.GetData(DataFormats.UnicodeText) as string;
+			if (text == null || !IsValidChars(text.ToUpper(), Text.Remove(SelectionStart, SelectionLength)))
+			{
+				e.CancelCommand();
+			}
+		}
+
 		protected override void OnPreviewTextInput(TextCompositionEventArgs e)
 		{
 			// The length check uses the text with the selection removed, because typed input
@@ -35,7 +50,7 @@ namespace GaldaTro.UserControls
 			//No more than maximum allowed length
 			if (current.Length >= _maxAllowedLength) return false;
 			//Only hexadecimal symbols
-			return str.Where(t => !char.IsNumber(t)).All(t => t >= 'A' && t <= 'F');
+			return str.All(t => (t >= '0' && t <= '9') || (t >= 'A' && t <= 'F'));
 		}
 	}
 }
