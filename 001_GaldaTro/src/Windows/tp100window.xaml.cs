@@ -128,11 +128,13 @@ public partial class Tp100Window : Window
         }
         // Allows a new command once the transfer has finished.
         _active = false;
+        buttonExecute.IsEnabled = true;
+        buttonClose.IsEnabled = true;
     }
 
     private void ActionExecute(object sender, RoutedEventArgs e)
     {
-        // Guards against a second start while a command is still being set up.
+        // Guards against a second start while a command is still being set up or transferred.
         if (_active)
         {
             System.Media.SystemSounds.Beep.Play();
@@ -159,29 +161,33 @@ public partial class Tp100Window : Window
         buttonExecute.IsEnabled = false;
         buttonClose.IsEnabled = false;
 
+        bool started;
         try
         {
             if (_mode == Tp100Mode.Write)
             {
-                // Both methods return as soon as the background transfer starts; the result is
-                // handled in ActionFinished.
-                WritePage();
+                // Both methods return true as soon as the background transfer starts; the result
+                // is handled in ActionFinished, which then frees the guard and the buttons.
+                started = WritePage();
             }
             else
             {
-                ReadPage();
+                started = ReadPage();
             }
         }
         catch (Exception)
         {
             throw;
         }
-        _active = false;
-        buttonExecute.IsEnabled = true;
-        buttonClose.IsEnabled = true;
+        if (!started)
+        {
+            _active = false;
+            buttonExecute.IsEnabled = true;
+            buttonClose.IsEnabled = true;
+        }
     }
 
-    private void ReadPage()
+    private bool ReadPage()
     {
         // With no selection SelectedIndex is -1, which gives page 0; pages shown as 1 to 8 map to
         // 1 to 8.
@@ -192,7 +198,7 @@ public partial class Tp100Window : Window
                 "No page selected!",
                 "Select page", MessageBoxButton.OK, MessageBoxImage.Warning
             );
-            return;
+            return false;
         }
         _isRead = true;
         _readData = null;
@@ -210,9 +216,10 @@ public partial class Tp100Window : Window
                 ActionFinished();
             };
         worker.RunWorkerAsync();
+        return true;
     }
 
-    private void WritePage()
+    private bool WritePage()
     {
         byte page = (byte)(comboboxPage.SelectedIndex + 1);
         _isRead = false;
@@ -229,7 +236,7 @@ public partial class Tp100Window : Window
                 "The selected file does not exist\nor not a valid hex file!",
                 "File error", MessageBoxButton.OK, MessageBoxImage.Error
             );
-            return;
+            return false;
         }
         progressbarExecution.Value = 50.0;
         // One TP100 page is 0x80 (128) bytes.
@@ -242,15 +249,15 @@ public partial class Tp100Window : Window
                 $"Invalid start address (0x{hf.LowestAddress:X2})!",
                 "Address range error", MessageBoxButton.OK, MessageBoxImage.Error
             );
-            return;
+            return false;
         }
-        if (hf.HighestAddress > pageSize)
+        if (hf.HighestAddress >= pageSize)
         {
             _ = MessageBox.Show(
                 $"The max. address is outside of the page (0x{hf.HighestAddress:X3})!",
                 "Address range error", MessageBoxButton.OK, MessageBoxImage.Error
             );
-            return;
+            return false;
         }
         // Clamps the length to the page size and adds one so the highest address is included; a
         // file ending at 0x3F yields 0x40 bytes, read from address 0.
@@ -269,6 +276,7 @@ public partial class Tp100Window : Window
             ActionFinished();
         };
         worker.RunWorkerAsync();
+        return true;
     }
 
     private void SelectFile(object sender, RoutedEventArgs e)
