@@ -260,7 +260,7 @@ namespace GaldaTro {
                 CheckLin.IsChecked = false;
                 LoadBaudrates();
                 SelectBaud(115200);
-            } else if (IsFast || (ConnectionMode != ConnectionMode.FastLIN && ConnectionMode != ConnectionMode.FastLINOnly)) {
+            } else if (!IsFast || (ConnectionMode != ConnectionMode.FastLIN && ConnectionMode != ConnectionMode.FastLINOnly)) {
                 CheckLin.Visibility = System.Windows.Visibility.Collapsed;
             } else {
                 if (RenrizaProtocol == RenrizaProtocol.V2) {
