@@ -162,7 +162,7 @@ namespace GaldaTro
                 File.Delete(filename);
             }
 
-            var wc = new WebClient();
+            using var wc = new WebClient();
             
             AddMessage("Try to connect to update URL...", AppComponents.MessageColorText);
             string webContent=null;
@@ -212,7 +212,7 @@ namespace GaldaTro
 
                     req.Proxy.Credentials = CredentialCache.DefaultCredentials;
 
-                    HttpWebResponse response = (HttpWebResponse) req.GetResponse();
+                    using HttpWebResponse response = (HttpWebResponse) req.GetResponse();
                     Console.WriteLine(response.StatusDescription);
 
                     Stream dataStream = response.GetResponseStream();
@@ -346,12 +346,13 @@ namespace GaldaTro
             {
                 // Give the worker up to 200 ms to finish before aborting it. The thread is a
                 // foreground thread, so a live worker would otherwise keep the process running
-                // after the window is gone.
+                // after the window is gone. A worker blocked in a download takes the abort only
+                // when the call returns, so the second wait is bounded as well.
                 _workerThread.Join(200);
                 if (_workerThread.IsAlive)
                 {
                     _workerThread.Abort();
-                    _workerThread.Join();
+                    _workerThread.Join(200);
                 }
             }
         }

@@ -279,6 +279,7 @@ namespace GaldaTro
 
         private void WindowClosing(object sender, CancelEventArgs e)
         {
+            _connTimer.Dispose();
             SaveSettings();
 
             // In expert mode the expert window stays open, and the status log is not written here.
