@@ -387,8 +387,8 @@ namespace XMCLoader
                         Trace.WriteLine("erasing flash area...");
                         if (EnableLog)
                             Console.Write("Erasing .");
-                        // This path erases in 16384-byte blocks.
-                        for (uint i = firmwareStart; i < lastaddress; i += 16384)
+                        // This path erases in 16384-byte blocks, up to the block holding lastaddress.
+                        for (uint i = firmwareStart; i <= lastaddress; i += 16384)
                         {
                             if (!Erase(i, 16384))
                             {
