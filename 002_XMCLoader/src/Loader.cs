@@ -327,7 +327,7 @@ namespace XMCLoader
             uint pcrc = 0;
             try
             {
-                using (var SourceStream = new FileStream(zipFile, FileMode.Open))
+                using (var SourceStream = new FileStream(zipFile, FileMode.Open, FileAccess.Read))
                 {
                     using (var decompressionStream = new GZipStream(SourceStream, CompressionMode.Decompress))
                     {
@@ -705,11 +705,12 @@ namespace XMCLoader
             try
             {
 
-                var mgmtObjSearcher =
+                using var mgmtObjSearcher =
                new ManagementObjectSearcher("root\\CIMV2",
                "SELECT * FROM Win32_PnPEntity WHERE ConfigManagerErrorCode = 0");
 
-                foreach (ManagementObject queryObj in mgmtObjSearcher.Get())
+                using var queryResults = mgmtObjSearcher.Get();
+                foreach (ManagementObject queryObj in queryResults)
                 {
                     var caption = queryObj["Caption"];
                     var deviceId = queryObj["DeviceID"];
@@ -752,7 +753,7 @@ namespace XMCLoader
             Console.WriteLine("PEK device found, start bootloader...");
             try
             {
-                var serialPort = new SerialPort(_portText, 115200, Parity.None, 8, StopBits.One)
+                using var serialPort = new SerialPort(_portText, 115200, Parity.None, 8, StopBits.One)
                 {
                     Handshake = Handshake.RequestToSend,
                     WriteTimeout = 100,

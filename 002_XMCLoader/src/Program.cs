@@ -35,9 +35,9 @@ namespace XMCLoader
             foreach (var arg in args)
             {
                 UInt32 val;
-                // Options take the form -NAME=value. A value that contains '=' is split further,
-                // and -FW then fails its length check.
-                string[] str = arg.Split('=');
+                // Options take the form -NAME=value. Only the first '=' splits, so a value may
+                // contain '='.
+                string[] str = arg.Split(new[] { '=' }, 2);
 
                 switch (str[0].ToUpper())
                 {
@@ -67,8 +67,13 @@ namespace XMCLoader
 
                     case "-PID":
                     case "-VID":
-                        // The value is read as hex, with or without 0x. It is not checked the way
-                        // -FW and -POS are. Without "=value", str[1] throws IndexOutOfRangeException.
+                        if (str.Length != 2)
+                        {
+                            Console.WriteLine("ERROR: PID or VID value is missing!");
+                            PrintHelp();
+                            return 12;
+                        }
+                        // The value is read as hex, with or without 0x.
                         val = Utils.ConvertHex(str[1].StartsWith("0x", StringComparison.OrdinalIgnoreCase) ? str[1] : "0x" + str[1]);
                         if (str[0].ToUpper() == "-VID")
                             USB_VID = val;
