@@ -87,21 +87,30 @@ namespace GaldaTro.BootstrapLoader
                     {
                         success = false;
                     }
-                    // The state is set to executing before waiting, so the poll observes this
-                    // schedule.
-                    CurrentState = XmcCommander.ScheduleState.executing;
-                    success = WaitForSchedule(100);
+                    else
+                    {
+                        // The state is set to executing before waiting, so the poll observes this
+                        // schedule.
+                        CurrentState = XmcCommander.ScheduleState.executing;
+                        success = WaitForSchedule(100);
+                    }
                 }
                 // This makes at most three attempts, 100 ms apart, and stops at the first one that
-                // returns true.
+                // returns true. If all three fail, the connect fails.
+                bool configured = false;
                 for (int k = 0; k < 3; k++)
                 {
                     if (Xc.Configure(AppComponents.RenrizaConfiguration.Nad,
                             (byte)AppComponents.RenrizaConfiguration.VsFunction))
                     {
+                        configured = true;
                         break;
                     }
                     System.Threading.Thread.Sleep(100);
+                }
+                if (!configured)
+                {
+                    success = false;
                 }
 
                 // The soft reset is sent whenever the speed switch was attempted. Its calls do not
