@@ -312,7 +312,8 @@ namespace GaldaTro.BootstrapLoader
             int waitTime = MaxWaitTime * (LanAdjustTime / RenrizaConfiguration.Baudrate);
 
             ErrorCode = 0;
-            while (dataIndex < length) {
+            // An error reply ends the read; its code is kept and decides the result.
+            while ((dataIndex < length) && (ErrorCode == ErrorSucceed)) {
                 if (!silent) {
                     AppComponents.SetProgressValue.Invoke((int)((dataIndex * 100) / length));
                 }
@@ -352,8 +353,7 @@ namespace GaldaTro.BootstrapLoader
                             ErrorCode = -1;
                         }
 
-                        // Leaves only this chunk; the outer loop continues and the final ErrorCode
-                        // decides the result.
+                        // Leaves this chunk, and the outer loop stops on the error code.
                         break;
                     }
                 }
@@ -866,8 +866,9 @@ namespace GaldaTro.BootstrapLoader
 
             LinAnswer = 0x00;
             ErrorCode = ErrorDefault;
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, 0x92 }, BasicFrame.DelayTime.Max1Ms, 3, false);
-            this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 3, false);
+            // Four bytes as in SetNad's read-back, so a 0x81 error reply fits with its code.
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, 0x92 }, BasicFrame.DelayTime.Max1Ms, 4, false);
+            this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 4, false);
 
             CommonDataViewModel.WaitForNextCommand();
             if (!this.Xc.InitUartSchedule(this.UartFGen.FrameCount)) {
