@@ -267,7 +267,8 @@ namespace GaldaTro.BootstrapLoader
                 }
                 offset += expected;
             }
-            AppComponents.SetProgressValue(100);
+            if (!silent)
+                AppComponents.SetProgressValue(100);
             return true;
         }
 
@@ -797,7 +798,7 @@ namespace GaldaTro.BootstrapLoader
                     else    // RENRIZA NAD != expected NAD
                     {
                         AppComponents.RenrizaConfiguration.Nac = nac;
-                        AppComponents.RenrizaConfiguration.RenrizaInterfaceFast = fast;
+                        AppComponents.RenrizaConfiguration.RenrizaInterfaceFast = nad_fast;
                         ErrorCode = -1;
                     }
                 }

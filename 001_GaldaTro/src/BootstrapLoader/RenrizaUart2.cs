@@ -362,7 +362,9 @@ namespace GaldaTro.BootstrapLoader
             }
 
             SetLinAnswer();
-            AppComponents.SetProgressValue.Invoke(100);
+            if (!silent) {
+                AppComponents.SetProgressValue.Invoke(100);
+            }
             return ErrorCode == ErrorSucceed;
         }
 
@@ -702,7 +704,7 @@ namespace GaldaTro.BootstrapLoader
                 // check NAD
                 response = this.UartFGen.GetFrameData(nadIndex, 1);
                 detected = response.Where(b => b != 0xCC).Any();
-                Trace.WriteLine("NAD get " + response[0].ToString("X2") + " " + response[0].ToString("X2") + " " + response[0].ToString("X2") + " " + response[0].ToString("X2"));
+                Trace.WriteLine("NAD get " + response[0].ToString("X2") + " " + response[1].ToString("X2") + " " + response[2].ToString("X2") + " " + response[3].ToString("X2"));
                 // A NAD answer needs all 4 bytes.
                 if (!detected || response.Length < 4) {
                     CommonDataViewModel.AddApplicationMessage("ERROR", "connected, but invalid NAD answer");
@@ -1029,9 +1031,9 @@ namespace GaldaTro.BootstrapLoader
                         ErrorCode = ErrorSucceed;
                     } else {
                         // On mismatch, the NAC read back is stored in RenrizaConfiguration.Nac and the
-                        // requested fast setting in RenrizaInterfaceFast, and the call fails.
+                        // fast setting read back in RenrizaInterfaceFast, and the call fails.
                         AppComponents.RenrizaConfiguration.Nac = realNac;
-                        AppComponents.RenrizaConfiguration.RenrizaInterfaceFast = fast;
+                        AppComponents.RenrizaConfiguration.RenrizaInterfaceFast = realFast;
                         ErrorCode = -1;
                     }
                 } else if (response[1] == 0x81) {
