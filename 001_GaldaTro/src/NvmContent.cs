@@ -305,8 +305,8 @@ namespace GaldaTro
                         {
                             if (first)
                             {
-                                // Seeded inverted, as NvmPage.PageCrc seeds a Used first page.
-                                crc32 = crc_values ^ 0xffff;
+                                // Seeded plain, as NvmPage.PageCrc seeds a Used first page.
+                                crc32 = crc_values;
                                 first = false;
                             }
                             else

@@ -191,9 +191,9 @@ namespace GaldaTro
                     value = (ushort)(_content[i] + (_content[i + 1] << 8));
                     crc32 ^= value;
                 }
-                // The result is the XOR of all little-endian words, inverted. Example: words
-                // 0x1234 and 0x00FF give 0x12CB, then 0xEDB4.
-                res = crc32 ^ 0xffff;
+                // The result is the XOR of all little-endian words. Example: words 0x1234 and
+                // 0x00FF give 0x12CB. NvmContent inverts it for InvertedXor16.
+                res = crc32;
 
             }
             return res;

@@ -26,14 +26,13 @@ namespace GaldaTro.Tests
             return nvm;
         }
 
-        // The code's rule: the XOR of the little-endian 16-bit words, which NvmPage inverts;
-        // NvmContent inverts it once more for InvertedXor16.
+        // The XOR of the little-endian 16-bit words, inverted for InvertedXor16.
         private static uint Expected(byte[] image, int start, int length, NvmContent.CrcType crc)
         {
             uint x = 0;
             for (int i = start; i < start + length; i += 2)
                 x ^= (uint)(image[i] | image[i + 1] << 8);
-            return crc == NvmContent.CrcType.Xor16 ? x ^ 0xFFFF : x;
+            return crc == NvmContent.CrcType.InvertedXor16 ? x ^ 0xFFFF : x;
         }
 
         [Fact]
