@@ -160,9 +160,9 @@ namespace GaldaTro
         /// <returns> Запрашиваемые данные </returns>
         public byte[] Read( UInt32 addr, UInt32 length )
             {
-            // Only the lower bound is checked here; a read that runs past the sector end is
+            // The start must lie inside the sector; a read that runs past the sector end is
             // shortened below.
-            if (_nvmState == NvmContent.NvmState.Unused || addr < _address)
+            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= _address + _size)
                 return ( null );
             if (addr + length > _address + _size)
                 length = _address + _size - addr;

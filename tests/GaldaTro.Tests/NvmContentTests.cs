@@ -46,6 +46,10 @@ namespace GaldaTro.Tests
             Assert.Equal(NvmContent.NvmState.Erased, nvm.PageState(Base + 18));
             Assert.Equal(NvmContent.NvmState.Unused, nvm.PageState(Base + 24));
             Assert.False(nvm.Write(Base + 22, new byte[] { 1, 2, 3 }));
+            // A sector read past its end gives null, as one below its start does.
+            NvmSector sector = new NvmSector();
+            sector.Allocate(Base, 2, PageSize, 0xFF);
+            Assert.Null(sector.Read(Base + 18, 2));
         }
 
         [Theory]
