@@ -827,10 +827,10 @@ namespace GaldaTro.FrameGenerator
 		{
 			byte[] subscribers =  new byte[LinFrames.Count(linFrame => linFrame.FType == BasicFrame.FrameType.Subscriber)];
 			int j = 0;
-			for (byte i = 0; i < LinFrames.Count; i++)
+			for (int i = 0; i < LinFrames.Count; i++)
 			{
 				if (LinFrames[i].FType == BasicFrame.FrameType.Subscriber)
-					subscribers[j++] = i;
+					subscribers[j++] = (byte)i;
 			}
 			return subscribers;
 		}

@@ -159,11 +159,11 @@ namespace GaldaTro.FrameGenerator
             byte[] list = new byte[UartFrames.Count(linFrame => linFrame.FType == BasicFrame.FrameType.Subscriber)];
             int j = 0;
 
-            for (byte n = 0; n < UartFrames.Count; n++)
+            for (int n = 0; n < UartFrames.Count; n++)
             {
                 if (UartFrames[n].FType == BasicFrame.FrameType.Subscriber)
                 {
-                    list[j++] = n;
+                    list[j++] = (byte)n;
                 }
             }
             return list;
