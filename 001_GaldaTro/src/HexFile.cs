@@ -147,7 +147,7 @@ namespace GaldaTro
             }
             else if (_type == ContentType.RamContent)  // set only as part of loss of connection
             {             
-                _nvm.Allocate(start, start + size - 1, 1, size, PlaceHolder); // create always in size of NVM content
+                _nvm.Allocate(start, 1, 1, size, PlaceHolder); // create always in size of NVM content
             }
             else
             {
@@ -587,11 +587,11 @@ namespace GaldaTro
                             highAddress += addr + length - 1;
                             break;
                         case 1:                                     // End of file
-                            // EOF, start address and type 04 records do not widen the range.
+                            // EOF, start address and type 02 and 04 records do not widen the range.
                             continue;
                         case 2:                                     // Extended address
                             upperAddress = (CharToU16(line, 9) << 4);
-                            break;
+                            continue;
                         case 3:                                     // Start address
                             // Type 03 start address is segment times 16 plus offset.
                             _startAddress = (CharToU16(line, 9) << 4) + CharToU16(line, 13);
