@@ -310,7 +310,7 @@ namespace GaldaTro
         {   // store binary data as Intel Hex file
             LastErrorText = "";
             try
-            {   StreamWriter sw = new StreamWriter(Name);
+            {   using StreamWriter sw = new StreamWriter(Name);
                 // insert nac & nad info in V2 protocol files
                 if ((_type != ContentType.RamContent) && (AppComponents.RenrizaConfiguration.Protocol == Settings.RenrizaProtocol.V2))
                 {   // Intel section with NAC and NAD followed by regular data
@@ -629,7 +629,7 @@ namespace GaldaTro
             {   // read all lines and store in memory
                 string line;
                 // create stream from file
-                StreamReader sr = new StreamReader(Name);
+                using StreamReader sr = new StreamReader(Name);
                 // read all lines
                 line = sr.ReadLine();
                 while (line != null)
