@@ -128,6 +128,7 @@ namespace GaldaTro
             // Allocate must be called first, otherwise _sectors is null and this throws.
             for (int i = 0; i < _sectors.Length; i++)
                 _sectors[i].Clear();
+            _state = NvmState.Erased;
             }
         //----------------------------
 
@@ -138,10 +139,10 @@ namespace GaldaTro
         /// <param name="data"> Данные </param>
         public bool Write( uint addr, byte[] data )
             {
-            // The whole block must lie inside the image; addr + data.Length is computed as long,
-            // so that sum cannot wrap.
+            // The whole block must lie inside the image; both ends are computed as long, so
+            // neither sum can wrap.
             if (_state == NvmState.Unused || addr < _address ||
-                addr + data.Length > _address + _size)
+                addr + data.Length > (long)_address + _size)
                 return ( false );
             // startAddress briefly holds the offset in the image to pick the first sector, then is
             // reused as the index into data.
@@ -159,6 +160,7 @@ namespace GaldaTro
                 // A sector that takes nothing ends the write with false, though earlier sectors
                 // keep what they received.
                 if (p == 0) return ( false );
+                _state = NvmState.Used;
                 b += p;
                 startAddress += p;
                 addr += p;
@@ -178,7 +180,7 @@ namespace GaldaTro
             {
             // Unlike Write, a read may start inside the image and run past its end; the length is
             // clamped below.
-            if (_state == NvmState.Unused || addr < _address || addr >= _address + _size)
+            if (_state == NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( null );
             uint address = addr - _address;
             uint sector = address / _sectorSize;
@@ -212,7 +214,7 @@ namespace GaldaTro
         /// <returns> NvmState </returns>
         public NvmState SectorState( uint addr )
             {
-            if (_state == NvmState.Unused || addr < _address || addr >= _address + _size)
+            if (_state == NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( NvmState.Unused );
             uint address = ( addr - _address ) / _sectorSize;
             // Guards the sector index in case _size and _sectors.Length do not match.
@@ -229,7 +231,7 @@ namespace GaldaTro
         /// <returns> NvmState </returns>
         public NvmState PageState( uint addr )
             {
-            if (_state == NvmState.Unused || addr < _address || addr >= _address + _size)
+            if (_state == NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( NvmState.Unused );
             uint address = ( addr - _address ) / _sectorSize;
             return ( _sectors[address].PageState( addr ) );
@@ -244,7 +246,7 @@ namespace GaldaTro
         public uint PageCrc( uint addr, CrcType crc )
             {
             // Out-of-range addresses give 0xFFFFFFFF, a value no 16-bit checksum can take.
-            if (_state == NvmState.Unused || addr < _address || addr >= _address + _size)
+            if (_state == NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return (uint)0xFFFFFFFF;
             uint address = ( addr - _address ) / _sectorSize;
 

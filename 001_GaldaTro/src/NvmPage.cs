@@ -71,7 +71,7 @@ namespace GaldaTro
             {
             // The whole block must fit inside this page or nothing is written.
             if (_nvmState == NvmContent.NvmState.Unused || addr < _address ||
-                addr + data.Length > _address + _size)
+                addr + data.Length > (long)_address + _size)
                 return ( false );
             uint index = addr - _address;
             // If every byte equals the erased value, the page is left unchanged and keeps its
@@ -108,7 +108,7 @@ namespace GaldaTro
             // Only the start address is checked; the loop below stops at the page end or at the
             // end of data.
             if (_nvmState == NvmContent.NvmState.Unused || addr < _address ||
-                addr >= _address + _size)
+                addr >= (long)_address + _size)
                 return ( 0 );
             uint res = 0;
             uint firstIndexPage = addr - _address;
@@ -142,7 +142,7 @@ namespace GaldaTro
         public byte[] Read( uint addr, uint length )
             {
             if (_nvmState == NvmContent.NvmState.Unused || addr < _address ||
-                addr >= _address + _size)
+                addr >= (long)_address + _size)
                 return ( null );
             uint firstIndexPage = addr - _address;
             // The length is clamped to the end of the page; callers go on to the next page for the

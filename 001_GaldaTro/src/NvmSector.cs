@@ -91,7 +91,7 @@ namespace GaldaTro
         public bool Write( UInt32 addr, byte[] data )
             {
             if (_nvmState == NvmContent.NvmState.Unused || addr < _address ||
-                addr + data.Length > _address + _size)
+                addr + data.Length > (long)_address + _size)
                 return ( false );
             UInt32 pageIndex = ( addr - _address ) / _pageSize;
             UInt32 datai = 0;
@@ -109,6 +109,7 @@ namespace GaldaTro
                 pageIndex++;
                 }
             // Returns true even if a page took no bytes and the loop stopped early.
+            _nvmState = NvmContent.NvmState.Used;
             return ( true );
             }
         //----------------------------
@@ -123,7 +124,7 @@ namespace GaldaTro
         public UInt32 Write( UInt32 addr, byte[] data, UInt32 pos )
             {
             // Only the start address is checked; the loop stops at the last page of the sector.
-            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= _address + _size)
+            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( 0 );
             UInt32 pageIndex = ( addr - _address ) / _pageSize;
             UInt32 n = 0;
@@ -162,9 +163,9 @@ namespace GaldaTro
             {
             // The start must lie inside the sector; a read that runs past the sector end is
             // shortened below.
-            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= _address + _size)
+            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( null );
-            if (addr + length > _address + _size)
+            if ((long)addr + length > (long)_address + _size)
                 length = _address + _size - addr;
             UInt32 p = ( addr - _address ) / _pageSize;
             UInt32 tb = 0;
@@ -195,7 +196,7 @@ namespace GaldaTro
         /// <returns> NvmState </returns>
         public NvmContent.NvmState PageState( uint addr )
             {
-            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= _address + _size)
+            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( NvmContent.NvmState.Unused );
             uint address = ( addr - _address ) / _pageSize;
             // Guards the page index in case _size and _pageCount do not match.
@@ -213,7 +214,7 @@ namespace GaldaTro
         public uint PageCrc( uint addr, NvmContent.CrcType crc )
             {
             // Out-of-range addresses give 0, the same value an Unused page gives.
-            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= _address + _size)
+            if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( 0 );
             uint address = ( addr - _address ) / _pageSize;
             if (address >= _pageCount)
