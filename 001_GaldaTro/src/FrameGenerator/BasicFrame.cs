@@ -866,11 +866,11 @@ namespace GaldaTro.FrameGenerator
 			// look for subscribers and skip already loaded
 			while (j < answer.Length)
 			{
-				// Ran out of frames before the answer was used up. The trace reads answer[2], so
-				// it needs at least three answer bytes.
+				// Ran out of frames before the answer was used up. The trace shows answer[2], or 0
+				// for a shorter answer.
 				if (i == LinFrames.Count)
 				{
-					Trace.WriteLine("LoadGetFrameAnswer()  " + j.ToString() + " frames loaded (" + answer[2] + ")");
+					Trace.WriteLine("LoadGetFrameAnswer()  " + j.ToString() + " frames loaded (" + answer.ElementAtOrDefault(2) + ")");
 					break;
 				}
 				if (LinFrames[i].FType == BasicFrame.FrameType.Subscriber)

@@ -233,7 +233,7 @@ namespace GaldaTro.FrameGenerator
                 if (frame.FType == BasicFrame.FrameType.Subscriber)
                 {
                     // handle error codes form Programming Node (HI)
-                    if (frame.Data == null)
+                    if (frame.Data == null || frame.Data.Length == 0)
                     {
                         return 0;
                     }
