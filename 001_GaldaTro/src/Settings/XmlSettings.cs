@@ -60,7 +60,7 @@ namespace GaldaTro.Settings
             // Only "1" means 8-bit, while any FAST value other than "0" means fast.
             Is8Bit = (targetConfig.Attribute("MC8BIT").Value.ToString() == "1");    // internal 2 or 1 byte address width
             IsFast = (targetConfig.Attribute("FAST").Value.ToString() != "0");      // Can Do FastLIN
-            // OPTION bits: 0x02 no LIN, 0x04 fixed 115200 baud, 0x10 CRC32 instead of CRC16, 0x20
+            // OPTION bits: 0x02 no LIN, 0x04 fixed 115200 baud, 0x10 inverted XOR16 instead of plain, 0x20
             // Is985xType, and 0x01 with 0x08 select the verify mode.
             uint option = UInt32.Parse(targetConfig.Attribute("OPTION").Value);
             LinNotSupported = ((option & 0x02) == 0x02);
@@ -69,7 +69,7 @@ namespace GaldaTro.Settings
             Is985xType = ((option & 0x20)!=0);
             
             // Bit 3 wins over bit 0, so 0x08 and 0x09 both give DeviceCrc. Example: OPTION 0x11
-            // gives PageCrc with CRC32.
+            // gives PageCrc with the inverted XOR16.
             switch (option & 0x09)      // b0 = Read CRC available, b3 = Verify CRC available
             {
                 case 0x00:

@@ -1990,6 +1990,7 @@ namespace GaldaTro.Windows
         /// <param name="e"></param>
         private void WindowClosing(object sender, CancelEventArgs e)
         {
+            _connTimer.Dispose();
             SaveSettings();
             // close expert mode always if closing last window
             if (AppComponents.CommonDataViewModel.ExpertMode)
