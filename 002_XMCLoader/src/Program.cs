@@ -19,8 +19,8 @@ namespace XMCLoader
             UInt32 USB_PID = 0x0081;
             UInt32 USB_VID = 0x0640;
 
-            bool quiteMode = false;
-            bool isZip = false;
+            bool quietMode = false;
+            bool noZip = false;
             // print the header
             PrintHeader();
 
@@ -82,13 +82,13 @@ namespace XMCLoader
                         break;
 
                     case "-Q":
-                        quiteMode = true;
+                        quietMode = true;
                         break;
 
                     case "-NOZIP":
                         // With -NOZIP the file is read as hex by Load. Without it, the default is
                         // the gzip path.
-                        isZip = true; 
+                        noZip = true; 
                         break;
 
                     default:
@@ -118,17 +118,17 @@ namespace XMCLoader
             // Cast to ushort. Values above 0xFFFF lose their upper bits.
             hexLoader.PID = (ushort)USB_PID;
             hexLoader.VID = (ushort)USB_VID;
-            hexLoader.EnableLog = !quiteMode;
+            hexLoader.EnableLog = !quietMode;
 
             bool result;
-            if (isZip)
-                result = hexLoader.Load(hexFile, crcPos, quiteMode);
+            if (noZip)
+                result = hexLoader.Load(hexFile, crcPos, quietMode);
             else
-                result = hexLoader.LoadZip(hexFile, crcPos, quiteMode);
+                result = hexLoader.LoadZip(hexFile, crcPos, quietMode);
 
             if (result)
             { 
-                if (quiteMode == false)
+                if (quietMode == false)
                     Console.WriteLine("SUCCESS!");
                 return 0;
             }
