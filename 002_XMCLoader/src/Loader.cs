@@ -139,10 +139,10 @@ namespace XMCLoader
 
         /// <summary>
         /// Programs an Intel-hex style image. It returns false on any failure, and every step after
-        /// a failed one is skipped. crcPos and quite are accepted but not used here. The log file
+        /// a failed one is skipped. crcPos and quiet are accepted but not used here. The log file
         /// is saved only on paths that reach the end.
         /// </summary>
-        public bool Load(string hexFile, uint crcPos, bool quite)
+        public bool Load(string hexFile, uint crcPos, bool quiet)
         {
             bool result = true;
 
@@ -322,7 +322,7 @@ namespace XMCLoader
         /// words: type, major, minor, sub version and start address. The raw firmware bytes follow.
         /// Any exception is reported and returns false, and firmwareData is cleared.
         /// </summary>
-        public bool LoadZip(string zipFile, uint crcPos, bool quite)
+        public bool LoadZip(string zipFile, uint crcPos, bool quiet)
         {
             uint pcrc = 0;
             try
