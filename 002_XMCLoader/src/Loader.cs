@@ -332,26 +332,20 @@ namespace XMCLoader
                     using (var decompressionStream = new GZipStream(SourceStream, CompressionMode.Decompress))
                     {
                         byte[] b = new byte[4];
-                        int readposition = 0;
                         // The return value of Read is ignored. Each call expects a full 4 bytes
                         // from the decompressed stream.
                         decompressionStream.Read(b, 0, 4);
-                        readposition += 4;
                         int type = BitConverter.ToInt32(b, 0);
                         // This type value marks a PEK image. Any other value is shown as RENRIZA and
                         // handled the same way.
                         isPekFirmware = (type == 11223344);
                         decompressionStream.Read(b, 0, 4);
-                        readposition += 4;
                         MajorVersion = BitConverter.ToInt32(b, 0);
                         decompressionStream.Read(b, 0, 4);
-                        readposition += 4;
                         MinorVersion = BitConverter.ToInt32(b, 0);
                         decompressionStream.Read(b, 0, 4);
-                        readposition += 4;
                         SubVersion = BitConverter.ToInt32(b, 0);
                         decompressionStream.Read(b, 0, 4);
-                        readposition += 4;
                         firmwareStart = BitConverter.ToUInt32(b, 0);
                         var st = new MemoryStream();
                         decompressionStream.CopyTo(st);
@@ -572,17 +566,17 @@ namespace XMCLoader
                 _xc.Uint32ToBytes(crc, data32, 0);
                 // Writes at a fixed address, which is appStartAddress plus 28, not LowestAddress
                 // plus 28.
-                _hexFile.SetData(0x0C020000 + 28, data32); //CRC
+                _hexFile.SetData(appStartAddress + 28, data32); //CRC
 
                 _xc.Uint32ToBytes(0, data32, 0);
-                _hexFile.SetData(0x0C020000 + 32, data32); // RESERVED
+                _hexFile.SetData(appStartAddress + 32, data32); // RESERVED
 
                 // Stores HighestAddress plus 1, the address one past the last image byte.
                 _xc.Uint32ToBytes(_hexFile.HighestAddress + 1, data32, 0);
-                _hexFile.SetData(0x0C020000 + 36, data32); // Size
+                _hexFile.SetData(appStartAddress + 36, data32); // Size
 
                 _xc.Uint32ToBytes(0, data32, 0);
-                _hexFile.SetData(0x0C020000 + 40, data32); // RESERVED
+                _hexFile.SetData(appStartAddress + 40, data32); // RESERVED
 
                 Console.WriteLine("The calculated CRC32 value is    0x" + crc.ToString("X8"));
                 Console.WriteLine(" ");
@@ -800,7 +794,7 @@ namespace XMCLoader
             Console.WriteLine("Bootloader is not running!");
             if (_xc.Open(1))
             {
-                GaldaTro.UsbComm.LogMode = UsbComm.CommandoLogMode.TleFirmware;
+                UsbComm.LogMode = UsbComm.CommandoLogMode.TleFirmware;
 
                 Console.WriteLine("Connect to stick and start the bootloader...");
 
@@ -838,7 +832,7 @@ namespace XMCLoader
             if (result)
             {
                 // Turns off USB command logging once the bootloader connection is up.
-                GaldaTro.UsbComm.LogMode = UsbComm.CommandoLogMode.Disabled;
+                UsbComm.LogMode = UsbComm.CommandoLogMode.Disabled;
                 return true;
             }
             return false;
