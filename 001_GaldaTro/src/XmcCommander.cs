@@ -452,7 +452,7 @@ namespace GaldaTro
         {
             byte[] ver = GetVersionBytes();
             // Bytes 1, 2, 3, 4 combine to 0x01020304, and a failed read gives 0.
-            return BytesToUint32(ver, 0); ;
+            return BytesToUint32(ver, 0);
         }
 
         /// <summary>
@@ -486,7 +486,7 @@ namespace GaldaTro
             }
             byte[] r = new byte[64];
             r[0] = 0x01;
-            r[1] = 0x10;
+            r[1] = FirmwareCommConst.FW_SYS_GET_VERSION;
             _lastError = 0;
             _uc.Timeout = 100;
             try
@@ -639,7 +639,7 @@ namespace GaldaTro
             }
             byte[] r = new byte[64];
             r[0] = 0x01;
-            r[1] = 0x99;
+            r[1] = FirmwareCommConst.FW_SYS_START_UPDATER;
             _lastError = 0;
             _uc.Timeout = 100;
             try
@@ -688,7 +688,7 @@ namespace GaldaTro
             }
             byte[] r = new byte[64];
             r[0] = 0x01;
-            r[1] = 0x22;
+            r[1] = UpdaterCommConst.UPD_CLEAR_UPDATE;
             _lastError = 0;
             _uc.Timeout = 100;
             try
@@ -735,7 +735,7 @@ namespace GaldaTro
             }
             byte[] r = new byte[64];
             r[0] = 0x01;
-            r[1] = 0x40;
+            r[1] = UpdaterCommConst.UPD_RESET;
             _lastError = 0;
             _uc.Timeout = 100;
             try
@@ -802,7 +802,7 @@ namespace GaldaTro
 
                 byte[] data = new byte[64];
                 data[0] = 0x01;
-                data[1] = 0x01;
+                data[1] = UpdaterCommConst.UPD_SM_ERASE_SECTOR;
                 Uint32ToBytes(start, data, 2);
                 Uint32ToBytes(length, data, 6);
 
@@ -954,7 +954,7 @@ namespace GaldaTro
                 }
                 byte[] data = new byte[64];
                 data[0] = 0x01;
-                data[1] = 0x03;
+                data[1] = UpdaterCommConst.UPD_PRG_CRC;
                 Uint32ToBytes(startAddress, data, 2);
                 Uint32ToBytes(endAddress, data, 6);
                 _lastError = 0;
@@ -1025,7 +1025,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x01;
-            data[1] = 0x02;
+            data[1] = FirmwareCommConst.FW_SYS_SET_MODE;
             // Request layout: byte 2 is the NAD and byte 3 the connection mode code. Bytes 4..7
             // hold the baud rate (byte order per Uint32ToBytes), byte 8 is 0x05, and byte 9 is
             // powerOff.
@@ -1207,7 +1207,7 @@ namespace GaldaTro
             {
                 byte[] data = new byte[64];
                 data[0] = 0x03;
-                data[1] = 0x11;
+                data[1] = FirmwareCommConst.FW_LIN_CONFIG_MODE;
                 data[2] = mode;
                 if (!SendData(data))
                 {
@@ -1288,7 +1288,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x30;    // cmd_id
+            data[1] = FirmwareCommConst.FW_API_GET_SCHEDULE_STATE;    // cmd_id
             switch (type)
             {
                 // Only LIN selects 0x01; FASTLIN, UART and None all send 0x02.
@@ -1404,7 +1404,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x10;
+            data[1] = FirmwareCommConst.FW_LIN_INIT_SCHEDULE;
             data[2] = (byte)frameSpec.Length;
             frameSpec.CopyTo(data, 3);
             _uc.Timeout = 300;
@@ -1454,7 +1454,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x12;
+            data[1] = FirmwareCommConst.FW_LIN_SET_DATA;
             // Byte 2 is the frame count and byte 3 the start index; AddUartFrames uses the
             // opposite order.
             data[2] = (byte)(frames.Length / 7);
@@ -1505,7 +1505,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x14;
+            data[1] = FirmwareCommConst.FW_LIN_START_SCHEDULE;
             data[2] = (byte)repCount;
             try
             {
@@ -1532,7 +1532,7 @@ namespace GaldaTro
         {
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x15;
+            data[1] = FirmwareCommConst.FW_LIN_STOP_SCHEDULE;
             try
             {
                 if (SendData(data))
@@ -1567,7 +1567,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x13;
+            data[1] = FirmwareCommConst.FW_LIN_GET_DATA;
             data[2] = (byte)frameIx.Length;
             frameIx.CopyTo(data, 3);
             try
@@ -1641,7 +1641,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x16;
+            data[1] = FirmwareCommConst.FW_LIN_START_FRAME;
             data[2] = (byte)index;
             try
             {
@@ -1690,7 +1690,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x20;
+            data[1] = FirmwareCommConst.FW_UART_INIT_SCHEDULE;
             // Only the count is sent here; the specifications follow with AddUartFrames. The limit
             // of 128 fits in the one byte.
             data[2] = (byte)count;
@@ -1732,7 +1732,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x21;
+            data[1] = FirmwareCommConst.FW_UART_ADD_FRAME;
             // The start index goes in byte 2 and the frame count in byte 3, the reverse of
             // SendLinFrames and SendUartFrames.
             data[2] = (byte)start;
@@ -1780,7 +1780,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x22;
+            data[1] = FirmwareCommConst.FW_UART_SET_DATA;
             data[2] = (byte)count;
             data[3] = (byte)start;
             frames.CopyTo(data, 4);
@@ -1810,7 +1810,7 @@ namespace GaldaTro
             frames = null;
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x23;
+            data[1] = FirmwareCommConst.FW_UART_GET_DATA;
             data[2] = (byte)frameIx.Length;
             frameIx.CopyTo(data, 3);
             try
@@ -1859,7 +1859,7 @@ namespace GaldaTro
             }
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x24;
+            data[1] = FirmwareCommConst.FW_UART_START_SCHEDULE;
             data[2] = (byte)repCount;
             try
             {
@@ -1885,7 +1885,7 @@ namespace GaldaTro
         {
             byte[] data = new byte[64];
             data[0] = 0x03;
-            data[1] = 0x25;
+            data[1] = FirmwareCommConst.FW_UART_STOP_SCHEDULE;
             try
             {
                 if (SendData(data))
@@ -1926,7 +1926,7 @@ namespace GaldaTro
 
                     // SendData leaves the reply in data, so the header is rebuilt on every pass.
                     data[0] = 0x03;
-                    data[1] = 0x26;
+                    data[1] = FirmwareCommConst.FW_UART_SET_LONGER;
                     data[2] = (byte)index;
                     data[3] = (byte)start;
                     for (ctr = 0; ctr < MaxLinFrames - 1; ctr++)
@@ -1974,7 +1974,7 @@ namespace GaldaTro
                 // 60, 60 and 30 bytes. The 64-byte reply holds 62 bytes from byte 2, so the third
                 // part ends at index 181.
                 data[0] = 0x03;
-                data[1] = 0x27;
+                data[1] = FirmwareCommConst.FW_UART_GET_LONGER;
                 data[2] = (byte)index;
                 retOk = SendData(data);
                 if (retOk)
@@ -2158,7 +2158,7 @@ namespace GaldaTro
 
             // start of block programming
             data[0] = 0x01;
-            data[1] = 0x02;
+            data[1] = UpdaterCommConst.UPD_PRG_DATA_1;
             Uint32ToBytes(start, data, 2);
 
             _lastError = 0;
@@ -2268,7 +2268,7 @@ namespace GaldaTro
                 {
                     // The reply is read only after 100 ms. With the 500 ms read timeout set above,
                     // the device has roughly 600 ms to answer this step.
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                     if (_uc.Read(out data)) // write flash
                     {
                         CheckAnswer(data);
