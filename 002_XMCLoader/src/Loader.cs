@@ -52,7 +52,7 @@ namespace XMCLoader
         public Loader()
         {
             PID = 0x0081;
-            VID = 0x0640;
+            VID = XmcCommander.EvtelorVid;
 
             _hexFile = new HexFile();
             // XMC content with PlaceHolder 0xFF (set in Load) fills gaps between hex records
@@ -85,13 +85,13 @@ namespace XMCLoader
 
             // Probe the alternative PIDs in turn. _xc keeps whichever PID answered, so Open(1)
             // below talks to that device.
-            _xc.PID = 0x0A10;
+            _xc.PID = XmcCommander.RenrizaStickPid;
 
             bool found = false;
             bool result = _xc.IsReady();
             if (!result)
             {
-                _xc.PID = 0x0A06;
+                _xc.PID = XmcCommander.RenrizaTestStickPid;
                 result = _xc.IsReady();
             }
 
@@ -788,8 +788,8 @@ namespace XMCLoader
         /// </summary>
         private void StartBootloader()
         {
-            _xc.VID = 0x0640;
-            _xc.PID = 0x0A10;
+            _xc.VID = XmcCommander.EvtelorVid;
+            _xc.PID = XmcCommander.RenrizaStickPid;
 
             Console.WriteLine("Bootloader is not running!");
             if (_xc.Open(1))

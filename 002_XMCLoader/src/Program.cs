@@ -17,7 +17,7 @@ namespace XMCLoader
             // Parsed and passed on, but the loaders place the CRC relative to the image start.
             UInt32 crcPos = 0xC000401C;
             UInt32 USB_PID = 0x0081;
-            UInt32 USB_VID = 0x0640;
+            UInt32 USB_VID = XmcCommander.EvtelorVid;
 
             bool quietMode = false;
             bool noZip = false;
