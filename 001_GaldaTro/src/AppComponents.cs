@@ -27,7 +27,7 @@ namespace GaldaTro
         /// <summary>
         /// Делегат, отправляемый при загрузке файла
         /// </summary>
-        public delegate void HexFileLodadDelegate();
+        public delegate void HexFileLoadedDelegate();
 
         /// <summary>
         /// Делегат, отправляемый при добавлении сообщений
@@ -49,7 +49,7 @@ namespace GaldaTro
         /// <summary>
         /// Загрузка файла
         /// </summary>
-        public static HexFileLodadDelegate HexFileLoaded;
+        public static HexFileLoadedDelegate HexFileLoaded;
 
         /// <summary>
         /// Выполнение основных действий

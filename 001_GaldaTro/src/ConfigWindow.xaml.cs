@@ -60,7 +60,7 @@ namespace GaldaTro {
                 CheckLin.Visibility = System.Windows.Visibility.Collapsed;
             }
 
-            ResetTimeText.Text = AppComponents.RenrizaConfiguration.ReserDuration2.ToString();
+            ResetTimeText.Text = AppComponents.RenrizaConfiguration.ResetDuration2.ToString();
             // The stored LinDelay is an index into this list, so the order must stay fixed: 2
             // selects "11ms".
             LinDelay.Items.Add("2ms");
@@ -324,7 +324,7 @@ namespace GaldaTro {
             val = 0;
             // Text that is not a valid unsigned number keeps the stored reset duration.
             if (UInt32.TryParse(ResetTimeText.Text, out val)) {
-                AppComponents.RenrizaConfiguration.ReserDuration2 = val;
+                AppComponents.RenrizaConfiguration.ResetDuration2 = val;
             }
 
             switch (comboPinVs.SelectedIndex) {

@@ -138,9 +138,9 @@ namespace GaldaTro
             if (string.IsNullOrEmpty(updateURL))
             {
                 AddMessage("The update URL is not defined!", AppComponents.MessageColorError, true);
-                // Every exit from the worker calls WorkerThreadClosíng so the window stops
+                // Every exit from the worker calls WorkerThreadClosing so the window stops
                 // treating the thread as active.
-                WorkerThreadClosíng();
+                WorkerThreadClosing();
                 return;
             }
             
@@ -149,7 +149,7 @@ namespace GaldaTro
             if (string.IsNullOrEmpty(filename))
             {
                 AddMessage("Missing folder for temporary files!", AppComponents.MessageColorError, true);
-                WorkerThreadClosíng();
+                WorkerThreadClosing();
                 return;
             }
             // The file is always named revision.xml, so each run overwrites the previous download.
@@ -196,7 +196,7 @@ namespace GaldaTro
             {
                 // Any other failure ends the check with no fallback.
                 AddMessage("Cannot connect to the update site!\n" + ex.Message, AppComponents.MessageColorError, true);
-                WorkerThreadClosíng();
+                WorkerThreadClosing();
                 return;
             }
 
@@ -235,7 +235,7 @@ namespace GaldaTro
                     AddMessage("Please check your proxy/firewall configuration!", AppComponents.MessageColorError,
                         true);
 
-                    WorkerThreadClosíng();
+                    WorkerThreadClosing();
                     return;
                 }
             }
@@ -243,7 +243,7 @@ namespace GaldaTro
             if (string.IsNullOrEmpty(webContent))
             {
                 AddMessage("The update version information is not available!", AppComponents.MessageColorError, true);
-                WorkerThreadClosíng();
+                WorkerThreadClosing();
                 return;
             }
             AddMessage("The content of the update site is read!", AppComponents.MessageColorText);
@@ -252,7 +252,7 @@ namespace GaldaTro
             if (!_webVersion.Load(webContent, this))
             {
                 AddMessage("The update version information is erroneous!", AppComponents.MessageColorError, true);
-                WorkerThreadClosíng();
+                WorkerThreadClosing();
                 return;
             }
             
@@ -264,7 +264,7 @@ namespace GaldaTro
             if (!File.Exists(filename))
             {
                 AddMessage("The local version information is not available!", AppComponents.MessageColorError, true);
-                WorkerThreadClosíng();
+                WorkerThreadClosing();
                 return;
             }
 
@@ -281,7 +281,7 @@ namespace GaldaTro
             if (!_localVersion.Load(webContent, this))
             {
                 AddMessage("The local version information is erroneous!", AppComponents.MessageColorError, true);
-                WorkerThreadClosíng();
+                WorkerThreadClosing();
                 return;
             }
 
@@ -298,13 +298,13 @@ namespace GaldaTro
                 AddMessage("No update available!", Colors.Green, true);
             }
 
-            WorkerThreadClosíng();
+            WorkerThreadClosing();
         }
 
         /// <summary>
         /// thread closing
         /// </summary>
-        private void WorkerThreadClosíng()
+        private void WorkerThreadClosing()
         {
             // Runs on the UI thread, so WindowClosing sees null once the check has ended and skips
             // joining. Invoke blocks the worker until the UI thread has run it.

@@ -15,11 +15,11 @@ namespace GaldaTro.BootstrapLoader
         bool Program100Tp(byte page, byte[] data);
         bool ProgramNacNad(byte nac, byte nad);
         bool WriteRam(uint start, byte[] data, bool eot);
-        bool Run(bool ram);
+        bool Run(bool inNvm);
         bool ProtectionSet(byte pw);
 
         bool EnterBootLoader();
-        bool SendEOT(uint kength);
+        bool SendEOT(uint length);
         XmcCommander.ScheduleState GetScheduleState();
         bool WaitForSchedule(uint timeout);
 

@@ -29,19 +29,19 @@ namespace GaldaTro.BootstrapLoader
             _linMode = true;
 
             uint resetDuration1;
-            UInt32 reserDuration2;
+            UInt32 resetDuration2;
 
-            AppComponents.RenrizaConfiguration.GetResetCounters(out resetDuration1, out reserDuration2);
+            AppComponents.RenrizaConfiguration.GetResetCounters(out resetDuration1, out resetDuration2);
 
             FGen.Reset();
             FGen.AddFrame(BasicFrame.FrameType.Reset,
                 new byte[] { (byte)(resetDuration1), (byte)(resetDuration1 >> 0x08), (byte)(resetDuration1 >> 0x10), (byte)(resetDuration1 >> 0x18), 0x00, 0x00, 0x00 },
-                reserDuration2 == 0 ? BasicFrame.DelayTime.Max1Ms : BasicFrame.DelayTime.Max10Ms, false);
+                resetDuration2 == 0 ? BasicFrame.DelayTime.Max1Ms : BasicFrame.DelayTime.Max10Ms, false);
             // The second reset frame is sent only for a nonzero second duration. When it is
             // absent, the first frame gets the short delay.
-            if (reserDuration2 != 0)
+            if (resetDuration2 != 0)
                 FGen.AddFrame(BasicFrame.FrameType.Reset,
-                    new byte[] { (byte)(reserDuration2), (byte)(reserDuration2 >> 0x08), (byte)(reserDuration2 >> 0x10), (byte)(reserDuration2 >> 0x18), 0x00, 0x00, 0x00 },
+                    new byte[] { (byte)(resetDuration2), (byte)(resetDuration2 >> 0x08), (byte)(resetDuration2 >> 0x10), (byte)(resetDuration2 >> 0x18), 0x00, 0x00, 0x00 },
                     GetLinDelay(), false);
 
             FGen.AddFrame(BasicFrame.FrameType.Publisher,
@@ -66,7 +66,7 @@ namespace GaldaTro.BootstrapLoader
                 return false;
 
             // Polling starts only after both configured reset durations plus 50 ms have passed.
-            System.Threading.Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ReserDuration1 + (int)AppComponents.RenrizaConfiguration.ReserDuration2);
+            System.Threading.Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ResetDuration1 + (int)AppComponents.RenrizaConfiguration.ResetDuration2);
 
             CurrentState = XmcCommander.ScheduleState.executing;
             if (WaitForSchedule(200))

@@ -1365,14 +1365,14 @@ namespace GaldaTro.BootstrapLoader
             LastErrorCode2 = renriza.ErrorCode;
             return _lastCommandSuccess;
         }
-        protected bool RunUart(bool ram)
+        protected bool RunUart(bool inNvm)
         {
             LastErrorCode = 0x00;
 
             // V2 uses RenrizaUart2 and V1 uses RenrizaUart. The wait and the error codes follow the same
             // rules as in RunLin.
             RenrizaNormalLin renriza = (AppComponents.RenrizaConfiguration.Protocol == RenrizaProtocol.V2) ? new RenrizaUart2(_xc) : new RenrizaUart(_xc);
-            _lastCommandSuccess = renriza.Run(ram);
+            _lastCommandSuccess = renriza.Run(inNvm);
             if (_lastCommandSuccess)
             {
                 _lastCommandSuccess = renriza.WaitForSchedule(200);

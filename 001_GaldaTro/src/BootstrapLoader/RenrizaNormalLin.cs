@@ -249,7 +249,7 @@ namespace GaldaTro.BootstrapLoader
 			CurrentState = XmcCommander.ScheduleState.executing;
 			// This waits for both configured reset durations plus 50 ms before polling, so the 400
 			// ms poll window starts after the reset sequence.
-			Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ReserDuration1 + (int)AppComponents.RenrizaConfiguration.ReserDuration2);
+			Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ResetDuration1 + (int)AppComponents.RenrizaConfiguration.ResetDuration2);
 			var res = WaitForSchedule(400);
 			if (!res)
 			{
@@ -607,7 +607,7 @@ namespace GaldaTro.BootstrapLoader
 			return res;
 		}
 
-		public virtual bool SendEOT(uint kength)
+		public virtual bool SendEOT(uint length)
 		{
 			return true;
 		}

@@ -28,7 +28,7 @@ namespace GaldaTro.BootstrapLoader
         protected const byte CmdNadSet = 0x91;
         protected const byte CmdNadGet = 0x92;
         protected const byte CmdSetBaud = 0x93;
-        protected const byte CmdPreparReflash = 0x98;
+        protected const byte CmdPrepareReflash = 0x98;
         protected const byte DataFrame = 0x00;
         protected const byte CmdEot = 0x80;
         protected const byte AckResponse = 0x81;
@@ -504,8 +504,8 @@ namespace GaldaTro.BootstrapLoader
             CurrentState = XmcCommander.ScheduleState.executing;
             // Sleeps past both reset durations plus 50 ms, so the schedule has had time to run
             // before polling starts.
-            System.Threading.Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ReserDuration1 
-                                             + (int)AppComponents.RenrizaConfiguration.ReserDuration2);   // Wait for a few milliseconds
+            System.Threading.Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ResetDuration1 
+                                             + (int)AppComponents.RenrizaConfiguration.ResetDuration2);   // Wait for a few milliseconds
             status = WaitForSchedule(500);
             if (status == true)
             {

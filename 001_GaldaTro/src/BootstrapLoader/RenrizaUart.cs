@@ -530,7 +530,7 @@ namespace GaldaTro.BootstrapLoader
                 return false;
             CurrentState = XmcCommander.ScheduleState.executing;
             // Polling starts only after 50 ms plus both reset durations.
-            Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ReserDuration1 + (int)AppComponents.RenrizaConfiguration.ReserDuration2);
+            Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ResetDuration1 + (int)AppComponents.RenrizaConfiguration.ResetDuration2);
             bool res = WaitForSchedule(400);
             // The chip-ID message is shown only on failure with LinNotSupported; a first byte of 0
             // means no ID came back.
@@ -627,7 +627,7 @@ namespace GaldaTro.BootstrapLoader
                         LinAnswer = 0xcc;
                         return false;
                     }
-                    UartFGen.LoadtFrameAnswer(subscribers[startByte], hd);
+                    UartFGen.LoadFrameAnswer(subscribers[startByte], hd);
                 }
                 else
                 {

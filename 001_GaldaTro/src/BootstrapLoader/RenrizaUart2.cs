@@ -682,7 +682,7 @@ namespace GaldaTro.BootstrapLoader
             CurrentState = XmcCommander.ScheduleState.executing;
             // Waits 50 ms plus both configured reset durations before polling, so the resets are
             // over before the schedule is first queried.
-            Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ReserDuration1 + (int)AppComponents.RenrizaConfiguration.ReserDuration2);
+            Thread.Sleep(50 + (int)AppComponents.RenrizaConfiguration.ResetDuration1 + (int)AppComponents.RenrizaConfiguration.ResetDuration2);
             CommonDataViewModel.AddApplicationMessage("CONNECT", "connect and get RENRIZA option data");
             // A timeout returns false without an application message.
             bool success = WaitForSchedule(400);
@@ -784,7 +784,7 @@ namespace GaldaTro.BootstrapLoader
                         return false;
                     }
 
-                    this.UartFGen.LoadtFrameAnswer(subscribers[n], answer);
+                    this.UartFGen.LoadFrameAnswer(subscribers[n], answer);
                 } else {
                     byte[] frames = new byte[framecount];
                     for (int i = 0; i < framecount; i++) {

@@ -31,13 +31,13 @@ namespace GaldaTro.FrameGenerator
         }
 
         //---------------------------------------------------------------------------------------------------
-        public int AddFrame(BasicFrame.FrameType dir, byte[] data, BasicFrame.DelayTime delay, byte responeLength, bool check = false)
+        public int AddFrame(BasicFrame.FrameType dir, byte[] data, BasicFrame.DelayTime delay, byte responseLength, bool check = false)
         {
             UartFrame frame = new UartFrame(dir)
             {
                 Data = data,
                 Delay = delay,
-                ResponseLength = responeLength,
+                ResponseLength = responseLength,
                 CheckAck = check
             };
             UartFrames.Add(frame);
@@ -217,7 +217,7 @@ namespace GaldaTro.FrameGenerator
         }
 
         //---------------------------------------------------------------------------------------------------
-        public void LoadtFrameAnswer(int startIndex, byte[] answer)
+        public void LoadFrameAnswer(int startIndex, byte[] answer)
         {
             // load the complete answer into the subscriber at index
             UartFrames[startIndex].Data = (byte[])answer.Clone();

@@ -41,11 +41,11 @@ namespace GaldaTro.Settings
         private string _targetName = "";
         private OutputVoltageType _voltage = OutputVoltageType.V50;
         /// <summary>
-        /// GetResetCounters takes both durations as milliseconds. Only ReserDuration2 is saved and
-        /// read back; ReserDuration1 keeps 50 unless set in code.
+        /// GetResetCounters takes both durations as milliseconds. Only ResetDuration2 is saved and
+        /// read back; ResetDuration1 keeps 50 unless set in code.
         /// </summary>
-        private uint _reserDuration1 = 50;      // counter value
-        private uint _reserDuration2 = 100;     // counter value
+        private uint _resetDuration1 = 50;      // counter value
+        private uint _resetDuration2 = 100;     // counter value
 
         /// <summary>
         /// Extra PN-Function for VS-Pin
@@ -108,11 +108,11 @@ namespace GaldaTro.Settings
         /// Implementation specific password to erase the target
         /// </summary>
         public string Passphrase { get; set; }
-        public uint ReserDuration1
-        { get { return _reserDuration1; } set { _reserDuration1 = value; } }
+        public uint ResetDuration1
+        { get { return _resetDuration1; } set { _resetDuration1 = value; } }
 
-        public uint ReserDuration2
-        { get { return _reserDuration2; } set { _reserDuration2 = value; } }
+        public uint ResetDuration2
+        { get { return _resetDuration2; } set { _resetDuration2 = value; } }
 
         /// <summary>
         /// Communication baudrate
@@ -136,8 +136,8 @@ namespace GaldaTro.Settings
         /// <param name="duration2"></param>
         public void GetResetCounters(out uint duration, out uint duration2)
         {
-            duration = _reserDuration1;
-            duration2 = _reserDuration2;
+            duration = _resetDuration1;
+            duration2 = _resetDuration2;
 
             duration *= CountMs;  // resolution is in millisedonds
             duration2 *= CountMs;  // resolution is in millisedonds
@@ -338,7 +338,7 @@ namespace GaldaTro.Settings
             // AppComponents.RenrizaConfiguration instance, not from this object. Reading back accepts
             // only "1" and "2" as On and Reset; any other number becomes Off.
             writer.WriteAttributeString("VS_Pin", ((int)AppComponents.RenrizaConfiguration.VsFunction).ToString());
-            writer.WriteAttributeString("ResetDuration", ((int)AppComponents.RenrizaConfiguration.ReserDuration2).ToString());
+            writer.WriteAttributeString("ResetDuration", ((int)AppComponents.RenrizaConfiguration.ResetDuration2).ToString());
             writer.WriteAttributeString("LinDelay", AppComponents.RenrizaConfiguration.LinDelay.ToString());
             writer.WriteEndElement();
 
@@ -441,7 +441,7 @@ namespace GaldaTro.Settings
                                             }
                                             break;
                                         case "ResetDuration":
-                                            UInt32.TryParse(reader.Value, out _reserDuration2);
+                                            UInt32.TryParse(reader.Value, out _resetDuration2);
                                             break;
                                         case "LinDelay":
                                             Int32.TryParse(reader.Value, out _linDelay);

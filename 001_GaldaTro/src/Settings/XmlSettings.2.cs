@@ -41,8 +41,8 @@ namespace GaldaTro.Settings
 
         internal class Setting
         {
-            public static readonly string XmlRestDuration1 = "Reset_duration_1";
-            public static readonly string XmlRestDuration2 = "Reset_duration_2";
+            public static readonly string XmlResetDuration1 = "Reset_duration_1";
+            public static readonly string XmlResetDuration2 = "Reset_duration_2";
             public static readonly string XmlResetVs = "Reset_VS";
             public static readonly string XmlSlowDown = "SlowDown";
 
@@ -211,24 +211,24 @@ namespace GaldaTro.Settings
             XDocument xdoc = XDocument.Load(xmlPath);
             // These defaults are set first, so a file without these Setting entries keeps 200 ms
             // and 47 ms.
-            AppComponents.RenrizaConfiguration.ReserDuration1 = 200;
-            AppComponents.RenrizaConfiguration.ReserDuration2 = 47;
+            AppComponents.RenrizaConfiguration.ResetDuration1 = 200;
+            AppComponents.RenrizaConfiguration.ResetDuration2 = 47;
 
             // IDs are compared case-sensitively and unknown IDs are ignored. If an ID appears
             // twice, the later entry wins.
             foreach (var setting in from elm in xdoc.Descendants("Setting") select new Setting(elm))
             {
-                if (setting.ID == Setting.XmlRestDuration1)
+                if (setting.ID == Setting.XmlResetDuration1)
                 {
                     // The cast is unchecked by default, so a negative Value wraps around, for
                     // example -1 becomes 4294967295.
-                    AppComponents.RenrizaConfiguration.ReserDuration1 = (uint)setting.Value;
-                    Trace.WriteLine(setting.ID + " = " + AppComponents.RenrizaConfiguration.ReserDuration1 + "ms");
+                    AppComponents.RenrizaConfiguration.ResetDuration1 = (uint)setting.Value;
+                    Trace.WriteLine(setting.ID + " = " + AppComponents.RenrizaConfiguration.ResetDuration1 + "ms");
                 }
-                else if (setting.ID == Setting.XmlRestDuration2)
+                else if (setting.ID == Setting.XmlResetDuration2)
                 {
-                    AppComponents.RenrizaConfiguration.ReserDuration2 = (uint)setting.Value;
-                    Trace.WriteLine(setting.ID + " = " + AppComponents.RenrizaConfiguration.ReserDuration2 + "ms");
+                    AppComponents.RenrizaConfiguration.ResetDuration2 = (uint)setting.Value;
+                    Trace.WriteLine(setting.ID + " = " + AppComponents.RenrizaConfiguration.ResetDuration2 + "ms");
                 }
                 else if (setting.ID == Setting.XmlSlowDown)
                 {
