@@ -772,9 +772,9 @@ namespace GaldaTro.Windows
         private void Protection2(object sender, RoutedEventArgs e)
         {
             UInt64 password = 0;
-            uint remove = 0;
+            uint setFlag = 0;
             uint level = 0;
-            bool set = false;
+            bool remove = false;
             _lastActionString = "user PROTECTION";
             string infoName = "";
             string passwordAccess = "";
@@ -785,18 +785,18 @@ namespace GaldaTro.Windows
             switch ((sender as Button).Name)
             {
                 case "buttonProtExecuteRenriza":
-                    // Index 0 ("set") sends 1 in the action flag and leaves set false. Index 1
-                    // ("remove") sends 0 and makes set true. The log line below prints "remove"
-                    // when set is true, which matches the combo box wording.
+                    // Index 0 ("set") sends 1 in the action flag and leaves remove false. Index 1
+                    // ("remove") sends 0 and makes remove true. The log line below prints "remove"
+                    // when remove is true, which matches the combo box wording.
                     if (ProtActionRenriza.SelectedIndex == 0)
                     {   // set
-                        set = false;
-                        remove = 1;
+                        remove = false;
+                        setFlag = 1;
                     }
                     else
                     {
-                        set = true;
-                        remove = 0;
+                        remove = true;
+                        setFlag = 0;
                     }
                     infoName = "Bootloader";
                     passwordAccess = ProtModeRenriza.Text;
@@ -806,13 +806,13 @@ namespace GaldaTro.Windows
                 case "buttonProtExecuteAppCode":
                     if (ProtActionCode.SelectedIndex == 0)
                     {
-                        set = false;
-                        remove = 1;
+                        remove = false;
+                        setFlag = 1;
                     }
                     else
                     {
-                        set = true;
-                        remove = 0;
+                        remove = true;
+                        setFlag = 0;
                     }
                     infoName = "Code";
                     passwordAccess = ProtModeCode.Text;
@@ -822,13 +822,13 @@ namespace GaldaTro.Windows
                 case "buttonProtExecuteAppData":
                     if (ProtActionData.SelectedIndex == 0)
                     {
-                        set = false;
-                        remove = 1;
+                        remove = false;
+                        setFlag = 1;
                     }
                     else
                     {
-                        set = true;
-                        remove = 0;
+                        remove = true;
+                        setFlag = 0;
                     }
                     infoName = "Data";
                     passwordAccess = ProtModeData.Text;
@@ -838,13 +838,13 @@ namespace GaldaTro.Windows
                 case "buttonProtExecuteAppDataL":
                     if (ProtActionDataL.SelectedIndex == 0)
                     {
-                        set = false;
-                        remove = 1;
+                        remove = false;
+                        setFlag = 1;
                     }
                     else
                     {
-                        set = true;
-                        remove = 0;
+                        remove = true;
+                        setFlag = 0;
                     }
                     infoName = "Data";
                     passwordAccess = ProtModeDataL.Text;
@@ -864,7 +864,7 @@ namespace GaldaTro.Windows
                                 "Invalid password defined", MessageBoxButton.OK, MessageBoxImage.Information);
                 return;
             }
-            if (set)
+            if (remove)
             {
                 AppComponents.CommonDataViewModel.AddApplicationMessage(_lastActionString, "- remove " + infoName + " " + passwordAccess + " 0x" + password.ToString("X"), 
                                                                         AppComponents.MessageColorText);
@@ -877,9 +877,9 @@ namespace GaldaTro.Windows
 
             // The request packs into one 64-bit value: password in bits 0..29, access in bits
             // 30..31, area level in bits 33..34 and the action flag in bit 38. Example: password
-            // 0x1234, Code (level 1), "set" (remove = 1), R/W gives 0x1234 | 0x4000000000 |
+            // 0x1234, Code (level 1), "set" (setFlag = 1), R/W gives 0x1234 | 0x4000000000 |
             // 0x200000000 | 0xC0000000 = 0x42C0001234.
-            password = password | ((UInt64)remove << 38);
+            password = password | ((UInt64)setFlag << 38);
             password = password | ((UInt64)level << 33);
 
             // The access mode is the text of the selected ComboBoxItem. "R" sets bit 31, "W" sets
@@ -1220,9 +1220,9 @@ namespace GaldaTro.Windows
                 if (AppComponents.RenrizaConfiguration.TargetName.Contains("984") ||
                     AppComponents.RenrizaConfiguration.TargetName.Contains("985"))
                 {   // 2nd gen protection
-                    uint remove = 0;
+                    uint setFlag = 0;
                     uint level = 0;
-                    bool set = false;
+                    bool remove = false;
                     UInt64 password = 0;
 
                     cfProtection.Flag = CommandField.Status.executing;
@@ -1234,16 +1234,16 @@ namespace GaldaTro.Windows
                     {
                         if (ProtActionRenriza.SelectedIndex == 0)
                         {   // set
-                            set = false;
-                            remove = 1;
+                            remove = false;
+                            setFlag = 1;
                         }
                         else
                         {
-                            set = true;
-                            remove = 0;
+                            remove = true;
+                            setFlag = 0;
                         }
                         password = ConvertPassword(TextRenrizaPassword.Text);
-                        password = password | ((UInt64)remove << 38);
+                        password = password | ((UInt64)setFlag << 38);
                         password = password | ((UInt64)level << 33);
                         switch (ProtModeRenriza.Text)
                         {
@@ -1258,7 +1258,7 @@ namespace GaldaTro.Windows
                                 break;
                         }
                         _lastActionString = "autoexec PROTECTION";
-                        if (set)
+                        if (remove)
                         {
                             AppComponents.CommonDataViewModel.AddApplicationMessage(_lastActionString, "- remove RENRIZA started", AppComponents.MessageColorText);
                         }
@@ -1289,16 +1289,16 @@ namespace GaldaTro.Windows
                         level = 1;
                         if (ProtActionCode.SelectedIndex == 0)
                         {   // set
-                            set = false;
-                            remove = 1;
+                            remove = false;
+                            setFlag = 1;
                         }
                         else
                         {
-                            set = true;
-                            remove = 0;
+                            remove = true;
+                            setFlag = 0;
                         }
                         password = ConvertPassword(TextCodePassword.Text);
-                        password = password | ((UInt64)remove << 38);
+                        password = password | ((UInt64)setFlag << 38);
                         password = password | ((UInt64)level << 33);
                         switch (ProtModeCode.Text)
                         {
@@ -1313,7 +1313,7 @@ namespace GaldaTro.Windows
                                 break;
                         }
                         _lastActionString = "autoexec PROTECTION";
-                        if (set)
+                        if (remove)
                         {
                             AppComponents.CommonDataViewModel.AddApplicationMessage(_lastActionString, "- remove CODE started", AppComponents.MessageColorText);
                         }
@@ -1345,16 +1345,16 @@ namespace GaldaTro.Windows
                         _lastActionString = "autoexec PROTECTION";
                         if (ProtActionData.SelectedIndex == 0)
                         {   // set
-                            set = false;
-                            remove = 1;
+                            remove = false;
+                            setFlag = 1;
                         }
                         else
                         {
-                            set = true;
-                            remove = 0;
+                            remove = true;
+                            setFlag = 0;
                         }
                         password = ConvertPassword(TextDataPassword.Text);
-                        password = password | ((UInt64)remove << 38);
+                        password = password | ((UInt64)setFlag << 38);
                         password = password | ((UInt64)level << 33);
                         switch (ProtModeData.Text)
                         {
@@ -1368,7 +1368,7 @@ namespace GaldaTro.Windows
                                 password = password | 0xC0000000;
                                 break;
                         }
-                        if (set)
+                        if (remove)
                         {
                             AppComponents.CommonDataViewModel.AddApplicationMessage(_lastActionString, "- remove DATA started", AppComponents.MessageColorText);
                         }
@@ -1405,15 +1405,15 @@ namespace GaldaTro.Windows
                             password = ConvertPassword(TextDataPasswordL.Text);
                             if (ProtActionDataL.SelectedIndex == 0)
                             {   // set
-                                set = false;
-                                remove = 1;
+                                remove = false;
+                                setFlag = 1;
                             }
                             else
                             {
-                                set = true;
-                                remove = 0;
+                                remove = true;
+                                setFlag = 0;
                             }
-                            password = password | ((UInt64)remove << 38);
+                            password = password | ((UInt64)setFlag << 38);
                             password = password | ((UInt64)level << 33);
                             switch (ProtModeDataL.Text)
                             {
@@ -1428,7 +1428,7 @@ namespace GaldaTro.Windows
                                     break;
                             }
                             _lastActionString = "autoexec PROTECTION";
-                            if (set)
+                            if (remove)
                             {
                                 AppComponents.CommonDataViewModel.AddApplicationMessage(_lastActionString, "- remove DATA-L started", AppComponents.MessageColorText);
                             }
