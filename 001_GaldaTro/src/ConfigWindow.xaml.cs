@@ -111,31 +111,31 @@ namespace GaldaTro {
                 if (prot.Typ == protocolTyp || (prot.Typ==ModeFlin && protocolTyp==ModeFlinOnly)) {
                     ix = 0;
                     foreach (Baudrate bd in prot.Bauds) {
-                        UInt32 num = UInt32.Parse(bd.val);
+                        UInt32 rate = UInt32.Parse(bd.val);
                         // FixBaud115200 keeps only 115200. V1 drops rates above 115200 and takes
                         // precedence over the type filters. Fast LIN keeps 38400 and 115200 and
                         // up, and UART keeps 115200 and up. Example: fast LIN with 19200, 38400,
                         // 115200 and 500000 keeps 38400, 115200 and 500000.
-                        if (!FixBaud115200 || num == 115200) {
+                        if (!FixBaud115200 || rate == 115200) {
                             if (RenrizaProtocol == RenrizaProtocol.V1) {
-                                if (num > 115200) {
+                                if (rate > 115200) {
                                     continue;
                                 }
                             } else if (prot.Typ == ModeFlin) {
-                                if (num != 38400 && num < 115200) {
+                                if (rate != 38400 && rate < 115200) {
                                     continue;
                                 }
                             } else if (prot.Typ == ModeUart) {
-                                if (num < 115200) {
+                                if (rate < 115200) {
                                     continue;
                                 }
                             }
                             // ix counts only the kept rates, so index matches the position in the
                             // combo box.
-                            if (defaultBaud == num) {
+                            if (defaultBaud == rate) {
                                 index = ix;
                             }
-                            comboBaudrate.Items.Add(num);
+                            comboBaudrate.Items.Add(rate);
                             ix++;
                         }
                     }

@@ -216,11 +216,11 @@ namespace GaldaTro
             {
             if (_state == NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( NvmState.Unused );
-            uint address = ( addr - _address ) / _sectorSize;
+            uint sectIndex = ( addr - _address ) / _sectorSize;
             // Guards the sector index in case _size and _sectors.Length do not match.
-            if (address >= _sectors.Length)
+            if (sectIndex >= _sectors.Length)
                 return ( NvmState.Unused );
-            return ( _sectors[address].State );
+            return ( _sectors[sectIndex].State );
             }
         //----------------------------
 
@@ -233,8 +233,8 @@ namespace GaldaTro
             {
             if (_state == NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( NvmState.Unused );
-            uint address = ( addr - _address ) / _sectorSize;
-            return ( _sectors[address].PageState( addr ) );
+            uint sectIndex = ( addr - _address ) / _sectorSize;
+            return ( _sectors[sectIndex].PageState( addr ) );
             }
         //----------------------------
 
@@ -248,9 +248,9 @@ namespace GaldaTro
             // Out-of-range addresses give 0xFFFFFFFF, a value no 16-bit checksum can take.
             if (_state == NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return (uint)0xFFFFFFFF;
-            uint address = ( addr - _address ) / _sectorSize;
+            uint sectIndex = ( addr - _address ) / _sectorSize;
 
-            uint rc=_sectors[address].PageCrc( addr, crc );
+            uint rc=_sectors[sectIndex].PageCrc( addr, crc );
             if (crc == CrcType.InvertedXor16)
                 rc^= 0xffff;
             return rc;

@@ -76,11 +76,11 @@ namespace GaldaTro
             uint index = addr - _address;
             // If every byte equals the erased value, the page is left unchanged and keeps its
             // state.
-            bool f = data.Any( delegate (byte b)
+            bool hasData = data.Any( delegate (byte b)
                 {
                     return ( b != _erasedValue );
                 } );
-            if (f)
+            if (hasData)
                 {
                 foreach (byte b in data)
                     {

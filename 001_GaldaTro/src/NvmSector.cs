@@ -167,7 +167,7 @@ namespace GaldaTro
                 return ( null );
             if ((long)addr + length > (long)_address + _size)
                 length = _address + _size - addr;
-            UInt32 p = ( addr - _address ) / _pageSize;
+            UInt32 pageIndex = ( addr - _address ) / _pageSize;
             UInt32 tb = 0;
             byte[] res = new byte[length];
 
@@ -175,15 +175,15 @@ namespace GaldaTro
                 {
                 // Reading an unallocated page allocates it first, so never-written space reads
                 // back as the erased value.
-                if (_pages[p].State == NvmContent.NvmState.Unused)
-                    _pages[p].Allocate( _address + p * _pageSize, _pageSize, _erasedValue );
-                byte[] data = _pages[p].Read( addr, length - tb );
+                if (_pages[pageIndex].State == NvmContent.NvmState.Unused)
+                    _pages[pageIndex].Allocate( _address + pageIndex * _pageSize, _pageSize, _erasedValue );
+                byte[] data = _pages[pageIndex].Read( addr, length - tb );
                 if (data == null)
                     break;
                 data.CopyTo( res, tb );
                 tb += (uint)data.Length;
                 addr += (uint)data.Length;
-                p++;
+                pageIndex++;
                 }
             return ( res );
             }
@@ -198,11 +198,11 @@ namespace GaldaTro
             {
             if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( NvmContent.NvmState.Unused );
-            uint address = ( addr - _address ) / _pageSize;
+            uint pageIndex = ( addr - _address ) / _pageSize;
             // Guards the page index in case _size and _pageCount do not match.
-            if (address >= _pageCount)
+            if (pageIndex >= _pageCount)
                 return ( NvmContent.NvmState.Unused );
-            return ( _pages[address].State );
+            return ( _pages[pageIndex].State );
             }
         //----------------------------
 
@@ -216,10 +216,10 @@ namespace GaldaTro
             // Out-of-range addresses give 0, the same value an Unused page gives.
             if (_nvmState == NvmContent.NvmState.Unused || addr < _address || addr >= (long)_address + _size)
                 return ( 0 );
-            uint address = ( addr - _address ) / _pageSize;
-            if (address >= _pageCount)
+            uint pageIndex = ( addr - _address ) / _pageSize;
+            if (pageIndex >= _pageCount)
                 return ( 0 );
-            return ( _pages[address].PageCrc( crc ) );
+            return ( _pages[pageIndex].PageCrc( crc ) );
             }
         //----------------------------
 

@@ -1497,13 +1497,13 @@ namespace GaldaTro.BootstrapLoader
             }
             bool lastResult = false;
             uint currentAddress = AppComponents.CommonDataViewModel.HexFile.LowestAddress & 0xFFFFFF80;
-            // currentAddress is the first byte of the page holding LowestAddress, and size is the
-            // last byte of the page holding HighestAddress. Example: 0x1010-0x1234 is sent as five
-            // pages, 0x1000 to 0x1200.
-            uint size = AppComponents.CommonDataViewModel.HexFile.HighestAddress | 0x7F;
-            uint totalCount = size - currentAddress;
+            // currentAddress is the first byte of the page holding LowestAddress, and endAddress is
+            // the last byte of the page holding HighestAddress. Example: 0x1010-0x1234 is sent as
+            // five pages, 0x1000 to 0x1200.
+            uint endAddress = AppComponents.CommonDataViewModel.HexFile.HighestAddress | 0x7F;
+            uint totalCount = endAddress - currentAddress;
             DateTime t0 = DateTime.Now;
-            while (currentAddress < size)
+            while (currentAddress < endAddress)
             {
                 AppComponents.SetProgressValue((int)(100 * (currentAddress - AppComponents.CommonDataViewModel.HexFile.LowestAddress) / totalCount));
                 // A page counts as NVM only when all 128 of its bytes lie within NvmStart to
@@ -1598,12 +1598,12 @@ namespace GaldaTro.BootstrapLoader
             bool lastResult = false;
             uint currentAddress = AppComponents.CommonDataViewModel.HexFile.LowestAddress & 0xFFFFFF80;
             uint startAddress = currentAddress;
-            uint size = AppComponents.CommonDataViewModel.HexFile.HighestAddress | 0x7F;
-            uint totalCount = size - currentAddress;
+            uint endAddress = AppComponents.CommonDataViewModel.HexFile.HighestAddress | 0x7F;
+            uint totalCount = endAddress - currentAddress;
             uint lastEraseAddress = 0xFFFFFFFF;
             bool writeFirst = true;
             DateTime t0 = DateTime.Now;
-            while (currentAddress < size)
+            while (currentAddress < endAddress)
             {
                 AppComponents.SetProgressValue((int)(100 * (currentAddress - startAddress) / totalCount));
                 // Whether the group goes to NVM or to RAM is decided from its first page alone.

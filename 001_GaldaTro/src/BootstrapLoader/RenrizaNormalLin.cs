@@ -68,7 +68,7 @@ namespace GaldaTro.BootstrapLoader
 			nvmCrcs = null;
 			FGen.Reset();
 			byte[] cmd;
-			int ch;
+			int frameCount;
 			foreach (var crc in crcs)
 			{
 				cmd = new byte[7] { 0, 10, 0, 0, 0, 0, 16 };
@@ -83,12 +83,12 @@ namespace GaldaTro.BootstrapLoader
 				FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7] { 0, 0, 0, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max10Ms);
 				addr += 128;
 			}
-			ch = FGen.FrameCount;
+			frameCount = FGen.FrameCount;
 			AppComponents.CommonDataViewModel.WaitForNextCommand();    // here and below - check if GUI needs fresh COM data better do it here
 			if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors())) return false;
 			// Frame data goes to the adapter at most 7 frames per call; for example, 25 frames are
 			// sent as 7, 7, 7, 4.
-			for (int i = 0; i < ch; i += 7)
+			for (int i = 0; i < frameCount; i += 7)
 			{
 				AppComponents.CommonDataViewModel.WaitForNextCommand();
 				var n = Math.Min(FGen.FrameCount - i, 7);
@@ -120,10 +120,10 @@ namespace GaldaTro.BootstrapLoader
 			cmd[5] = (byte)(expectedCrc & 0xff);
 			FGen.AddFrame(BasicFrame.FrameType.Publisher, cmd, BasicFrame.DelayTime.Max30Ms);
 			FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7] { 0, 0, 0, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max10Ms);
-			int ch = FGen.FrameCount;
+			int frameCount = FGen.FrameCount;
 			AppComponents.CommonDataViewModel.WaitForNextCommand();
 			if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors())) return false;
-			for (int i = 0; i < ch; i += 7)
+			for (int i = 0; i < frameCount; i += 7)
 			{
 				AppComponents.CommonDataViewModel.WaitForNextCommand();
 				var n = Math.Min(FGen.FrameCount - i, 7);
@@ -146,10 +146,10 @@ namespace GaldaTro.BootstrapLoader
 			var cmd = new byte[7] { 0, 10, 0, 0, 0, 0, 0 };
 			FGen.AddFrame(BasicFrame.FrameType.Publisher, cmd, BasicFrame.DelayTime.Max30Ms);
 			FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7] { 0, 0, 0, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max10Ms);
-			int ch = FGen.FrameCount;
+			int frameCount = FGen.FrameCount;
 			AppComponents.CommonDataViewModel.WaitForNextCommand();
 			if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors())) return false;
-			for (int i = 0; i < ch; i += 7)
+			for (int i = 0; i < frameCount; i += 7)
 			{
 				AppComponents.CommonDataViewModel.WaitForNextCommand();
 				var n = Math.Min(FGen.FrameCount - i, 7);
@@ -456,15 +456,15 @@ namespace GaldaTro.BootstrapLoader
 				{
 					case XmcCommander.ScheduleState.successful:
 						int offset = 0;
-						var nadIds = FGen.GetSubscribers();
+						var subscribers = FGen.GetSubscribers();
 						// Subscriber answers are fetched at most 7 at a time. Any failed fetch
 						// turns the whole result into erroneus.
-						while (offset < nadIds.Length)
+						while (offset < subscribers.Length)
 						{
-							int n = Math.Min(nadIds.Length - offset, 7);
+							int n = Math.Min(subscribers.Length - offset, 7);
 							byte[] ids = new byte[n];
 							for (var i = 0; i < n; i++)
-								ids[i] = nadIds[offset + i];
+								ids[i] = subscribers[offset + i];
 							AppComponents.CommonDataViewModel.WaitForNextCommand();
 							if (Xc.GetLinFrames(ids, out byte[] data))
 								FGen.LoadGetFrameAnswer(offset, data);
@@ -574,12 +574,12 @@ namespace GaldaTro.BootstrapLoader
 			FGen.AddFrame(BasicFrame.FrameType.Publisher, cmd, BasicFrame.DelayTime.Max10Ms);
 			FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7] { 0, 0, 0, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max30Ms);
 			if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors())) return false;
-			var i1 = 0;
-			while (i1 < FGen.FrameCount)
+			var pos = 0;
+			while (pos < FGen.FrameCount)
 			{
-				var n = Math.Min(FGen.FrameCount - i1, 7);
-				if (!Xc.SendLinFrames(i1, FGen.GetFrameData(i1, n))) return false;
-				i1 += n;
+				var n = Math.Min(FGen.FrameCount - pos, 7);
+				if (!Xc.SendLinFrames(pos, FGen.GetFrameData(pos, n))) return false;
+				pos += n;
 			}
 			if (!Xc.StartLinSchedule(1)) return false;
 			CurrentState = XmcCommander.ScheduleState.executing;
@@ -589,10 +589,10 @@ namespace GaldaTro.BootstrapLoader
 		public virtual bool IsDownloadSuccess()
 		{
 			bool res = false;
-			byte[] cmd = { 1, 24 };
+			byte[] ids = { 1, 24 };
 			// Frames 1 and 24 are read back, and both must answer 85. LinAnswer keeps the first
 			// code that was not 85.
-			if (Xc.GetLinFrames(cmd, out byte[] ans))
+			if (Xc.GetLinFrames(ids, out byte[] ans))
 			{
 				LinAnswer = ans[0];
 				if (85 == LinAnswer)

@@ -111,12 +111,12 @@ namespace GaldaTro.BootstrapLoader
             {
                 // Frame data goes to the adapter in batches of at most seven frames. The same
                 // pattern recurs in every method that sends more frames.
-                int length1 = FGen.FrameCount - pos;
-                if (length1 > 7)
-                    length1 = 7;
-                if (!Xc.SendLinFrames(pos, FGen.GetFrameData(pos, length1)))
+                int length = FGen.FrameCount - pos;
+                if (length > 7)
+                    length = 7;
+                if (!Xc.SendLinFrames(pos, FGen.GetFrameData(pos, length)))
                     return false;
-                pos += length1;
+                pos += length;
             }
             if (!Xc.StartLinSchedule(1))
                 return false;
@@ -147,15 +147,15 @@ namespace GaldaTro.BootstrapLoader
                 return false;
 
             AppComponents.CommonDataViewModel.WaitForNextCommand();
-            int n1 = 0;
-            while (n1 < FGen.FrameCount)
+            int pos = 0;
+            while (pos < FGen.FrameCount)
             {
-                int length = FGen.FrameCount - n1;
+                int length = FGen.FrameCount - pos;
                 if (length > 7)
                     length = 7;
-                if (!Xc.SendLinFrames(n1, FGen.GetFrameData(n1, length)))
+                if (!Xc.SendLinFrames(pos, FGen.GetFrameData(pos, length)))
                     return false;
-                n1 += length;
+                pos += length;
             }
 
             AppComponents.CommonDataViewModel.WaitForNextCommand();
@@ -659,18 +659,18 @@ namespace GaldaTro.BootstrapLoader
             CurrentState = XmcCommander.ScheduleState.executing;
             if (!WaitForSchedule(200))
                 return false;
-            byte[] answer1 = FGen.GetFrameData(1, 1);
+            byte[] answer = FGen.GetFrameData(1, 1);
             // 0x80 carries the NAD in byte 2. 0x81 is an acknowledgement holding an error code.
-            if (answer1[1] == 0x80)
+            if (answer[1] == 0x80)
             {
-                Nad = answer1[2];
+                Nad = answer[2];
                 ErrorCode = 0;
             }
-            else if (answer1[1] == 0x81)
+            else if (answer[1] == 0x81)
             {
                 // The acknowledgement code is a big-endian 16-bit value read as signed. Bytes 0xFF
                 // 0xF8 give -8, and only 0x00 0x00 counts as success.
-                ErrorCode = (short)(answer1[2] * 256 + answer1[3]);
+                ErrorCode = (short)(answer[2] * 256 + answer[3]);
             }
             else
             {
@@ -707,10 +707,10 @@ namespace GaldaTro.BootstrapLoader
             CurrentState = XmcCommander.ScheduleState.executing;
             if (!WaitForSchedule(200))
                 return false;
-            byte[] answer1 = FGen.GetFrameData(1, 1);
-            if (answer1[1] == 0x81)
+            byte[] answer = FGen.GetFrameData(1, 1);
+            if (answer[1] == 0x81)
             {
-                ErrorCode = (short)(answer1[2] * 256 + answer1[3]);
+                ErrorCode = (short)(answer[2] * 256 + answer[3]);
             }
             else
             {
@@ -720,22 +720,22 @@ namespace GaldaTro.BootstrapLoader
             // stored in the configuration and the call fails.
             if (ErrorCode == 0)
             {
-                answer1 = FGen.GetFrameData(3, 1);
-                if (answer1[1] == 0x80)
+                answer = FGen.GetFrameData(3, 1);
+                if (answer[1] == 0x80)
                 {
-                    if (Nad == answer1[2])
+                    if (Nad == answer[2])
                     {
                         ErrorCode = 0;
                     }
                     else    // RENRIZA NAD != expected NAD
                     {
-                        AppComponents.RenrizaConfiguration.Nad = answer1[2];
+                        AppComponents.RenrizaConfiguration.Nad = answer[2];
                         ErrorCode = -1;
                     }
                 }
-                else if (answer1[1] == 0x81)
+                else if (answer[1] == 0x81)
                 {
-                    ErrorCode = (short)(answer1[2] * 256 + answer1[3]);
+                    ErrorCode = (short)(answer[2] * 256 + answer[3]);
                 }
                 else
                 {
@@ -773,10 +773,10 @@ namespace GaldaTro.BootstrapLoader
             CurrentState = XmcCommander.ScheduleState.executing;
             if (!WaitForSchedule(200))
                 return false;
-            byte[] answer1 = FGen.GetFrameData(1, 1);
-            if (answer1[1] == 0x81)
+            byte[] answer = FGen.GetFrameData(1, 1);
+            if (answer[1] == 0x81)
             {
-                ErrorCode = (short)(answer1[2] * 256 + answer1[3]);
+                ErrorCode = (short)(answer[2] * 256 + answer[3]);
             }
             else
             {
@@ -784,13 +784,13 @@ namespace GaldaTro.BootstrapLoader
             }
             if (ErrorCode == 0)
             {
-                answer1 = FGen.GetFrameData(3, 1);
-                if (answer1[1] == 0x80)
+                answer = FGen.GetFrameData(3, 1);
+                if (answer[1] == 0x80)
                 {
-                    byte nac = answer1[3];
+                    byte nac = answer[3];
                     // Bit 0 of byte 2 and byte 3 must match the request. Any difference fails the
                     // call after the configuration is updated.
-                    bool nad_fast = (answer1[2] & 0x01) == 1;
+                    bool nad_fast = (answer[2] & 0x01) == 1;
                     if (nac == Nac && nad_fast == fast)
                     {
                         ErrorCode = 0;
@@ -802,9 +802,9 @@ namespace GaldaTro.BootstrapLoader
                         ErrorCode = -1;
                     }
                 }
-                else if (answer1[1] == 0x81)
+                else if (answer[1] == 0x81)
                 {
-                    ErrorCode = (short)(answer1[2] * 256 + answer1[3]);
+                    ErrorCode = (short)(answer[2] * 256 + answer[3]);
                 }
                 else
                 {
@@ -842,17 +842,17 @@ namespace GaldaTro.BootstrapLoader
             CurrentState = XmcCommander.ScheduleState.executing;
             if (!WaitForSchedule(200))
                 return false;
-            byte[] answer1 = FGen.GetFrameData(1, 1);
-            if (answer1[1] == 0x80)
+            byte[] answer = FGen.GetFrameData(1, 1);
+            if (answer[1] == 0x80)
             {
                 // Byte 3 holds the NAC and bit 0 of byte 2 the fast flag. Nac stays 0xFF when no
                 // data answer arrives.
-                Nac = answer1[3];
-                fast = (answer1[2] & 0x1) == 0x01;
+                Nac = answer[3];
+                fast = (answer[2] & 0x1) == 0x01;
             }
-            else if (answer1[1] == 0x81)
+            else if (answer[1] == 0x81)
             {
-                ErrorCode = (short)(answer1[2] * 256 + answer1[3]);
+                ErrorCode = (short)(answer[2] * 256 + answer[3]);
             }
             else
             {

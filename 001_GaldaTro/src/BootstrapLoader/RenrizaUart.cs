@@ -615,19 +615,19 @@ namespace GaldaTro.BootstrapLoader
                     anz++)
                     frameLength += UartFGen.GetFrameLength(subscribers[startByte + anz]);
 
-                byte[] hd;
+                byte[] answer;
                 // anz is 0 only when the first frame of the group is 60 bytes or longer.
                 if (0 == anz)
                 {
                     frameLength = UartFGen.GetFrameLength(subscribers[startByte]);
                     anz = 1;
                     AppComponents.CommonDataViewModel.WaitForNextCommand();
-                    if (!Xc.GetUartLongFrame(subscribers[startByte], frameLength, out hd))
+                    if (!Xc.GetUartLongFrame(subscribers[startByte], frameLength, out answer))
                     {
                         LinAnswer = 0xcc;
                         return false;
                     }
-                    UartFGen.LoadFrameAnswer(subscribers[startByte], hd);
+                    UartFGen.LoadFrameAnswer(subscribers[startByte], answer);
                 }
                 else
                 {
@@ -635,13 +635,13 @@ namespace GaldaTro.BootstrapLoader
                     for (int i = 0; i < anz; i++)
                         subsc[i] = subscribers[startByte + i];
                     AppComponents.CommonDataViewModel.WaitForNextCommand();
-                    if (!Xc.GetUartFrames(subsc, out hd))
+                    if (!Xc.GetUartFrames(subsc, out answer))
                         return false;
                     // A missing or short answer fails the whole load, and GetScheduleState then
                     // reports erroneus.
-                    if ((null == hd) || (hd.Length < frameLength))
+                    if ((null == answer) || (answer.Length < frameLength))
                         return false;
-                    UartFGen.LoadGetFrameAnswer(subscribers[startByte], hd);
+                    UartFGen.LoadGetFrameAnswer(subscribers[startByte], answer);
                 }
                 startByte += anz;
             }

@@ -301,7 +301,7 @@ namespace GaldaTro.BootstrapLoader
             data = new byte[length];
 
             const int MaxWaitTime = 200;
-            const int LanAdjustTime = 230400;
+            const int ReferenceBaudrate = 230400;
             uint dataIndex = 0;
             // Subtraction binds tighter than &, so this is the relative address rounded down to
             // 128. For start = NvmStart + 0x1234, reading begins at 0x1200, and data[0] holds the
@@ -309,7 +309,7 @@ namespace GaldaTro.BootstrapLoader
             uint addr = start - RenrizaConfiguration.NvmStart & 0xFFFFFF80;
             // Integer division: 115200 baud waits 400 ms, 230400 waits 200 ms and 38400 waits 1200
             // ms. Baud rates above 230400 give 0, and a zero baud rate throws.
-            int waitTime = MaxWaitTime * (LanAdjustTime / RenrizaConfiguration.Baudrate);
+            int waitTime = MaxWaitTime * (ReferenceBaudrate / RenrizaConfiguration.Baudrate);
 
             ErrorCode = 0;
             // An error reply ends the read; its code is kept and decides the result.
@@ -1205,8 +1205,8 @@ namespace GaldaTro.BootstrapLoader
 
             uint readIndex = 0;
             BasicFrame.DelayTime delay = BasicFrame.DelayTime.Max50Ms;
-            BasicFrame.DelayTime delay2 = BasicFrame.DelayTime.NoDelay;
-            byte nad;
+            BasicFrame.DelayTime responseDelay = BasicFrame.DelayTime.NoDelay;
+            byte responseLength;
 
             // Delay per baud rate: 200 ms at 38400, 50 ms at 115200 and 20 ms at 230400. Any other
             // rate keeps 50 ms.
@@ -1222,14 +1222,14 @@ namespace GaldaTro.BootstrapLoader
                     break;
             }
 
-            nad = (byte)(AppComponents.RenrizaConfiguration.Baudrate == 38400 ? 0x83 : 0x82);
+            responseLength = (byte)(AppComponents.RenrizaConfiguration.Baudrate == 38400 ? 0x83 : 0x82);
             for (; readIndex < length; readIndex += MaxBytesForRead) {
                 uint readAddr = addr + readIndex;
                 // Every request asks for 0x80 = 128 bytes, so the last request reads a full page
                 // even if fewer bytes are needed. The address is used as given.
                 byte[] request = new byte[] { 0x06, 0x87, (byte)(readAddr >> 16), (byte)(readAddr >> 8), (byte)readAddr, 0x00, 0x80 };
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, request, delay, nad, false);
-                this.UartFGen.AddResponseFrame(delay2, nad, false);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, request, delay, responseLength, false);
+                this.UartFGen.AddResponseFrame(responseDelay, responseLength, false);
             }
 
             if (!this.Xc.InitUartSchedule(this.UartFGen.FrameCount)) {
@@ -1421,13 +1421,13 @@ namespace GaldaTro.BootstrapLoader
         /// Returns 0 when the marker pair is at bytes 0 and 1, 1 when it is at bytes 1 and 2, and 2
         /// when it is not found. Data must hold at least 3 bytes.
         /// </summary>
-        protected byte CalcOffset(byte[] data, byte f0, byte f1)
+        protected byte CalcOffset(byte[] data, byte marker0, byte marker1)
         {
-            if ((data[0] == f0) && (data[1] == f1)) {
+            if ((data[0] == marker0) && (data[1] == marker1)) {
                 return 0;
             }
 
-            if ((data[1] == f0) && (data[2] == f1)) {
+            if ((data[1] == marker0) && (data[2] == marker1)) {
                 return 1;
             }
 

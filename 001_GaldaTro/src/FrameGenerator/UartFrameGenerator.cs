@@ -156,7 +156,7 @@ namespace GaldaTro.FrameGenerator
         public byte[] GetSubscribers()
         {
             // One entry per subscriber, holding its list index as a byte, in ascending order.
-            byte[] list = new byte[UartFrames.Count(linFrame => linFrame.FType == BasicFrame.FrameType.Subscriber)];
+            byte[] list = new byte[UartFrames.Count(frame => frame.FType == BasicFrame.FrameType.Subscriber)];
             int j = 0;
 
             for (int n = 0; n < UartFrames.Count; n++)

@@ -53,12 +53,12 @@ namespace GaldaTro.Settings
             /// A missing attribute or a non-integer Value gives ID "" and Value 0. Such an entry
             /// matches no known ID, and LoadConfiguration skips it.
             /// </summary>
-            public Setting(XElement targetConfig) 
+            public Setting(XElement setting) 
             {
                 try
                 {
-                    ID = targetConfig.Attribute("ID").Value;
-                    Value = Int32.Parse(targetConfig.Attribute("Value").Value);
+                    ID = setting.Attribute("ID").Value;
+                    Value = Int32.Parse(setting.Attribute("Value").Value);
                 }
                 catch (Exception)
                 {

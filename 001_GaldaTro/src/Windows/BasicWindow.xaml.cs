@@ -129,13 +129,13 @@ namespace GaldaTro
 
         private void CheckReady()
         {
-            bool loc = buttonConnect.IsEnabled;
+            bool wasReady = buttonConnect.IsEnabled;
 
             buttonConnect.IsEnabled = AppComponents.RenrizaInterface.IsReady();
 
             // Version info is requested only when readiness goes from false to true, not on every
             // poll that finds it ready.
-            if (!loc && buttonConnect.IsEnabled)
+            if (!wasReady && buttonConnect.IsEnabled)
                 AppComponents.RenrizaInterface.GetVersionInfo();
         }
 
