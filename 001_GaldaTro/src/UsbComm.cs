@@ -98,9 +98,9 @@ namespace GaldaTro
         {
             _connected = false;
             _mtx = new System.Threading.Mutex(false);
-            VID = (ushort)(0x640);
+            VID = XmcCommander.EvtelorVid;
             PID = (ushort)(0x081);
-            _lastError = 0;
+            _lastError = UC_SUCCESS;
             EnableLog = false;
             // Overrides the 200 ms field initializer, so new instances start at 100 ms.
             _timeout = 100.0;
@@ -203,7 +203,7 @@ namespace GaldaTro
                 AppComponents.CommonDataViewModel.AddApplicationMessage("USB", "Close", AppComponents.MessageColorComment);
 
             // Closing while not connected therefore leaves a last error of zero.
-            _lastError = 0;
+            _lastError = UC_SUCCESS;
 
             if (_connected)
             {
@@ -338,7 +338,7 @@ namespace GaldaTro
             {
                 _lastError = UC_Write(data);
 
-                if (_lastError == 0 && EnableLog)
+                if (_lastError == UC_SUCCESS && EnableLog)
                 {
                     string log = data.Aggregate("Write - ", (current, b) => current + " " + b.ToString("X2"));
                     string name = CreateLogText(data);

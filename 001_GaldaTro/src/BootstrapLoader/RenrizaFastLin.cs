@@ -111,7 +111,7 @@ namespace GaldaTro.BootstrapLoader
                     LinAnswer = FGen.CheckSubscribers();
                     // Only an answer of 0x55 counts as success. Any other subscriber answer turns
                     // a finished schedule into an error.
-                    if (0x55 != LinAnswer)
+                    if (BasicFrame.LinAck != LinAnswer)
                         state = XmcCommander.ScheduleState.erroneus;
                     if (state != XmcCommander.ScheduleState.successful)
                         AppComponents.CommonDataViewModel.AddApplicationMessage("Fast-LIN", BasicFrame.GetAnswer(LinAnswer), AppComponents.MessageColorError);

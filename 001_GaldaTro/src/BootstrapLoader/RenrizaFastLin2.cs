@@ -48,7 +48,7 @@ namespace GaldaTro.BootstrapLoader
                 // The generator is reset so that FrameCount covers only this frame.
                 UartFGen.Reset();
                 UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher,
-                    new Byte[] { 0x02, 0x93, baudrateCfg },    // config TOPUTI.MODE
+                    new Byte[] { 0x02, CmdSetBaud, baudrateCfg },    // config TOPUTI.MODE
                     FrameGenerator.BasicFrame.DelayTime.Max10Ms, 1, false);
 
 

@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Windows;
 using System.Windows.Media;
+using GaldaTro.FrameGenerator;
 using GaldaTro.Settings;
 
 namespace GaldaTro.BootstrapLoader
@@ -70,11 +71,11 @@ namespace GaldaTro.BootstrapLoader
         {
             // 0x55 is the value this class keeps in LastErrorCode when nothing has failed. The
             // enter-bootloader methods rely on it being set here.
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             if (!IsConnected)
             {
                     // PID is set before Open. IsReady sets the same value.
-                    _xc.PID = 0xA10;
+                    _xc.PID = XmcCommander.RenrizaStickPid;
                 _xc.EnableLog = Verbose;
                 IsConnected = _xc.Open(1);
                 if (IsConnected)
@@ -216,7 +217,7 @@ namespace GaldaTro.BootstrapLoader
         {
             // PID is set on every call, even when already connected. Only when there is no session
             // is the commander asked whether it is ready.
-            _xc.PID = 0xA10;
+            _xc.PID = XmcCommander.RenrizaStickPid;
             if (IsConnected) return true;
             return _xc.IsReady();
         }
@@ -227,7 +228,7 @@ namespace GaldaTro.BootstrapLoader
         /// <returns></returns>
         public bool Disconnect()
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             // IsConnected is cleared before Close, so it is false even when Close reports failure.
             IsConnected = false;
             return _xc.Close();
@@ -260,7 +261,7 @@ namespace GaldaTro.BootstrapLoader
                             _lastCommandSuccess = true;
                             // A LinAnswer of 253 still counts as connected, but with protection
                             // active. For V2 normal LIN the same case is answered with 248.
-                            if (normalRenriza.LinAnswer == 253)
+                            if (normalRenriza.LinAnswer == BasicFrame.LinProtectionError)
                                 AppComponents.CommonDataViewModel.AddApplicationMessage("RENRIZA", "connected but protection is set", AppComponents.MessageColorInfo);
                         }
                         else
@@ -275,7 +276,7 @@ namespace GaldaTro.BootstrapLoader
                         if (fastRenriza.EnterBootLoader())
                         {
                             _lastCommandSuccess = true;
-                            if (fastRenriza.LinAnswer == 253)
+                            if (fastRenriza.LinAnswer == BasicFrame.LinProtectionError)
                                 AppComponents.CommonDataViewModel.AddApplicationMessage("RENRIZA", "connected but protection is set", AppComponents.MessageColorInfo);
                         }
                         else
@@ -302,7 +303,7 @@ namespace GaldaTro.BootstrapLoader
             // The V1 success paths never write LastErrorCode, so this test depends on Connect
             // having set it to 0x55 first. A failed handler whose answer differs from 0x55 is
             // reported as a connect error.
-            if (LastErrorCode != 0x55)
+            if (LastErrorCode != BasicFrame.LinAck)
                 AppComponents.CommonDataViewModel.AddApplicationMessage("RENRIZA", "cannot connect: " + errorText, AppComponents.MessageColorError);
             CheckError();
 
@@ -338,7 +339,7 @@ namespace GaldaTro.BootstrapLoader
                         if (normalRenriza.EnterBootLoader())
                         {
                             _lastCommandSuccess = true;
-                            if (normalRenriza.LinAnswer == 248)
+                            if (normalRenriza.LinAnswer == BasicFrame.LinProtectionError2)
                                 AppComponents.CommonDataViewModel.AddApplicationMessage("RENRIZA", "connected but protection is set", AppComponents.MessageColorInfo);
                         }
                         else
@@ -354,7 +355,7 @@ namespace GaldaTro.BootstrapLoader
                         if (fastRenriza.EnterBootLoader())
                         {
                             _lastCommandSuccess = true;
-                            if (fastRenriza.LinAnswer == 253)
+                            if (fastRenriza.LinAnswer == BasicFrame.LinProtectionError)
                                 AppComponents.CommonDataViewModel.AddApplicationMessage("RENRIZA", "connected but protection is set", AppComponents.MessageColorInfo);
                         }
                         else
@@ -394,7 +395,7 @@ namespace GaldaTro.BootstrapLoader
                         break;
                 }
             }
-            if (LastErrorCode != 0x55)
+            if (LastErrorCode != BasicFrame.LinAck)
                 AppComponents.CommonDataViewModel.AddApplicationMessage("RENRIZA", "cannot connect: " + errorText, AppComponents.MessageColorError);
             if (Success) LastErrorCode2 = 0;
             CheckError();
@@ -408,7 +409,7 @@ namespace GaldaTro.BootstrapLoader
         {
             // 0xEF remains only if the erase path below does not overwrite it. The erase helpers
             // reset it to 0x00 and later copy the handler's answer into it.
-            LastErrorCode = 0xEF;
+            LastErrorCode = BasicFrame.LinGenericError;
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
 
@@ -579,7 +580,7 @@ namespace GaldaTro.BootstrapLoader
         /// <param name="start">start address of flash page</param>
         public void Write(uint start, uint end, byte[] data)
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
 
@@ -650,7 +651,7 @@ namespace GaldaTro.BootstrapLoader
         /// </summary>
         public void Download()
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
 
@@ -705,7 +706,7 @@ namespace GaldaTro.BootstrapLoader
         /// <param name="data">128 bytes from settings, 50 added by TLE, 21 left and filled with 0xFF</param>
         public void WriteTp100Page(byte page, byte[] data)
         {
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             _lastCommandSuccess = false;
 
@@ -765,10 +766,10 @@ namespace GaldaTro.BootstrapLoader
                 {
                     // rx[0] answers the header frame and rx[1] the EOT frame, in the order of the
                     // ids in lin. Both must be 0x55.
-                    if (rx[0] == 0x55)
+                    if (rx[0] == BasicFrame.LinAck)
                     {
                         //success!
-                        if (rx[1] == 0x55)
+                        if (rx[1] == BasicFrame.LinAck)
                         {
                             _lastCommandSuccess = true;
                         }
@@ -827,7 +828,7 @@ namespace GaldaTro.BootstrapLoader
         public void Verify()
         {
             _lastCommandSuccess = false;
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             DateTime t0 = DateTime.Now;
             //single threading lock, program exit after deployment even if mutex not released:
@@ -884,7 +885,7 @@ namespace GaldaTro.BootstrapLoader
             // Both values are preset to the success state. Each verify mode below turns them to
             // failure when something does not match or cannot be read.
             _lastCommandSuccess = true;
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             switch (AppComponents.RenrizaConfiguration.VerifyMode)
             {
                 case Settings.TargetConfig.VerifyMode.PageCrc:
@@ -958,7 +959,7 @@ namespace GaldaTro.BootstrapLoader
                                     {
                                         crcFail = true;
                                         _lastCommandSuccess = false;
-                                        LastErrorCode = 0xC0;
+                                        LastErrorCode = BasicFrame.LinVerifyError;
                                         // An actual CRC of 0xFFFFFFFF is reported as a CRC the
                                         // chip could not compute, rather than as a mismatch.
                                         if (actualCheckSum[pageIndex] == 0xFFFFFFFF)
@@ -972,7 +973,7 @@ namespace GaldaTro.BootstrapLoader
                             else
                             {
                                 _lastCommandSuccess = false;
-                                LastErrorCode = 0xC0;
+                                LastErrorCode = BasicFrame.LinVerifyError;
                                 LogMessage("Verify", "cannot calculate flash CRC at 0x" + blockStart.ToString("X8"), AppComponents.MessageColorError);
                                 break;
                             }
@@ -996,7 +997,7 @@ namespace GaldaTro.BootstrapLoader
                     else
                     {
                         _lastCommandSuccess = false;
-                        LastErrorCode = 0xC0;
+                        LastErrorCode = BasicFrame.LinVerifyError;
                         if (actualCRC == 0xFFFFFFFF)
                             LogMessage("Verify", "cannot calculate flash CRC", AppComponents.MessageColorError);
                         else
@@ -1049,7 +1050,7 @@ namespace GaldaTro.BootstrapLoader
                             if (expected[index] != flash[index])
                             {
                                 _lastCommandSuccess = false;
-                                LastErrorCode = 0xC0;
+                                LastErrorCode = BasicFrame.LinVerifyError;
                                 LogMessage("Verify", "verify error at 0x" + (addr + index).ToString("X8") + " hex file 0x" + expected[index].ToString("x2") + "!= NVM 0x" + flash[index].ToString("X2"), AppComponents.MessageColorError);
                                 // Because of the post-increment, the inner loop stops at the 18th
                                 // mismatch. The check after each chunk ends verification once the
@@ -1083,10 +1084,10 @@ namespace GaldaTro.BootstrapLoader
             // the lock or touching the chip.
             if (AppComponents.RenrizaConfiguration.Protocol != RenrizaProtocol.V1)
             {
-                LastErrorCode = 0xEF;
+                LastErrorCode = BasicFrame.LinGenericError;
                 return;
             }
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             //single threading lock, program exit after deployment even if mutex not released:
             //renriza file is fed by another call of this function
@@ -1115,10 +1116,10 @@ namespace GaldaTro.BootstrapLoader
             _lastCommandSuccess = false;
             if (AppComponents.RenrizaConfiguration.Protocol != RenrizaProtocol.V2)
             {
-                LastErrorCode = 0xEF;
+                LastErrorCode = BasicFrame.LinGenericError;
                 return;
             }
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             AppComponents.SetProgressValue(0);
             //single threading lock, program exit after deployment even if mutex not released:
             //renriza file is fed by another call of this function
@@ -1179,7 +1180,7 @@ namespace GaldaTro.BootstrapLoader
         {
             data = null;
             _lastCommandSuccess = false;
-            LastErrorCode = 0xF7;
+            LastErrorCode = BasicFrame.LinTimeout;
             // The range is inclusive, must lie in NVM, and must start on a 128-byte boundary. This
             // check runs before the lock is taken, so the early return needs no Release.
             if (!AppComponents.RenrizaConfiguration.IsInNvm(start, end) || (start & 0x7F) != 0)
@@ -1219,7 +1220,7 @@ namespace GaldaTro.BootstrapLoader
             if (renriza.ReadNvm(start, count, out data, true))
             {
                 _lastCommandSuccess = true;
-                LastErrorCode = 0x55;
+                LastErrorCode = BasicFrame.LinAck;
             }
             else
             {
@@ -1235,7 +1236,7 @@ namespace GaldaTro.BootstrapLoader
         {
             LogMessage("RENRIZA read out", "file " + fileName, AppComponents.MessageColorInfo);
             DateTime t0 = DateTime.Now;
-            LastErrorCode = 0xF7;
+            LastErrorCode = BasicFrame.LinTimeout;
             // The buffer covers the inclusive range, end - start + 1 bytes.
             byte[] data = new byte[end - start + 1];
             int index = 0;
@@ -1284,7 +1285,7 @@ namespace GaldaTro.BootstrapLoader
         {
             data = null;
             _lastCommandSuccess = false;
-            LastErrorCode = 0x55;
+            LastErrorCode = BasicFrame.LinAck;
             // LastErrorCode2 stays -1 unless the handler reports.
             LastErrorCode2 = -1;
 
@@ -1298,7 +1299,7 @@ namespace GaldaTro.BootstrapLoader
             if(AppComponents.RenrizaConfiguration.Protocol == RenrizaProtocol.V1 && AppComponents.RenrizaConfiguration.ConnectionMode == ConnectionMode.NormalLIN)
             {
                 LogMessage("Upload", "100TP is not available in LIN mode!", AppComponents.MessageColorError);
-                LastErrorCode = 0xEF;
+                LastErrorCode = BasicFrame.LinGenericError;
                 Release();
                 return;
             }
@@ -1361,7 +1362,7 @@ namespace GaldaTro.BootstrapLoader
             {
                 _lastCommandSuccess = renriza.WaitForSchedule(200);
             }
-            LastErrorCode = _lastCommandSuccess ? (ushort)0x55 : renriza.LinAnswer;
+            LastErrorCode = _lastCommandSuccess ? BasicFrame.LinAck : renriza.LinAnswer;
             LastErrorCode2 = renriza.ErrorCode;
             return _lastCommandSuccess;
         }
@@ -1377,7 +1378,7 @@ namespace GaldaTro.BootstrapLoader
             {
                 _lastCommandSuccess = renriza.WaitForSchedule(200);
             }
-            LastErrorCode = _lastCommandSuccess ? (ushort)0x55 : renriza.LinAnswer;
+            LastErrorCode = _lastCommandSuccess ? BasicFrame.LinAck : renriza.LinAnswer;
             LastErrorCode2 = renriza.ErrorCode;
             return _lastCommandSuccess;
         }
@@ -2007,7 +2008,7 @@ namespace GaldaTro.BootstrapLoader
             // Only this one LastError value from the commander marks the link as lost; every other
             // error leaves IsConnected as it is. Once IsConnected is false, the next Connect opens
             // the interface again.
-            if(_xc.LastError == 0xFFFF0000)
+            if(_xc.LastError == UsbComm.UC_FATAL_ERROR)
             {
                 IsConnected = false;
             }

@@ -258,10 +258,10 @@ namespace GaldaTro.BootstrapLoader
 				// connection counts as made.
 				if (LinAnswer == 0)
 					LinAnswer = 204;
-				else if (LinAnswer == 253)
+				else if (LinAnswer == BasicFrame.LinProtectionError)
 				{
 					Trace.WriteLine("EnterBootLoader: protection error");
-					LinAnswer = 85;
+					LinAnswer = BasicFrame.LinAck;
 					res = true;
 				}
 			}
@@ -480,7 +480,7 @@ namespace GaldaTro.BootstrapLoader
 						// 247 is set only when no earlier answer code is stored, so a more
 						// specific code is kept.
 						if (LinAnswer == 0)
-							LinAnswer = 247;
+							LinAnswer = BasicFrame.LinTimeout;
 						break;
 				}
 			}
@@ -521,7 +521,7 @@ namespace GaldaTro.BootstrapLoader
 			if (st == XmcCommander.ScheduleState.successful)
 			{
 				LinAnswer = FGen.CheckSubscribers();
-				if (85 != LinAnswer)
+				if (BasicFrame.LinAck != LinAnswer)
 				{
 					CurrentState = XmcCommander.ScheduleState.erroneus;
 					st = CurrentState;
@@ -595,10 +595,10 @@ namespace GaldaTro.BootstrapLoader
 			if (Xc.GetLinFrames(ids, out byte[] ans))
 			{
 				LinAnswer = ans[0];
-				if (85 == LinAnswer)
+				if (BasicFrame.LinAck == LinAnswer)
 				{
 					LinAnswer = ans[7];
-					if (85 == LinAnswer)
+					if (BasicFrame.LinAck == LinAnswer)
 						res = true;
 				}
 				else

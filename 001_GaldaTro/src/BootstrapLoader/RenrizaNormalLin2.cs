@@ -256,7 +256,7 @@ namespace GaldaTro.BootstrapLoader
                 for (n = 0; n <= 25; n++)
                 {
                     buf = FGen.GetFrameData(1 + n, 1);
-                    if ((buf == null) || (buf[1] != DataFrame && buf[1] != 0x80))
+                    if ((buf == null) || (buf[1] != DataFrame && buf[1] != CmdEot))
                         return false; // Si ce n'est pas une frame de données ou de fin on sort */
                     for (int i = 0; i < (buf[0] - 1); i++)
                     {
@@ -324,7 +324,7 @@ namespace GaldaTro.BootstrapLoader
             for (int n = 0; n <= 25; n++)
             {
                 var frame = FGen.GetFrameData(1 + n, 1);
-                if (frame == null || (frame[1] != DataFrame && frame[1] != 0x80))
+                if (frame == null || (frame[1] != DataFrame && frame[1] != CmdEot))
                     return false;
                 for (int i = 0; i < frame[0] - 1; i++)
                 {
@@ -350,7 +350,7 @@ namespace GaldaTro.BootstrapLoader
                 var frame = new byte[7];
                 Array.Copy(data, 5 * n, frame, 2, 5);
                 frame[0] = 6;
-                frame[1] = (byte)0;
+                frame[1] = DataFrame;
                 FGen.AddFrame(BasicFrame.FrameType.Publisher, frame, BasicFrame.DelayTime.Max1Ms, false);
             }
             var frame1 = new byte[7];
@@ -358,7 +358,7 @@ namespace GaldaTro.BootstrapLoader
             // single subscriber frame for the answer.
             Array.Copy(data, 125, frame1, 2, 1);
             frame1[0] = 6;
-            frame1[1] = (byte)0x80;
+            frame1[1] = CmdEot;
             FGen.AddFrame(BasicFrame.FrameType.Publisher, frame1, BasicFrame.DelayTime.Max10Ms, false);
             FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max10Ms, true);
 
@@ -399,7 +399,7 @@ namespace GaldaTro.BootstrapLoader
 
         public override bool WriteRam(uint start, byte[] data, bool eot)
         {
-            return Download(start, data, 0x02, false);
+            return Download(start, data, CmdRamWrite, false);
         }
 
         public override bool Run(bool inNvm)
@@ -515,14 +515,14 @@ namespace GaldaTro.BootstrapLoader
                 if (answer == null || answer[0] != 3 || answer[1] != 0x80)
                 {
                     if (answer[0] == 3 && answer[1] == AckResponse && answer[2] == 0xff && answer[3] == 0xf8)
-                        LinAnswer = 0xf8;
+                        LinAnswer = BasicFrame.LinProtectionError2;
                     else
                         status = false;
                 }
             }
             // 0xF7 is set only when no more specific answer was recorded.
             if (!status && LinAnswer == 0)
-                LinAnswer = 0xf7;   // TIMEOUT
+                LinAnswer = BasicFrame.LinTimeout;   // TIMEOUT
             return status;
         }
 
@@ -568,7 +568,7 @@ namespace GaldaTro.BootstrapLoader
                         break;
                     case XmcCommander.ScheduleState.erroneus:
                         if (LinAnswer == 0)
-                            LinAnswer = 0xf7;   // TIMEOUT
+                            LinAnswer = BasicFrame.LinTimeout;   // TIMEOUT
                         break;
                 }
             }
@@ -626,7 +626,7 @@ namespace GaldaTro.BootstrapLoader
                 }
                 else
                 {
-                    LinAnswer = 0x55;
+                    LinAnswer = BasicFrame.LinAck;
                 }
             }
             return CurrentState == XmcCommander.ScheduleState.successful;
@@ -666,7 +666,7 @@ namespace GaldaTro.BootstrapLoader
                 Nad = answer[2];
                 ErrorCode = 0;
             }
-            else if (answer[1] == 0x81)
+            else if (answer[1] == AckResponse)
             {
                 // The acknowledgement code is a big-endian 16-bit value read as signed. Bytes 0xFF
                 // 0xF8 give -8, and only 0x00 0x00 counts as success.
@@ -733,7 +733,7 @@ namespace GaldaTro.BootstrapLoader
                         ErrorCode = -1;
                     }
                 }
-                else if (answer[1] == 0x81)
+                else if (answer[1] == AckResponse)
                 {
                     ErrorCode = (short)(answer[2] * 256 + answer[3]);
                 }
@@ -774,7 +774,7 @@ namespace GaldaTro.BootstrapLoader
             if (!WaitForSchedule(200))
                 return false;
             byte[] answer = FGen.GetFrameData(1, 1);
-            if (answer[1] == 0x81)
+            if (answer[1] == AckResponse)
             {
                 ErrorCode = (short)(answer[2] * 256 + answer[3]);
             }
@@ -802,7 +802,7 @@ namespace GaldaTro.BootstrapLoader
                         ErrorCode = -1;
                     }
                 }
-                else if (answer[1] == 0x81)
+                else if (answer[1] == AckResponse)
                 {
                     ErrorCode = (short)(answer[2] * 256 + answer[3]);
                 }
@@ -821,7 +821,7 @@ namespace GaldaTro.BootstrapLoader
             Nac = 0xff;
             fast = false;
             ErrorCode = 0;
-            LinAnswer = 0x55;
+            LinAnswer = BasicFrame.LinAck;
             FGen.Reset();
             LinAnswer = 0;
             FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 6, CmdOptionGet, 0, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max20Ms, false);
@@ -850,7 +850,7 @@ namespace GaldaTro.BootstrapLoader
                 Nac = answer[3];
                 fast = (answer[2] & 0x1) == 0x01;
             }
-            else if (answer[1] == 0x81)
+            else if (answer[1] == AckResponse)
             {
                 ErrorCode = (short)(answer[2] * 256 + answer[3]);
             }
@@ -869,7 +869,7 @@ namespace GaldaTro.BootstrapLoader
             // becomes 0xF8. WaitForSchedule uses 0x55 as its success value, so an error that would
             // map onto 0x55 is moved to 0x54 to keep the two apart.
             LinAnswer = (byte)(-ErrorCode);
-            if (LinAnswer == 0x55)
+            if (LinAnswer == BasicFrame.LinAck)
                 LinAnswer--;
         }
 
@@ -1050,8 +1050,8 @@ namespace GaldaTro.BootstrapLoader
             if (!status)
             {
                 if (LinAnswer == 0)
-                    LinAnswer = 0xf7;   // TIMEOUT
-                else if (LinAnswer == 0xf8)
+                    LinAnswer = BasicFrame.LinTimeout;   // TIMEOUT
+                else if (LinAnswer == BasicFrame.LinProtectionError2)
                 {
                     // LIN SLAVE Reports "Error: protection active, incorrect LIN pass phrase, upload not possible"
                     // => LIN Init OK, but LIN phrase error. Trace error, but do not fail (for other command that doesn't need LIN pass phrase)

@@ -785,7 +785,7 @@ namespace GaldaTro.BootstrapLoader
                     if (0x31 == (cmdErr  & 0xff))
                         LinAnswer = (byte)(cmdErr >> 8);
                     else
-                        LinAnswer = 0xf7;
+                        LinAnswer = BasicFrame.LinTimeout;
                     return false;
                 }
 
@@ -821,7 +821,7 @@ namespace GaldaTro.BootstrapLoader
                 if (0x31 == (cmdErr & 0xff))
                     LinAnswer = (byte)(cmdErr >> 8);
                 else
-                    LinAnswer = 0xf7;
+                    LinAnswer = BasicFrame.LinTimeout;
                 return false;
             }
 

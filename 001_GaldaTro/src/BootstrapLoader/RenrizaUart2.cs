@@ -48,7 +48,7 @@ namespace GaldaTro.BootstrapLoader
             this.UartFGen.Reset();
             // The last byte selects the erase unit. EraseRange uses 0x00 for a 128-byte page and
             // 0x01 for a 4096-byte block; 0x02 is used only here, with relative address 0.
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, 0x88, 0x00, 0x00, 0x00, 0x02 }, BasicFrame.DelayTime.Max200Ms, 4, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, CmdNvmErase, 0x00, 0x00, 0x00, 0x02 }, BasicFrame.DelayTime.Max200Ms, 4, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.NoDelay, 4);
 
             CommonDataViewModel.WaitForNextCommand();
@@ -96,7 +96,7 @@ namespace GaldaTro.BootstrapLoader
             while ((addr & 0xFFF) != 0) {
                 // Addresses go out relative to NvmStart as 24 bits, high byte first.
                 uint relativeAddress = addr - RenrizaConfiguration.NvmStart;
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, 0x88, (byte)(relativeAddress >> 16), (byte)(relativeAddress >> 8), (byte)relativeAddress, 0x00 }, BasicFrame.DelayTime.Max10Ms, 4, false);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, CmdNvmErase, (byte)(relativeAddress >> 16), (byte)(relativeAddress >> 8), (byte)relativeAddress, 0x00 }, BasicFrame.DelayTime.Max10Ms, 4, false);
                 this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.NoDelay, 4);
 
                 addr += 128;
@@ -109,7 +109,7 @@ namespace GaldaTro.BootstrapLoader
             // and 0x2000. The tail loop adds nothing because 0x3000 + 127 > 0x3000.
             while (addr + 4096 - 1 <= end) {
                 uint relativeAddress = addr - RenrizaConfiguration.NvmStart;
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, 0x88, (byte)(relativeAddress >> 16), (byte)(relativeAddress >> 8), (byte)relativeAddress, 0x01 }, BasicFrame.DelayTime.Max200Ms, 4, false);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, CmdNvmErase, (byte)(relativeAddress >> 16), (byte)(relativeAddress >> 8), (byte)relativeAddress, 0x01 }, BasicFrame.DelayTime.Max200Ms, 4, false);
                 this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.NoDelay, 4);
 
                 addr += 4096;
@@ -118,7 +118,7 @@ namespace GaldaTro.BootstrapLoader
             // Pages left over after the last whole block.
             while (addr + 128 - 1 <= end) {
                 uint relativeAddress = addr - RenrizaConfiguration.NvmStart;
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, 0x88, (byte)(relativeAddress >> 16), (byte)(relativeAddress >> 8), (byte)relativeAddress, 0x00 }, BasicFrame.DelayTime.Max10Ms, 4, false);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 5, CmdNvmErase, (byte)(relativeAddress >> 16), (byte)(relativeAddress >> 8), (byte)relativeAddress, 0x00 }, BasicFrame.DelayTime.Max10Ms, 4, false);
                 this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.NoDelay, 4);
 
                 addr += 128;
@@ -225,7 +225,7 @@ namespace GaldaTro.BootstrapLoader
             nvmCrcs = new uint[crcs.Length];
             for (int i = 0; i < crcs.Length; i++) {
                 byte[] read = this.UartFGen.GetFrameData(2*i+1, 1);
-                if ((read[0] == 3) && (read[1] == 0x81) && (read[2] == 0x00) && (read[3] == 0x00)) {
+                if ((read[0] == 3) && (read[1] == AckResponse) && (read[2] == 0x00) && (read[3] == 0x00)) {
                     nvmCrcs[i] = crcs[i];
                 } else {
                     nvmCrcs[i] = uint.MaxValue;
@@ -282,7 +282,7 @@ namespace GaldaTro.BootstrapLoader
 
             // The request is at index 0 and its reply at index 1.
             byte[] read = this.UartFGen.GetFrameData(1, 1);
-            if ((read[0] == 3) && (read[1] == 0x81) && (read[2] == 0x00) && (read[3] == 0x00)) {
+            if ((read[0] == 3) && (read[1] == AckResponse) && (read[2] == 0x00) && (read[3] == 0x00)) {
                 nvmCrc = expectedCrc;
             }
             return nvmCrc == expectedCrc;
@@ -311,7 +311,7 @@ namespace GaldaTro.BootstrapLoader
             // ms. Baud rates above 230400 give 0, and a zero baud rate throws.
             int waitTime = MaxWaitTime * (ReferenceBaudrate / RenrizaConfiguration.Baudrate);
 
-            ErrorCode = 0;
+            ErrorCode = ErrorSucceed;
             // An error reply ends the read; its code is kept and decides the result.
             while ((dataIndex < length) && (ErrorCode == ErrorSucceed)) {
                 if (!silent) {
@@ -346,11 +346,11 @@ namespace GaldaTro.BootstrapLoader
                     } else {
                         // Otherwise a 0x03, 0x81 marker carries a 16-bit error code, high byte
                         // first. With no marker at all the code is -1.
-                        offset = CalcOffset(response, 0x03, 0x81);
+                        offset = CalcOffset(response, 0x03, AckResponse);
                         if (offset < 2) {
                             ErrorCode = (short)(response[2 + offset] * 256 + response[3 + offset]);
                         } else {
-                            ErrorCode = -1;
+                            ErrorCode = ErrorDefault;
                         }
 
                         // Leaves this chunk, and the outer loop stops on the error code.
@@ -399,11 +399,11 @@ namespace GaldaTro.BootstrapLoader
 
                 ErrorCode = ErrorSucceed;
             } else {
-                offset = CalcOffset(response, 0x03, 0x81);
+                offset = CalcOffset(response, 0x03, AckResponse);
                 if (offset < 2) {
                     ErrorCode = (short)(response[2 + offset] * 256 + response[3 + offset]);
                 } else {
-                    ErrorCode = -1;
+                    ErrorCode = ErrorDefault;
                 }
             }
 
@@ -498,9 +498,9 @@ namespace GaldaTro.BootstrapLoader
             if (inNvm) {
                 // 0x86 starts at NvmOffset and 0x83 at RamOffset, as 24 bits, high byte first. No
                 // response frame is added, so nothing is checked afterwards.
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x04, 0x86, (byte)(NvmOffset >> 16), (byte)(NvmOffset >> 8), (byte)NvmOffset }, BasicFrame.DelayTime.Max10Ms, 1, false);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x04, CmdNvmExec, (byte)(NvmOffset >> 16), (byte)(NvmOffset >> 8), (byte)NvmOffset }, BasicFrame.DelayTime.Max10Ms, 1, false);
             } else {
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x04, 0x83, (byte)(RamOffset >> 16), (byte)(RamOffset >> 8), (byte)RamOffset }, BasicFrame.DelayTime.Max10Ms, 1, false);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x04, CmdRamExec, (byte)(RamOffset >> 16), (byte)(RamOffset >> 8), (byte)RamOffset }, BasicFrame.DelayTime.Max10Ms, 1, false);
             }
 
             CommonDataViewModel.WaitForNextCommand();
@@ -566,12 +566,12 @@ namespace GaldaTro.BootstrapLoader
                     // Bytes 2 to 5 are bits 0 to 31, high byte first. The last byte is bits 33 to
                     // 34 shifted to positions 1 to 2, plus bit 38 as bit 0. For pw = 0x4212345678
                     // the frame is 06 89 12 34 56 78 03.
-                    this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x06, 0x89, (byte)((pw >> 24) & 0xFF), (byte)((pw >> 16) & 0xFF), (byte)((pw >> 8) & 0xFF), (byte)(pw & 0xFF), (byte)(((pw >> 32) & 0x06) | ((pw >> 38) & 0x01)) }, BasicFrame.DelayTime.Max200Ms, 4, false);
+                    this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x06, CmdNvmProt, (byte)((pw >> 24) & 0xFF), (byte)((pw >> 16) & 0xFF), (byte)((pw >> 8) & 0xFF), (byte)(pw & 0xFF), (byte)(((pw >> 32) & 0x06) | ((pw >> 38) & 0x01)) }, BasicFrame.DelayTime.Max200Ms, 4, false);
                 } else {
-                    this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x06, 0x98, (byte)((pw >> 24) & 0x3F), (byte)((pw >> 16) & 0xFF), (byte)((pw >> 8) & 0xFF), (byte)(pw & 0xFF), (byte)(((pw >> 32) & 0x06)) }, BasicFrame.DelayTime.Max200Ms, 4, false);
+                    this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x06, CmdPrepareReflash, (byte)((pw >> 24) & 0x3F), (byte)((pw >> 16) & 0xFF), (byte)((pw >> 8) & 0xFF), (byte)(pw & 0xFF), (byte)(((pw >> 32) & 0x06)) }, BasicFrame.DelayTime.Max200Ms, 4, false);
                 }
             } else {
-                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x06, 0x89, (byte)((pw >> 24) & 0xFF), (byte)((pw >> 16) & 0xFF), (byte)((pw >> 8) & 0xFF), (byte)(pw & 0xFF), (byte)(((pw >> 32) & 0x06) | ((pw >> 38) & 0x01)) }, BasicFrame.DelayTime.Max200Ms, 4, false);
+                this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x06, CmdNvmProt, (byte)((pw >> 24) & 0xFF), (byte)((pw >> 16) & 0xFF), (byte)((pw >> 8) & 0xFF), (byte)(pw & 0xFF), (byte)(((pw >> 32) & 0x06) | ((pw >> 38) & 0x01)) }, BasicFrame.DelayTime.Max200Ms, 4, false);
             }
 
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.NoDelay, 4);
@@ -649,7 +649,7 @@ namespace GaldaTro.BootstrapLoader
             }
 
             // NAD
-            byte[] request = new byte[] { 0x01, 0x92 };
+            byte[] request = new byte[] { 0x01, CmdNadGet };
             this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, request, BasicFrame.DelayTime.Max1Ms, 4, false);
             // The subscriber frame is prefilled with 0xCC; if any byte differs afterwards, an
             // answer was received.
@@ -869,7 +869,7 @@ namespace GaldaTro.BootstrapLoader
             LinAnswer = 0x00;
             ErrorCode = ErrorDefault;
             // Four bytes as in SetNad's read-back, so a 0x81 error reply fits with its code.
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, 0x92 }, BasicFrame.DelayTime.Max1Ms, 4, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, CmdNadGet }, BasicFrame.DelayTime.Max1Ms, 4, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 4, false);
 
             CommonDataViewModel.WaitForNextCommand();
@@ -902,10 +902,10 @@ namespace GaldaTro.BootstrapLoader
             if (response[1] == 0x80) {
                 Nad = response[2];
                 ErrorCode = ErrorSucceed;
-            } else if (response[1] == 0x81) {
+            } else if (response[1] == AckResponse) {
                 ErrorCode = (short)(response[2] * 256 + response[3]);
             } else {
-                ErrorCode = -1;
+                ErrorCode = ErrorDefault;
             }
 
             SetLinAnswer();
@@ -919,9 +919,9 @@ namespace GaldaTro.BootstrapLoader
             LinAnswer = 0x00;
             // The new NAD is set with 0x91, then read back with 0x92 in the same schedule. The
             // replies are at indices 1 and 3.
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x02, 0x91, Nad }, BasicFrame.DelayTime.Max10Ms, 4, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x02, CmdNadSet, Nad }, BasicFrame.DelayTime.Max10Ms, 4, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 4);
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, 0x92 }, BasicFrame.DelayTime.Max1Ms, 4, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, CmdNadGet }, BasicFrame.DelayTime.Max1Ms, 4, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 4, false);
 
             CommonDataViewModel.WaitForNextCommand();
@@ -951,10 +951,10 @@ namespace GaldaTro.BootstrapLoader
             byte[] response = this.UartFGen.GetFrameData(1, 1);
             // The set command's acknowledgement is itself a 0x81 reply whose code must equal
             // ErrorSucceed.
-            if (response[1] == 0x81) {
+            if (response[1] == AckResponse) {
                 ErrorCode = (short)(response[2] * 256 + response[3]);
             } else {
-                ErrorCode = -1;
+                ErrorCode = ErrorDefault;
             }
 
             if (ErrorCode == ErrorSucceed) {
@@ -962,12 +962,12 @@ namespace GaldaTro.BootstrapLoader
                 if (response[1] == 0x80) {
                     // The read-back must report the NAD just written.
                     if (response[2] != Nad) {
-                        ErrorCode = -1;
+                        ErrorCode = ErrorDefault;
                     }
-                } else if (response[1] == 0x81) {
+                } else if (response[1] == AckResponse) {
                     ErrorCode = (short)(response[2] * 256 + response[3]);
                 } else {
-                    ErrorCode = -1;
+                    ErrorCode = ErrorDefault;
                 }
             }
 
@@ -982,9 +982,9 @@ namespace GaldaTro.BootstrapLoader
             LinAnswer = 0x00;
             // Byte 2 is the fast flag (1 or 0) and byte 3 the NAC. The 0x90 read-back follows in
             // the same schedule.
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x03, 0x8F, (byte)(fast ? 1 : 0), Nac }, BasicFrame.DelayTime.Max50Ms, 4, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x03, CmdOptionSet, (byte)(fast ? 1 : 0), Nac }, BasicFrame.DelayTime.Max50Ms, 4, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max20Ms, 4);
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, 0x90 }, BasicFrame.DelayTime.Max1Ms, 4, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, CmdOptionGet }, BasicFrame.DelayTime.Max1Ms, 4, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 4, false);
 
             CommonDataViewModel.WaitForNextCommand();
@@ -1014,10 +1014,10 @@ namespace GaldaTro.BootstrapLoader
             }
 
             byte[] response = this.UartFGen.GetFrameData(1, 1);
-            if (response[1] == 0x81) {
+            if (response[1] == AckResponse) {
                 ErrorCode = (short)(response[2] * 256 + response[3]);
             } else {
-                ErrorCode = -1;
+                ErrorCode = ErrorDefault;
             }
 
             if (ErrorCode == ErrorSucceed) {
@@ -1034,12 +1034,12 @@ namespace GaldaTro.BootstrapLoader
                         // fast setting read back in RenrizaInterfaceFast, and the call fails.
                         AppComponents.RenrizaConfiguration.Nac = realNac;
                         AppComponents.RenrizaConfiguration.RenrizaInterfaceFast = realFast;
-                        ErrorCode = -1;
+                        ErrorCode = ErrorDefault;
                     }
-                } else if (response[1] == 0x81) {
+                } else if (response[1] == AckResponse) {
                     ErrorCode = (short)(response[2] * 256 + response[3]);
                 } else {
-                    ErrorCode = -1;
+                    ErrorCode = ErrorDefault;
                 }
             }
 
@@ -1053,12 +1053,12 @@ namespace GaldaTro.BootstrapLoader
             Nac = 0xFF;
             fast = false;
             ErrorCode = ErrorSucceed;
-            LinAnswer = 0x55;
+            LinAnswer = BasicFrame.LinAck;
 
             this.UartFGen.Reset();
 
             LinAnswer = 0x00;
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, 0x90 }, BasicFrame.DelayTime.Max1Ms, 4, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x01, CmdOptionGet }, BasicFrame.DelayTime.Max1Ms, 4, false);
             this.UartFGen.AddResponseFrame(BasicFrame.DelayTime.Max1Ms, 4, false);
 
             CommonDataViewModel.WaitForNextCommand();
@@ -1091,10 +1091,10 @@ namespace GaldaTro.BootstrapLoader
             if (response[1] == 0x80) {
                 Nac = response[3];
                 fast = (response[2] & 0x01) == 0x01;
-            } else if (response[1] == 0x81) {
+            } else if (response[1] == AckResponse) {
                 ErrorCode = (short)(response[2] * 256 + response[3]);
             } else {
-                ErrorCode = -1;
+                ErrorCode = ErrorDefault;
             }
 
             SetLinAnswer();
@@ -1175,7 +1175,7 @@ namespace GaldaTro.BootstrapLoader
                     if ((lastError & 0xFF) == 0x31) {
                         this.LinAnswer = (byte)(lastError >> 8);
                     } else {
-                        this.LinAnswer = 0xF7;
+                        this.LinAnswer = BasicFrame.LinTimeout;
                     }
 
                     return false;
@@ -1227,7 +1227,7 @@ namespace GaldaTro.BootstrapLoader
                 uint readAddr = addr + readIndex;
                 // Every request asks for 0x80 = 128 bytes, so the last request reads a full page
                 // even if fewer bytes are needed. The address is used as given.
-                byte[] request = new byte[] { 0x06, 0x87, (byte)(readAddr >> 16), (byte)(readAddr >> 8), (byte)readAddr, 0x00, 0x80 };
+                byte[] request = new byte[] { 0x06, CmdNvmRead, (byte)(readAddr >> 16), (byte)(readAddr >> 8), (byte)readAddr, 0x00, 0x80 };
                 this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, request, delay, responseLength, false);
                 this.UartFGen.AddResponseFrame(responseDelay, responseLength, false);
             }
@@ -1282,7 +1282,7 @@ namespace GaldaTro.BootstrapLoader
             // bytes at start + 128.
             byte size = data.Length > 128 ? (byte)128 : (byte)data.Length;
             this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 
-                0x06, 0x02, (byte)(start >> 16), (byte)(start >> 8), (byte)start, 0x00, size }, BasicFrame.DelayTime.NoDelay, false);
+                0x06, CmdRamWrite, (byte)(start >> 16), (byte)(start >> 8), (byte)start, 0x00, size }, BasicFrame.DelayTime.NoDelay, false);
 
             byte[] send = new byte[size + 2];
             for (int i = 0; i < size; i++) {
@@ -1300,7 +1300,7 @@ namespace GaldaTro.BootstrapLoader
                 start += size;
                 size = (byte)(data.Length - size);
                 this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 
-                    0x06, 0x02, (byte)(start >> 16), (byte)(start >> 8), (byte)start, 0x00, (byte)size }, BasicFrame.DelayTime.NoDelay, false);
+                    0x06, CmdRamWrite, (byte)(start >> 16), (byte)(start >> 8), (byte)start, 0x00, (byte)size }, BasicFrame.DelayTime.NoDelay, false);
 
                 send = new byte[size + 2];
                 for (int i = 0; i < data.Length - 128; i++) {
@@ -1369,7 +1369,7 @@ namespace GaldaTro.BootstrapLoader
 
             // 0x7E requests 126 bytes, a full OTP page.
             this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 
-                0x06, 0x8E, page, 0x00, 0x00, 0x00, 0x7E }, BasicFrame.DelayTime.NoDelay, 0x81, false);
+                0x06, Cmd100TpRead, page, 0x00, 0x00, 0x00, 0x7E }, BasicFrame.DelayTime.NoDelay, 0x81, false);
             // 129 bytes leave room for the 2-byte marker, the 126 data bytes and a one-byte shift
             // of the reply start.
             this.UartFGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[129], BasicFrame.DelayTime.Max10Ms);
@@ -1405,7 +1405,7 @@ namespace GaldaTro.BootstrapLoader
                     OutData[i] = response[2 + i + offset];
                 }
             } else if (offset == 2) {
-                offset = CalcOffset(response, 0x03, 0x81);
+                offset = CalcOffset(response, 0x03, AckResponse);
                 if (offset < 2) {
                     ErrorCode = (short)(response[2 + offset] * 256 + response[3 + offset]);
                 } else {
@@ -1456,7 +1456,7 @@ namespace GaldaTro.BootstrapLoader
             this.UartFGen.Reset();
             // Command 0x0D with the page (0-based after the decrement) and the data length. Then
             // come the data frame and a 4-byte response slot at index 2.
-            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x06, 0x0D, page, 0x00, 0x00, 0x00, (byte)data.Length }, BasicFrame.DelayTime.NoDelay, false);
+            this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 0x06, Cmd100TpWrite, page, 0x00, 0x00, 0x00, (byte)data.Length }, BasicFrame.DelayTime.NoDelay, false);
             var command = new byte[data.Length + 2];
             for (int i = 0; i < data.Length; i++) {
                 command[2 + i] = data[i];
@@ -1501,11 +1501,11 @@ namespace GaldaTro.BootstrapLoader
                 byte[] response = this.UartFGen.GetFrameData(2, 1);
                 // The response is a 0x03, 0x81 reply carrying a 16-bit code, high byte first. With
                 // no marker the code is -1.
-                byte offset = CalcOffset(response, 0x03, 0x81);
+                byte offset = CalcOffset(response, 0x03, AckResponse);
                 if (offset < 2) {
                     ErrorCode = (short)(response[2 + offset] * 256 + response[3 + offset]);
                 } else {
-                    ErrorCode = -1;
+                    ErrorCode = ErrorDefault;
                 }
             }
 

@@ -673,13 +673,13 @@ namespace GaldaTro.FrameGenerator
 		{
 			switch (ans)
 			{
-				case 0x55:
+				case LinAck:
 					return "success";
-				case 0xff:
+				case LinBlockTypeError:
 					return "Block Type Error";
-				case 0xfe:
+				case LinChecksumError:
 					return "checksum error";
-				case 0xfd:
+				case LinProtectionError:
 					return "protection error";
 				case 0xfc:
 					return "address error";
@@ -689,19 +689,19 @@ namespace GaldaTro.FrameGenerator
 					return "programming error";
 				case 0xf9:
 					return "verification error";
-				case 0xf8:
+				case LinProtectionError2:
 					return "protection error";
 				case 0xf6:
 					return "data block error";
 				case 0xf5:
 					return "CRC error";
-				case 0xef:
+				case LinGenericError:
 					return "generic fault";
-				case 0xF7:
+				case LinTimeout:
 					return "missing target answer";
 				case 0xCC:
 					return "timeout";
-				case 0xC0:
+				case LinVerifyError:
 					return "hex file verify error";
 				default:
 					return "unknown error (0x" + ans.ToString("X2") + ")";

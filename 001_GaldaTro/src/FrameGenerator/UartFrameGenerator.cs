@@ -243,7 +243,7 @@ namespace GaldaTro.FrameGenerator
                     }
                 }
             }
-            return 0x55;
+            return BasicFrame.LinAck;
         }
 
         //---------------------------------------------------------------------------------------------------
@@ -276,7 +276,7 @@ namespace GaldaTro.FrameGenerator
         private static bool IsAck(byte b)
         {
             // 0x55 is the only acknowledge value, and CheckSubscribers returns it for success.
-            if (b == 0x55)
+            if (b == BasicFrame.LinAck)
             {
                 return true;
             }

@@ -470,7 +470,7 @@ namespace GaldaTro.Windows
                 AppComponents.RenrizaConfiguration.Protocol == RenrizaProtocol.V1)
             {   // supresses Read Out functionality as not supported, but VERIFY may be allowed in case of CRC16 Verify Tool.
                 buttonReadOut.IsEnabled = false;
-                buttonVerify.IsEnabled = (AppComponents.RenrizaConfiguration.VerifyMode != 0);
+                buttonVerify.IsEnabled = (AppComponents.RenrizaConfiguration.VerifyMode != TargetConfig.VerifyMode.Readback);
             }
             else
             {
