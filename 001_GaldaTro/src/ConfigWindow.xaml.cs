@@ -45,7 +45,7 @@ namespace GaldaTro {
             comboVoltage.SelectedIndex = (AppComponents.CommonDataViewModel.VoltageType == RenrizaConfiguration.OutputVoltageType.V50) ? 1 : 0;
             TargetName = AppComponents.RenrizaConfiguration.TargetName;
             // Hidden to start with. ConnectionType and LoadProtocols may show it again.
-            CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+            CheckLin.Visibility = Visibility.Collapsed;
             LoadTargets();
             LoadProtocols();
             LoadBaudrates();
@@ -57,7 +57,7 @@ namespace GaldaTro {
                     ConnectionMode = ConnectionMode.FastLINOnly;
                     AppComponents.RenrizaConfiguration.ConnectionMode= ConnectionMode.FastLINOnly;
                 }
-                CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+                CheckLin.Visibility = Visibility.Collapsed;
             }
 
             ResetTimeText.Text = AppComponents.RenrizaConfiguration.ResetDuration2.ToString();
@@ -162,9 +162,9 @@ namespace GaldaTro {
                     type = ModeFlin;
                     if (IsFast) {
                         if (LinNotSupported || AppComponents.RenrizaConfiguration.Protocol == RenrizaProtocol.V2) {
-                            CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+                            CheckLin.Visibility = Visibility.Collapsed;
                         } else {
-                            CheckLin.Visibility = System.Windows.Visibility.Visible;
+                            CheckLin.Visibility = Visibility.Visible;
                         }
                         CheckLin.IsChecked = true;
                         // Acts on the current items, which a later LoadBaudrates may replace.
@@ -174,12 +174,12 @@ namespace GaldaTro {
                 case ConnectionMode.FastLINOnly:
                     if (IsFast) {
                         type = ModeFlinOnly;
-                        CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+                        CheckLin.Visibility = Visibility.Collapsed;
                         CheckLin.IsChecked = false;
                         SelectBaud(115200);
                     } else {
                         type = ModeFlin;
-                        CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+                        CheckLin.Visibility = Visibility.Collapsed;
                     }
                     break;
                 case ConnectionMode.UART:
@@ -221,7 +221,7 @@ namespace GaldaTro {
             int ix = 0;
             String protocolTyp = ConnectionType();
             // Hidden after ConnectionType so that only the matching protocol below can show it.
-            CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+            CheckLin.Visibility = Visibility.Collapsed;
             foreach (Protocol prot in AppComponents.XmlSettings.Protocols) {
                 if (!(prot.Typ == ModeLin && LinNotSupported)){ 
                     if(!(prot.Typ == ModeUart && !AppComponents.RenrizaConfiguration.IsUartAllowed)) { 
@@ -230,9 +230,9 @@ namespace GaldaTro {
                             index = ix;
                             if (IsFast && protocolTyp.Contains(ModeFlin) && !LinNotSupported) {
                                 if (AppComponents.RenrizaConfiguration.Protocol == RenrizaProtocol.V2) {
-                                    CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+                                    CheckLin.Visibility = Visibility.Collapsed;
                                 } else {
-                                    CheckLin.Visibility = System.Windows.Visibility.Visible;
+                                    CheckLin.Visibility = Visibility.Visible;
                                 }
                                 // Checked means fast LIN with LIN fallback; unchecked means
                                 // fast-LIN-only.
@@ -256,18 +256,18 @@ namespace GaldaTro {
         /// </summary>
         private void CheckFastLin() {
             if (LinNotSupported) {
-                CheckLin.Visibility = System.Windows.Visibility.Visible;
+                CheckLin.Visibility = Visibility.Visible;
                 CheckLin.IsChecked = false;
                 LoadBaudrates();
                 SelectBaud(115200);
             } else if (!IsFast || (ConnectionMode != ConnectionMode.FastLIN && ConnectionMode != ConnectionMode.FastLINOnly)) {
-                CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+                CheckLin.Visibility = Visibility.Collapsed;
             } else {
                 if (RenrizaProtocol == RenrizaProtocol.V2) {
-                    CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+                    CheckLin.Visibility = Visibility.Collapsed;
                     CheckLin.IsChecked  = false;
                 } else {
-                    CheckLin.Visibility = System.Windows.Visibility.Visible;
+                    CheckLin.Visibility = Visibility.Visible;
                     CheckLin.IsChecked = (ConnectionMode == ConnectionMode.FastLIN);
                 }
                 if (CheckLin.IsChecked == false) {
@@ -380,7 +380,7 @@ namespace GaldaTro {
             if (Typ == ModeLin) {
                 ConnectionMode = ConnectionMode.NormalLIN;
             } else if (Typ == ModeFlin) {
-                if (CheckLin.Visibility == System.Windows.Visibility.Visible && CheckLin.IsChecked != true) {
+                if (CheckLin.Visibility == Visibility.Visible && CheckLin.IsChecked != true) {
                     ConnectionMode = ConnectionMode.FastLINOnly;
                 } else {
                     ConnectionMode = ConnectionMode.FastLIN;
@@ -417,7 +417,7 @@ namespace GaldaTro {
             RenrizaProtocol    = AppComponents.XmlSettings.Targets[comboTarget.SelectedIndex].RenrizaProtocol;
             LoadProtocols();
             if (LinNotSupported) {
-                CheckLin.Visibility = System.Windows.Visibility.Collapsed;
+                CheckLin.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -495,11 +495,11 @@ namespace GaldaTro {
                 return;
             }
             if (comboPinVs.SelectedIndex == 2) {
-                VsTimePicture.Visibility = System.Windows.Visibility.Visible;
-                ResetTimePicture.Visibility = System.Windows.Visibility.Collapsed;
+                VsTimePicture.Visibility = Visibility.Visible;
+                ResetTimePicture.Visibility = Visibility.Collapsed;
             } else {
-                VsTimePicture.Visibility = System.Windows.Visibility.Collapsed;
-                ResetTimePicture.Visibility = System.Windows.Visibility.Visible;
+                VsTimePicture.Visibility = Visibility.Collapsed;
+                ResetTimePicture.Visibility = Visibility.Visible;
             }
         }
     }

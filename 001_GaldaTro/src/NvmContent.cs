@@ -247,7 +247,7 @@ namespace GaldaTro
             {
             // Out-of-range addresses give 0xFFFFFFFF, a value no 16-bit checksum can take.
             if (_state == NvmState.Unused || addr < _address || addr >= (long)_address + _size)
-                return (uint)0xFFFFFFFF;
+                return 0xFFFFFFFF;
             uint sectIndex = ( addr - _address ) / _sectorSize;
 
             uint rc=_sectors[sectIndex].PageCrc( addr, crc );

@@ -71,7 +71,7 @@ namespace GaldaTro
             // only sets the sector state.
             _pages = new NvmPage[pageCount];
             _address = baseAddress;
-            _size = (UInt32)( pageSize * pageCount );
+            _size = pageSize * pageCount;
             _pageCount = pageCount;
             _pageSize = pageSize;
             _erasedValue = erasedValue;

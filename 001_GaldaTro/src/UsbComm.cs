@@ -181,7 +181,7 @@ namespace GaldaTro
                 MessageBox.Show("ERROR: cannot load the communication DLL \"UsbComm.dll\"!\n" + ex.Message + "\nPlease check your environment!");
                 // Any failure while loading the DLL ends up as UC_FATAL_ERROR, so the connected
                 // flag stays false.
-                _lastError = (uint)(UC_FATAL_ERROR);
+                _lastError = UC_FATAL_ERROR;
             }
 
             _connected = (_lastError == UC_SUCCESS);
@@ -221,7 +221,7 @@ namespace GaldaTro
                 catch (Exception ex)
                 {
                     AppComponents.CommonDataViewModel.AddApplicationMessage("USB", ex.Message, AppComponents.MessageColorError);
-                    _lastError = (uint)(UC_FATAL_ERROR);
+                    _lastError = UC_FATAL_ERROR;
                 }
 
                 _connected = false;
@@ -348,7 +348,7 @@ namespace GaldaTro
             catch (Exception ex)
             {
                 AppComponents.CommonDataViewModel.AddApplicationMessage("USB", "Write - " + ex.Message, AppComponents.MessageColorError);
-                _lastError = (uint)(UC_FATAL_ERROR);
+                _lastError = UC_FATAL_ERROR;
             }
 
             return (_lastError == UC_SUCCESS);
@@ -393,7 +393,7 @@ namespace GaldaTro
             catch (Exception ex)
             {
                 AppComponents.CommonDataViewModel.AddApplicationMessage("USB", "Read  - " + ex.Message, AppComponents.MessageColorError);
-                _lastError = (uint)(UC_FATAL_ERROR);
+                _lastError = UC_FATAL_ERROR;
             }
 
             return (_lastError == UC_SUCCESS);

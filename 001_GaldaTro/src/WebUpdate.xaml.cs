@@ -77,9 +77,7 @@ namespace GaldaTro
             // Stays hidden unless CompareVersions finds at least one newer part.
             buttonGoto.Visibility = Visibility.Hidden;
 
-            ThreadStart started = WorkerThread;
-
-            _workerThread = new Thread(started) {Name = "Web Update thread"};
+            _workerThread = new Thread(WorkerThread) {Name = "Web Update thread"};
             _workerThread.Start();
         }
 

@@ -38,14 +38,14 @@ namespace GaldaTro {
                 // created on every set.
                 _flag = value;
                 if (_flag == Status.disabled) {
-                    label.Foreground = new SolidColorBrush(System.Windows.Media.Colors.Gainsboro);
-                    rectangle.Fill   = new SolidColorBrush(System.Windows.Media.Colors.GhostWhite);
+                    label.Foreground = new SolidColorBrush(Colors.Gainsboro);
+                    rectangle.Fill   = new SolidColorBrush(Colors.GhostWhite);
                 } else if (_flag == Status.enabled) {
-                    label.Foreground = new SolidColorBrush(System.Windows.Media.Colors.LawnGreen);
-                    rectangle.Fill = new SolidColorBrush(System.Windows.Media.Colors.DarkGreen);
+                    label.Foreground = new SolidColorBrush(Colors.LawnGreen);
+                    rectangle.Fill = new SolidColorBrush(Colors.DarkGreen);
                 } else {
-                    label.Foreground = new SolidColorBrush(System.Windows.Media.Colors.MistyRose);
-                    rectangle.Fill = new SolidColorBrush(System.Windows.Media.Colors.Firebrick);
+                    label.Foreground = new SolidColorBrush(Colors.MistyRose);
+                    rectangle.Fill = new SolidColorBrush(Colors.Firebrick);
                 }           
             }
         }

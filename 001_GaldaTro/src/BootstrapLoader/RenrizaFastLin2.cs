@@ -47,9 +47,9 @@ namespace GaldaTro.BootstrapLoader
                 }
                 // The generator is reset so that FrameCount covers only this frame.
                 UartFGen.Reset();
-                UartFGen.AddFrame(FrameGenerator.BasicFrame.FrameType.Publisher,
+                UartFGen.AddFrame(BasicFrame.FrameType.Publisher,
                     new Byte[] { 0x02, CmdSetBaud, baudrateCfg },    // config TOPUTI.MODE
-                    FrameGenerator.BasicFrame.DelayTime.Max10Ms, 1, false);
+                    BasicFrame.DelayTime.Max10Ms, 1, false);
 
 
                 // Start the transmitter to send the inits
@@ -106,7 +106,7 @@ namespace GaldaTro.BootstrapLoader
                         configured = true;
                         break;
                     }
-                    System.Threading.Thread.Sleep(100);
+                    Thread.Sleep(100);
                 }
                 if (!configured)
                 {
@@ -172,7 +172,7 @@ namespace GaldaTro.BootstrapLoader
                     if (state != XmcCommander.ScheduleState.successful)
                     {
                         AppComponents.CommonDataViewModel.AddApplicationMessage("Fast-LIN",
-                            FrameGenerator.BasicFrame.GetAnswer(LinAnswer), AppComponents.MessageColorError);
+                            BasicFrame.GetAnswer(LinAnswer), AppComponents.MessageColorError);
                     }
                 }
 

@@ -37,7 +37,7 @@ namespace GaldaTro.BootstrapLoader
         #region methods general
         public RenrizaInterface()
         {
-            _mutex = new System.Threading.Mutex(false);
+            _mutex = new Mutex(false);
             // Placeholder until GetVersionInfo or Connect reads the real version.
             FwVersion = new VersionEntry() {name = "XMC Firmware", v_major = 0, v_minor = 0, v_sub1 = 0, v_sub2 = 0, vtext = "(not yet connected)", id = "Firmware"};
             IsExecuting = false;
@@ -843,7 +843,7 @@ namespace GaldaTro.BootstrapLoader
                     case ConnectionMode.NormalLIN:
                         // V1 normal LIN supports only the CRC verify modes. The byte-by-byte mode
                         // returns here and releases the lock it already took.
-                        if (AppComponents.RenrizaConfiguration.VerifyMode != Settings.TargetConfig.VerifyMode.Readback)
+                        if (AppComponents.RenrizaConfiguration.VerifyMode != TargetConfig.VerifyMode.Readback)
                             renriza = new RenrizaNormalLin(_xc);
                         else
                         {
@@ -888,7 +888,7 @@ namespace GaldaTro.BootstrapLoader
             LastErrorCode = BasicFrame.LinAck;
             switch (AppComponents.RenrizaConfiguration.VerifyMode)
             {
-                case Settings.TargetConfig.VerifyMode.PageCrc:
+                case TargetConfig.VerifyMode.PageCrc:
                     // Scanning starts at the 128-byte page holding LowestAddress.
                     uint addr = AppComponents.CommonDataViewModel.HexFile.LowestAddress & 0xFFFFFF80;
                     uint state = 0;
@@ -984,7 +984,7 @@ namespace GaldaTro.BootstrapLoader
                         }
                     }
                     break;
-                case Settings.TargetConfig.VerifyMode.DeviceCrc:
+                case TargetConfig.VerifyMode.DeviceCrc:
                     // One CRC over the whole hex image is compared with one CRC computed on the
                     // chip.
                     uint expectedCRC = AppComponents.CommonDataViewModel.HexFile.GetDeviceCrc(AppComponents.RenrizaConfiguration.CrcType);

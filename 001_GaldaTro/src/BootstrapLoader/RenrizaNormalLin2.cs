@@ -176,7 +176,7 @@ namespace GaldaTro.BootstrapLoader
                 if ((data[0] == 3) && (data[1] == AckResponse) && (data[2] == 0) && (data[3] == 00))
                     nvmCrcs[n] = crcs[n];
                 else
-                    nvmCrcs[n] = (uint)0xffffffff;
+                    nvmCrcs[n] = 0xffffffff;
             }
             return true;
         }
@@ -690,7 +690,7 @@ namespace GaldaTro.BootstrapLoader
             FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 2, CmdNadSet, Nad, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max30Ms, false);
             FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max20Ms, false);
             FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 1, CmdNadGet, 0, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max30Ms, false);
-            FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max10Ms, false); ;
+            FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max10Ms, false);
 
             AppComponents.CommonDataViewModel.WaitForNextCommand();
             if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors()))
@@ -756,7 +756,7 @@ namespace GaldaTro.BootstrapLoader
             FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 3, CmdOptionSet, (byte)(fast ? 1 : 0), Nac, 0, 0, 0 }, BasicFrame.DelayTime.Max30Ms, false);
             FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max20Ms, false);
             FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 1, CmdOptionGet, 0, 0, 0, 0, 0 }, BasicFrame.DelayTime.Max30Ms, false);
-            FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max10Ms, false); ;
+            FGen.AddFrame(BasicFrame.FrameType.Subscriber, new byte[7], BasicFrame.DelayTime.Max10Ms, false);
 
             AppComponents.CommonDataViewModel.WaitForNextCommand();
             if (!Xc.InitLinSchedule(FGen.GetFrameDescriptors()))
@@ -900,7 +900,7 @@ namespace GaldaTro.BootstrapLoader
             // The offset is taken from RamStart for RAM writes and from NvmStart for every other
             // mode. Only its low 24 bits are sent, as three big-endian bytes.
             offset = mode == CmdRamWrite ? start - AppComponents.RenrizaConfiguration.RamStart : start - AppComponents.RenrizaConfiguration.NvmStart;
-            FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 6, (byte)(mode == CmdRamWrite ? CmdRamWrite : CmdNvmWrite), (byte)((offset >> 16) & 0xff), (byte)((offset >> 8) & 0xff),
+            FGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 6, (mode == CmdRamWrite ? CmdRamWrite : CmdNvmWrite), (byte)((offset >> 16) & 0xff), (byte)((offset >> 8) & 0xff),
                                                     (byte)(offset & 0xff), 0, PageSize }, BasicFrame.DelayTime.Max10Ms, false);
             int pos;
             // With 5-byte packets this loop emits 25 data frames covering bytes 0 to 124 and

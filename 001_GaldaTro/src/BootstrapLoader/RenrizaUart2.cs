@@ -1124,7 +1124,7 @@ namespace GaldaTro.BootstrapLoader
                 // frame and a response. They sit at indices 3k, 3k+1 and 3k+2. For 300 bytes the
                 // chunks are 128, 128 and 44, which is 9 frames. Empty data gives an empty
                 // schedule that is still started.
-                int pageSize = (int)Math.Min(data.Length - writeIndex, MaxSingleWriteSize);
+                int pageSize = Math.Min(data.Length - writeIndex, MaxSingleWriteSize);
                 // The chunk address goes out relative to NvmStart (RamStart for RAM) as 24 bits.
                 // The last header byte is the chunk size.
                 var offset = (uint)(start + writeIndex - (mode == CmdRamWrite ? AppComponents.RenrizaConfiguration.RamStart : AppComponents.RenrizaConfiguration.NvmStart));
@@ -1300,7 +1300,7 @@ namespace GaldaTro.BootstrapLoader
                 start += size;
                 size = (byte)(data.Length - size);
                 this.UartFGen.AddFrame(BasicFrame.FrameType.Publisher, new byte[] { 
-                    0x06, CmdRamWrite, (byte)(start >> 16), (byte)(start >> 8), (byte)start, 0x00, (byte)size }, BasicFrame.DelayTime.NoDelay, false);
+                    0x06, CmdRamWrite, (byte)(start >> 16), (byte)(start >> 8), (byte)start, 0x00, size }, BasicFrame.DelayTime.NoDelay, false);
 
                 send = new byte[size + 2];
                 for (int i = 0; i < data.Length - 128; i++) {

@@ -921,7 +921,7 @@ namespace GaldaTro.FrameGenerator
 			{
 				if (linFrame.FType == BasicFrame.FrameType.Subscriber && linFrame.CheckAck)
 				{
-					if (linFrame.Data == null || linFrame.Data[0] != 0x03 || linFrame.Data[1] != (byte)0x81)
+					if (linFrame.Data == null || linFrame.Data[0] != 0x03 || linFrame.Data[1] != 0x81)
 						return -1; // answer is not LIN response with synchron break
 
 					// The cast wraps the unsigned value into a negative code. For example, bytes

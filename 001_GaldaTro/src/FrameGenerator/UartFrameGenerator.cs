@@ -56,7 +56,7 @@ namespace GaldaTro.FrameGenerator
             // A response frame starts as responseLength placeholder bytes of 0xCC.
             // LoadGetFrameAnswer overwrites them in place and uses the same 0xCC for any bytes the
             // answer does not cover.
-            frame.Data = new byte[(int)responseLength];
+            frame.Data = new byte[responseLength];
             for (int n = 0; n < responseLength; n++)
             {
                 frame.Data[n] = 0xCC;

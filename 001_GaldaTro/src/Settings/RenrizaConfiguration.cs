@@ -186,7 +186,7 @@ namespace GaldaTro.Settings
         { get { return _expert; } set { _expert = value; } }
 
         public bool Is8Bit
-        { get { return _is8Bit; } set { _is8Bit = value; ; } }
+        { get { return _is8Bit; } set { _is8Bit = value; } }
 
         public bool IsFast
         { get { return _isFast; } set { _isFast = value; } }
@@ -279,7 +279,7 @@ namespace GaldaTro.Settings
             RamSize = 0;
             Is8Bit = false;
 
-            foreach (GaldaTro.Settings.TargetConfig target in AppComponents.XmlSettings.Targets)
+            foreach (TargetConfig target in AppComponents.XmlSettings.Targets)
             {
                 if (target.Name == targetName)
                 {

@@ -272,7 +272,7 @@ namespace GaldaTro.Settings
             settings.ValidationFlags |= XmlSchemaValidationFlags.ProcessInlineSchema;
             settings.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
 
-            settings.ValidationEventHandler += new System.Xml.Schema.ValidationEventHandler(XmlValidationCallBack);
+            settings.ValidationEventHandler += new ValidationEventHandler(XmlValidationCallBack);
             // The schema is loaded from a relative path with an empty target namespace.
             settings.Schemas.Add("", @"Settings\TargetConfiguration.xsd");
             using var validatingReader = XmlReader.Create(path, settings);
