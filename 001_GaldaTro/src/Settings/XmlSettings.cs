@@ -1,157 +1,297 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Windows;
 using System.Xml.Linq;
+using System.Windows.Media.Effects;
+using System.Xml;
+using System.Xml.Schema;
+using System.Windows.Media.Animation;
+using System.Diagnostics;
+using System.IO;
+using GaldaTro.BootstrapLoader;
+using System.Runtime.Remoting.Channels;
 
 namespace GaldaTro.Settings
 {
     /// <summary>
-    /// Both attributes are required, and the values stay strings.
+    /// Loads web links, targets, protocols, timing settings and the user manual path from one XML
+    /// file, after checking the file against its XSD. Any load failure ends the process.
     /// </summary>
-    public class Baudrate
+    public class XmlSettings
     {
-        public string id { get; set; }
-        public string val { get; set; }
-
-        public Baudrate(XElement baudrate)
-        {
-            id = baudrate.Attribute("ID").Value.ToString();
-            val = baudrate.Attribute("Value").Value.ToString();
-        }
-    }
-
-    public class WebLink
-    {
-        public string id { get; set; }
-        public string text { get; set; }
-        public string link { get; set; }
-
-        public WebLink(XElement weblink)
-        {
-            id = weblink.Attribute("ID").Value.ToString();
-            link = weblink.Attribute("Address").Value.ToString();
-            text = weblink.Attribute("Name").Value.ToString();
-        }
-    }
-
-    public class TargetConfig
-    {
-
-        public enum VerifyMode
-        {
-            Readback = 0,           // read back and compare data
-            PageCrc = 1,            // page wise CRC calculation
-            DeviceCrc = 2           // target performs complete CRC calculation    
-        }
-
-        private readonly VerifyMode _verifyMode;
-        private readonly NvmContent.CrcType _crcType;
+        /// <summary>
+        /// This is a relative path, so it is resolved against the process's current directory, not
+        /// the application directory.
+        /// </summary>
+        internal const string XmlPath                           = @"Settings\TargetConfiguration.xml";
 
         /// <summary>
-        /// ID, NAME, RAM, NVM, MC8BIT, FAST, OPTION, RENRIZA, PROTECT and PASS must all be present, and
-        /// OPTION must parse as an unsigned number, or construction throws.
+        /// The values follow the order of the loading steps, so the error message can name the
+        /// section that was loading when an exception occurred.
         /// </summary>
-        public TargetConfig(XElement targetConfig)
+        private enum XmlLoadStatus
         {
-            ID = targetConfig.Attribute("ID").Value.ToString();
-            Name = targetConfig.Attribute("NAME").Value.ToString();
-            RAM = targetConfig.Attribute("RAM").Value.ToString();
-            NVM = targetConfig.Attribute("NVM").Value.ToString();
-            // Only "1" means 8-bit, while any FAST value other than "0" means fast.
-            Is8Bit = (targetConfig.Attribute("MC8BIT").Value.ToString() == "1");    // internal 2 or 1 byte address width
-            IsFast = (targetConfig.Attribute("FAST").Value.ToString() != "0");      // Can Do FastLIN
-            // OPTION bits: 0x02 no LIN, 0x04 fixed 115200 baud, 0x10 inverted XOR16 instead of plain, 0x20
-            // Is985xType, and 0x01 with 0x08 select the verify mode.
-            uint option = UInt32.Parse(targetConfig.Attribute("OPTION").Value);
-            LinNotSupported = ((option & 0x02) == 0x02);
-            FixBaud115200 = ((option & 0x04) == 0x04);
-            _crcType = (option & 0x10) == 0x00 ? NvmContent.CrcType.Xor16 : NvmContent.CrcType.InvertedXor16;
-            Is985xType = ((option & 0x20)!=0);
-            
-            // Bit 3 wins over bit 0, so 0x08 and 0x09 both give DeviceCrc. Example: OPTION 0x11
-            // gives PageCrc with the inverted XOR16.
-            switch (option & 0x09)      // b0 = Read CRC available, b3 = Verify CRC available
+            XmlLoadWebLinks = 0,
+            XmlLoadTargets,
+            XmlLoadProtocols,
+            XmlLoadConfiguration,
+            XmlLoadUserManual
+        }
+
+        internal class Setting
+        {
+            public static readonly string XmlResetDuration1 = "Reset_duration_1";
+            public static readonly string XmlResetDuration2 = "Reset_duration_2";
+            public static readonly string XmlResetVs = "Reset_VS";
+            public static readonly string XmlSlowDown = "SlowDown";
+
+            public string ID;
+            public int Value;
+
+            /// <summary>
+            /// A missing attribute or a non-integer Value gives ID "" and Value 0. Such an entry
+            /// matches no known ID, and LoadConfiguration skips it.
+            /// </summary>
+            public Setting(XElement setting) 
             {
-                case 0x00:
-                    _verifyMode = VerifyMode.Readback;  // verify algorithm on PC side
-                    break;
-                case 0x01:
-                    _verifyMode = VerifyMode.PageCrc;    // not availbale on TP058,TP100 and TP150s
-                    break;
-                default:
-                    _verifyMode = VerifyMode.DeviceCrc;  // CRC algorithm is completed on target, only one CRC is compared 
-                    break;
+                try
+                {
+                    ID = setting.Attribute("ID").Value;
+                    Value = Int32.Parse(setting.Attribute("Value").Value);
+                }
+                catch (Exception)
+                {
+                    ID = "";
+                    Value = 0;
+                }
             }
-            
-            UInt32 val;
-            if (!UInt32.TryParse(targetConfig.Attribute("RENRIZA").Value.ToString(), out val))
+        }
+
+        internal class UserManual
+        {
+            private string _fullPath;
+            private string id;
+            public string Name { get; }
+            public string FullPath { get { return _fullPath; } }
+
+            /// <summary>
+            /// A missing ID or Name attribute throws here. LoadXmlSettings catches that and reports
+            /// it as a user manual error.
+            /// </summary>
+            public UserManual(XElement user_manual) 
             {
-                val = 1;
+                id = user_manual.Attribute("ID").Value;
+                Name = user_manual.Attribute("Name").Value;
+                _fullPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Name);
             }
-            // Any value other than 2, unparsable text included, selects V1.
-            if (val == 2)
+        }
+
+        public List<WebLink> WebLinks { get; set; }
+        public List<TargetConfig> Targets;
+        public List<Protocol> Protocols;
+        private string _umPath;
+        public string UserManualPath { get { return _umPath; } }
+        private List<string> ValidationMessages { get; set; }
+        public bool GuiMode { get; set; }
+
+        /// <summary>
+        /// In GUI mode the error is shown in a message box and the exit code is 112. Otherwise it
+        /// goes to the console and the exit code is 200.
+        /// </summary>
+        public XmlSettings(bool guiMode)
+        {
+            GuiMode = guiMode;
+            try
             {
-                RenrizaProtocol = RenrizaProtocol.V2;
+                LoadXmlSettings(XmlPath);
+            }
+            catch(Exception e)
+            {
+                if (guiMode)
+                {
+                    MessageBox.Show("XML error: " + e.Message, "BriteVia - XML settings error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Application.Current.Shutdown(112);
+                }
+                else
+                {
+                    Console.WriteLine("XML error: " + e.Message, "RENRIZA_Cmd - XML settings error", MessageBoxButton.OK, MessageBoxImage.Error);
+                    Environment.Exit(200);
+                }
+            }
+        }
+
+        /// <summary>
+        /// This is false until VerifyXmlFile has run. Warnings count as messages too, so a single
+        /// warning makes the file invalid.
+        /// </summary>
+        private bool IsXmlValid()
+        {
+            return ValidationMessages != null && ValidationMessages.Count == 0;
+        }
+
+        private void LoadWebLinks(string xmlPath)
+        {
+            IEnumerable<WebLink> weblinks = from lnk in XDocument.Load(xmlPath).Descendants("Link") select new WebLink(lnk);
+            WebLinks = new List<WebLink>(weblinks);
+        }
+
+        private void LoadUserManual(string xmlPath)
+        {
+            // A fixed file name in the base directory is the fallback when the file has no
+            // UserManual element.
+            _umPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "uIO - STICK_UM_020_20141120.pdf");
+            foreach (var ud in from lnk in XDocument.Load(xmlPath).Descendants("UserManual") select new UserManual(lnk))
+            {
+                _umPath = ud.FullPath;
+                // Only the first UserManual element is used.
+                break;
+            }
+        }
+
+        /// <summary>
+        /// Validation must run before loading. An invalid file shows its messages, shuts the
+        /// application down with exit code 112 and returns without loading.
+        /// </summary>
+        private void LoadXmlSettings(string xmlPath)
+        {
+            VerifyXmlFile(xmlPath);
+            if (!IsXmlValid())
+            {
+                DisplayValidationErrors(xmlPath);
+                Application.Current.Shutdown(112);
+                return;
+            }
+
+            // xls is updated before each step so the catch can name the step that failed. Each
+            // loader parses the file again on its own.
+            XmlLoadStatus xls = XmlLoadStatus.XmlLoadWebLinks;
+            try
+            {
+                LoadWebLinks(xmlPath);
+
+                xls = XmlLoadStatus.XmlLoadTargets;
+                LoadTargets(xmlPath);
+                xls = XmlLoadStatus.XmlLoadProtocols;
+                LoadProtocols(xmlPath);
+                xls = XmlLoadStatus.XmlLoadConfiguration;
+                LoadConfiguration(xmlPath);
+                xls = XmlLoadStatus.XmlLoadUserManual;
+                LoadUserManual(xmlPath);
+            }
+            catch(Exception e)
+            {
+                string msg = "ERROR: EXCEPTION" + e.Message + "\nThe exception occurred by loading the ";
+                switch(xls)
+                {
+                    case XmlLoadStatus.XmlLoadConfiguration:
+                        msg += "configuration";
+                        break;
+                    case XmlLoadStatus.XmlLoadProtocols:
+                        msg += "LIN protocols";
+                        break;
+                    case XmlLoadStatus.XmlLoadTargets:
+                        msg += "processor information";
+                        break;
+                    case XmlLoadStatus.XmlLoadUserManual:
+                        msg += "User Manual";
+                        break;
+                    case XmlLoadStatus.XmlLoadWebLinks:
+                        msg += "WEB links";
+                        break;
+                }
+                msg += "\nMabye the XML file is corrupt!\nPlease reinstall the application!";
+                MessageBox.Show(msg, "Fatal error", MessageBoxButton.OK, MessageBoxImage.Error);
+                Application.Current.Shutdown(112);
+            }
+        }
+
+        private void LoadConfiguration(string xmlPath) 
+        {
+            XDocument xdoc = XDocument.Load(xmlPath);
+            // These defaults are set first, so a file without these Setting entries keeps 200 ms
+            // and 47 ms.
+            AppComponents.RenrizaConfiguration.ResetDuration1 = 200;
+            AppComponents.RenrizaConfiguration.ResetDuration2 = 47;
+
+            // IDs are compared case-sensitively and unknown IDs are ignored. If an ID appears
+            // twice, the later entry wins.
+            foreach (var setting in from elm in xdoc.Descendants("Setting") select new Setting(elm))
+            {
+                if (setting.ID == Setting.XmlResetDuration1)
+                {
+                    // The cast is unchecked by default, so a negative Value wraps around, for
+                    // example -1 becomes 4294967295.
+                    AppComponents.RenrizaConfiguration.ResetDuration1 = (uint)setting.Value;
+                    Trace.WriteLine(setting.ID + " = " + AppComponents.RenrizaConfiguration.ResetDuration1 + "ms");
+                }
+                else if (setting.ID == Setting.XmlResetDuration2)
+                {
+                    AppComponents.RenrizaConfiguration.ResetDuration2 = (uint)setting.Value;
+                    Trace.WriteLine(setting.ID + " = " + AppComponents.RenrizaConfiguration.ResetDuration2 + "ms");
+                }
+                else if (setting.ID == Setting.XmlSlowDown)
+                {
+                    AppComponents.RenrizaConfiguration.SlowDown = setting.Value;
+                    Trace.WriteLine(setting.ID + " = " + AppComponents.RenrizaConfiguration.SlowDown + "%");
+                }
+            }
+        }
+
+        private void LoadProtocols(string xmlPath)
+        {
+            IEnumerable<Protocol> protocols = from lnk in XDocument.Load(xmlPath).Descendants("Protocol") select new Protocol(lnk);
+            Protocols = new List<Protocol>(protocols);
+        }
+
+        private void LoadTargets(string xmlPath)
+        {
+            IEnumerable<TargetConfig> targets = from lnk in XDocument.Load(xmlPath).Descendants("Target") select new TargetConfig(lnk);
+            Targets = new List<TargetConfig>(targets);
+        }
+
+        private void DisplayValidationErrors(string xmlPath)
+        {
+            // Each message goes on its own line with a leading "-", after the file path.
+            string message = string.Format("XML validation failed ({0}):\r\n\r\n-{1}", xmlPath, string.Join("\r\n-", ValidationMessages));
+            // The message box is marshalled to the UI thread, so this needs a running WPF
+            // Application.
+            Application.Current.Dispatcher.Invoke((Action)(() =>
+            {
+                MessageBox.Show(Application.Current.MainWindow, message, "RENRIZA-Tool", MessageBoxButton.OK, MessageBoxImage.Information);
+            }));
+        }
+
+        public void VerifyXmlFile(string path)
+        {
+            // The list is recreated so that messages from an earlier call do not carry over.
+            ValidationMessages = new List<string>();
+            XmlReaderSettings settings = new XmlReaderSettings();
+            settings.ValidationType = ValidationType.Schema;
+            settings.ValidationFlags |= XmlSchemaValidationFlags.ReportValidationWarnings;
+            settings.ValidationFlags |= XmlSchemaValidationFlags.ProcessInlineSchema;
+            settings.ValidationFlags |= XmlSchemaValidationFlags.ProcessSchemaLocation;
+
+            settings.ValidationEventHandler += new ValidationEventHandler(XmlValidationCallBack);
+            // The schema is loaded from a relative path with an empty target namespace.
+            settings.Schemas.Add("", @"Settings\TargetConfiguration.xsd");
+            using var validatingReader = XmlReader.Create(path, settings);
+            // Reading to the end drives the validation. Schema problems go to the callback, but
+            // malformed XML throws and is caught in the constructor. The reader is closed either
+            // way.
+            while (validatingReader.Read()) { }
+        }
+
+        private void XmlValidationCallBack(object sender, ValidationEventArgs vea)
+        {
+            if (vea.Exception != null)
+            {
+                ValidationMessages.Add(string.Format("Line {0}: {1}", vea.Exception.LineNumber, vea.Exception.Message));
             }
             else
             {
-                RenrizaProtocol = RenrizaProtocol.V1;
+                ValidationMessages.Add(vea.Message);
             }
-            
-            if (!UInt32.TryParse(targetConfig.Attribute("PROTECT").Value.ToString(), out val))
-            {
-                val = 0;
-            }
-            // Values above 15, or unparsable text, give 0, so Protection stays within four bits.
-            if (val > 15)
-            {
-                val = 0;
-            }
-            Protection = val;
-            Passphrase = targetConfig.Attribute("PASS").Value.ToString();
-        }
-
-        public string ID { get; set; }
-        public string Name { get; set; }
-        public string RAM { get; set; }
-        public string NVM { get; set; }
-        public Boolean Is8Bit { get; set; }
-        public Boolean IsFast { get; set; }
-        public RenrizaProtocol RenrizaProtocol { get; set; }
-        public uint Protection { get; set; }
-        public string Passphrase { get; set; }
-        public Boolean LinNotSupported { get; set; }
-        public Boolean FixBaud115200 { get; set; }
-        public Boolean Is985xType { get; set; }
-
-        /// <summary>
-        /// How to verify loaded content
-        /// </summary>
-        public VerifyMode Verify
-        { get { return _verifyMode; } }
-
-        /// <summary>
-        /// CRC Algorithm to use - merekd as option from target xml file
-        /// </summary>
-        public NvmContent.CrcType CrcType
-        { get { return _crcType; } }
-    }
-
-    public class Protocol
-    {
-        public String ID { get; set; }
-        public String Name { get; set; }
-        public String Typ { get; set; }
-        public List<Baudrate> Bauds { get; set; }
-
-        public Protocol(XElement protocol)
-        {
-            ID = protocol.Attribute("ID").Value.ToString();
-            Name = protocol.Attribute("NAME").Value.ToString();
-            Typ = protocol.Attribute("TYPE").Value.ToString();
-            // Collects Baudrate elements at any depth below the protocol, in document order.
-            var bauds = from lnk in protocol.Descendants("Baudrate") select new Baudrate(lnk);
-            Bauds = new List<Baudrate>(bauds);
         }
     }
 }
